@@ -50,10 +50,6 @@ namespace SupportAgent.Core
         public override string ToString() { return X + "," + Y + " " + Width + "x" + Height; }
     }
 
-    /// <summary>Which work-area edge the taskbar claims, decided purely from
-    /// the two rectangles.</summary>
-    public enum TaskbarEdge { None, Bottom, Top, Left, Right }
-
     public static class GuideBarPlacement
     {
         /// <summary>Padding the target rect's user box is inflated by before

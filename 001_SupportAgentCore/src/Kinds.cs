@@ -71,6 +71,7 @@ namespace SupportAgent.Core
         Label,
         Receipt,
         Office,
+        Unknown,
     }
 
     public enum SetupKind

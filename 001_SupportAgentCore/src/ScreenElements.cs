@@ -212,4 +212,21 @@ namespace SupportAgent.Core
             }.ToString(Formatting.None);
         }
     }
+
+    /// <summary>One element of the active window, as the app reads it for a screenElements request.</summary>
+    public sealed class ScreenElement
+    {
+        public ScreenElement(string name, string role, double[] rect, bool enabled)
+        {
+            Name = name;
+            Role = role;
+            Rect = rect;
+            Enabled = enabled;
+        }
+
+        public string Name { get; }
+        public string Role { get; }
+        public double[] Rect { get; }
+        public bool Enabled { get; }
+    }
 }

@@ -18,6 +18,15 @@ namespace SupportAgent.Core
         }
     }
 
+    /// <summary>Frames of the remote-control channel, the sibling of the screen-share state.</summary>
+    public static class ControlFrames
+    {
+        public static string State(string state)
+        {
+            return new JObject { ["type"] = "controlState", ["state"] = state }.ToString(Formatting.None);
+        }
+    }
+
     /// <summary>Validated screenStart parameters.</summary>
     public sealed class ScreenStartRequest
     {

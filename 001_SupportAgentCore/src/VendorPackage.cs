@@ -259,4 +259,23 @@ namespace SupportAgent.Core
             }
         }
     }
+
+    /// <summary>A driver package fetched from the support server and checked against its digest.</summary>
+    public sealed class PackageDownload
+    {
+        public PackageDownload(string path, string sha256, long bytes, string driverName, string infName)
+        {
+            Path = path;
+            Sha256 = sha256;
+            Bytes = bytes;
+            DriverName = driverName;
+            InfName = infName;
+        }
+
+        public string Path { get; }
+        public string Sha256 { get; }
+        public long Bytes { get; }
+        public string DriverName { get; }
+        public string InfName { get; }
+    }
 }

@@ -195,7 +195,7 @@ namespace SupportAgent.Core.AgentPrinterSetup
             return _handlers.PrintTestPageAsync(printer);
         }
 
-        public Task<(double Width, double Height)?> ReadCurrentPageMmAsync(string printer)
+        public Task<(double widthMm, double heightMm)?> ReadCurrentPageMmAsync(string printer)
         {
             return _handlers.ReadCurrentPageMmAsync(printer);
         }

@@ -475,7 +475,7 @@ namespace SupportAgent.Core.AgentPrinterSetup
             // drivers go automatically only when the plan preselected them.
             if (p.State != SetupState.Ready || p.Onboard) return false;
             if (p.Kind == SetupKind.SerialDriver) return p.Preselected;
-            if (p.Kind != SetupKind.Device) return false;
+            if (p.Kind != SetupKind.Printer) return false;
             // Office printers found on the LAN always wait for a click even when preselected,
             // because on a shared network the machine may belong to someone else.
             if (p.Connection == "lan" && PrintSetup.UseOf(p.PrinterName, p.Driver?.Driver) == PrinterUse.Office) return false;
@@ -490,8 +490,8 @@ namespace SupportAgent.Core.AgentPrinterSetup
 
             foreach (var p in _plan.Where(p => !p.Onboard || _showOnboard))
             {
-                var kind = p.Kind == SetupKind.SerialDriver ? AgentCardKind.SerialDriver
-                    : p.Kind == SetupKind.VendorInstaller ? AgentCardKind.Vendor
+                var kind = p.Kind == SetupKind.SerialDriver ? AgentCardKind.Cable
+                    : p.Kind == SetupKind.VendorInstaller ? AgentCardKind.Installer
                     : KindOf(p.PrinterName, p.Driver?.Driver);
                 string chip, caption = Where(p), action = null;
                 AgentCardTone tone;
@@ -1506,7 +1506,7 @@ namespace SupportAgent.Core.AgentPrinterSetup
             var kind = PaperLoadGuide.KindOf(printer, driverName);
             // Receipt drop-in instructions are the fallback when the printer type is not
             // recognised.
-            if (kind == PaperLoadKind.Unknown) kind = PaperLoadKind.ReceiptDropIn; // Không rõ loại máy thì dùng cách lắp giấy hóa đơn.
+            if (kind == PaperLoadKind.None) kind = PaperLoadKind.ReceiptDropIn; // Không rõ loại máy thì dùng cách lắp giấy hóa đơn.
             var text = (kind == PaperLoadKind.LabelRibbon
                     ? "Mở nắp, lắp cuộn mực trước, rồi đặt cuộn tem (mặt tem ngửa lên), kẹp hai thanh chặn, luồn giấy dưới đầu in, đóng nắp và bấm FEED."
                     : kind == PaperLoadKind.ReceiptDropIn
@@ -1867,7 +1867,7 @@ namespace SupportAgent.Core.AgentPrinterSetup
             if (!_samples.TryGetValue(queue, out var sample))
             {
                 var pageMm = await _machine.ReadCurrentPageMmAsync(queue).ConfigureAwait(false);
-                var fallback = PrintSetup.SampleFor(queue, driver, pageMm?.WidthMm, pageMm?.HeightMm);
+                var fallback = PrintSetup.SampleFor(queue, driver, pageMm?.widthMm, pageMm?.heightMm);
                 if (fallback == null)
                 {
                     await _machine.PrintTestPageAsync(queue).ConfigureAwait(false);
