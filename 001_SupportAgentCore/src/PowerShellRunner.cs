@@ -1,22 +1,229 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Runtime.InteropServices;
+using System.Security.Principal;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
 namespace SupportAgent.Core
 {
+    /// <summary>Chạy từng script trong một tiến trình Windows PowerShell riêng.</summary>
     public sealed class PowerShellRunner
     {
-        public Task<PowerShellResult> RunAsync(string script, int timeoutMs, IDictionary<string, string> environment = null, CancellationToken cancellationToken = default)
-        { throw new NotImplementedException(); }
+        /// <summary>
+        /// Put before every script. Windows PowerShell writes redirected output in the console
+        /// code page, which turns Vietnamese printer names in the JSON into '?'; setting the
+        /// console encoding inside the child makes it UTF-8 whatever code page the machine uses.
+        /// NormalView is 5.1's error layout, which WindowsReason parses; PowerShell 7
+        /// (SUPPORT_POWERSHELL) would otherwise print its shorter ConciseView. The prelude shares
+        /// the script's first line because an error raised at the top level quotes that line.
+        /// </summary>
+        private const string Prelude = "[Console]::OutputEncoding = [Text.Encoding]::UTF8; $ErrorView = 'NormalView'; ";
 
-        public Task<bool> IsElevatedAsync() { throw new NotImplementedException(); }
+        /// <summary>
+        /// With -EncodedCommand and stderr redirected, PowerShell writes its error stream as
+        /// CLIXML (it assumes another PowerShell reads it). Only the error strings are kept.
+        /// </summary>
+        private static readonly Regex ClixmlBlock = new Regex("#< CLIXML\\r?\\n<Objs .*?</Objs>", RegexOptions.Singleline);
 
-        public Task RequireElevationAsync() { throw new NotImplementedException(); }
+        private static readonly Regex ClixmlError = new Regex("<S S=\"Error\">(.*?)</S>", RegexOptions.Singleline);
+
+        private static readonly Regex ClixmlChar = new Regex("_x([0-9A-Fa-f]{4})_");
+
+        /// <summary>PowerShell 7 colours its error strings even when they go to a pipe.</summary>
+        private static readonly Regex AnsiColour = new Regex("\u001B\\[[0-9;]*m");
+
+        /// <summary>
+        /// Error category and exception names PowerShell prints for a missing right. They are
+        /// not translated, unlike "Access is denied", so they match on any Windows language.
+        /// </summary>
+        private static readonly Regex AccessDenied = new Regex("PermissionDenied|UnauthorizedAccess");
+
+        private const int LinuxSigKill = 9;
+
+        private const int LinuxSigStop = 19;
+
+        private readonly string _executable;
+
+        public PowerShellRunner()
+        {
+            var configured = (Environment.GetEnvironmentVariable("SUPPORT_POWERSHELL") ?? string.Empty).Trim();
+            _executable = configured.Length == 0 ? "powershell.exe" : configured;
+        }
+
+        public async Task<PowerShellResult> RunAsync(string script, int timeoutMs, IDictionary<string, string> environment = null, CancellationToken cancellationToken = default)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var start = new ProcessStartInfo
+            {
+                FileName = _executable,
+                // The script travels as base64 UTF-16LE, so its quotes, new lines and
+                // non-ASCII text reach PowerShell without any command-line escaping.
+                Arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand "
+                    + Convert.ToBase64String(Encoding.Unicode.GetBytes(Prelude + script)),
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                StandardOutputEncoding = Encoding.UTF8,
+                StandardErrorEncoding = Encoding.UTF8,
+            };
+            if (environment != null)
+            {
+                foreach (KeyValuePair<string, string> pair in environment)
+                {
+                    start.EnvironmentVariables[pair.Key] = pair.Value;
+                }
+            }
+
+            using (Process process = Process.Start(start))
+            using (var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+            {
+                Task<string> stdout = process.StandardOutput.ReadToEndAsync();
+                Task<string> stderr = process.StandardError.ReadToEndAsync();
+                Task output = Task.WhenAll(stdout, stderr);
+                if (await Task.WhenAny(output, Task.Delay(timeoutMs, stop.Token)).ConfigureAwait(false) != output)
+                {
+                    KillTree(process);
+                    cancellationToken.ThrowIfCancellationRequested();
+                    throw new CommandException(
+                        "Lệnh PowerShell chạy quá " + ((timeoutMs + 999) / 1000) + " giây nên đã bị dừng.",
+                        "COMMAND_TIMEOUT");
+                }
+                stop.Cancel();
+                process.WaitForExit();
+
+                string errors = ErrorText(stderr.Result);
+                // Only PowerShell's own exit code counts: a native tool failing inside a script
+                // that goes on to the end (pnputil) is the script's business.
+                if (process.ExitCode != 0)
+                {
+                    string reason = errors.Length > 0 ? errors : stdout.Result.Trim();
+                    // Callers pass ADMIN_PERMISSION_REQUIRED on untouched (RestartSpoolerAsync,
+                    // RunSettingAsync), so a right refused to a non-elevated agent says what to do.
+                    bool denied = AccessDenied.IsMatch(reason) && !IsElevated();
+                    throw new CommandException(
+                        "Lệnh thất bại (mã " + process.ExitCode + "): " + (reason.Length > 0 ? reason : "PowerShell không cho biết lý do."),
+                        denied ? "ADMIN_PERMISSION_REQUIRED" : "UNKNOWN_ERROR");
+                }
+                return new PowerShellResult(stdout.Result, errors);
+            }
+        }
+
+        public Task<bool> IsElevatedAsync()
+        {
+            return Task.FromResult(IsElevated());
+        }
+
+        public Task RequireElevationAsync()
+        {
+            return IsElevated()
+                ? Task.CompletedTask
+                : Task.FromException(new CommandException(
+                    "Việc này cần quyền quản trị. Hãy đóng ứng dụng, bấm chuột phải vào biểu tượng → “Run as administrator” rồi mở lại.",
+                    "ADMIN_PERMISSION_REQUIRED"));
+        }
+
+        private static bool IsElevated()
+        {
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+            {
+                return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
+            }
+        }
+
+        private static string ErrorText(string stderr)
+        {
+            string text = ClixmlBlock.Replace(stderr, block => string.Concat(
+                ClixmlError.Matches(block.Value).Cast<Match>().Select(m => ClixmlChar.Replace(
+                    WebUtility.HtmlDecode(m.Groups[1].Value),
+                    c => ((char)int.Parse(c.Groups[1].Value, NumberStyles.HexNumber, CultureInfo.InvariantCulture)).ToString()))));
+            return AnsiColour.Replace(text, string.Empty).Trim();
+        }
+
+        private static void KillTree(Process process)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                // Process.Kill on .NET Framework ends PowerShell alone and leaves what the
+                // script started (pnputil, an installer) running; taskkill /T takes the tree.
+                using (Process taskkill = Process.Start(new ProcessStartInfo("taskkill.exe", "/T /F /PID " + process.Id)
+                {
+                    UseShellExecute = false,
+                    CreateNoWindow = true,
+                }))
+                {
+                    taskkill.WaitForExit(5000);
+                }
+                return;
+            }
+            // Elsewhere (the PowerShell 7 stand-in) pwsh runs two processes below the launcher
+            // started here. A member may fork between reading /proc and the kill, so the tree is
+            // stopped first and read again until no new member turns up.
+            var tree = new HashSet<int>();
+            List<int> found;
+            while ((found = UnixTree(process.Id).Where(tree.Add).ToList()).Count > 0)
+            {
+                foreach (int id in found)
+                {
+                    kill(id, LinuxSigStop);
+                }
+            }
+            foreach (int id in tree)
+            {
+                kill(id, LinuxSigKill);
+            }
+        }
+
+        private static List<int> UnixTree(int root)
+        {
+            var parentOf = new Dictionary<int, int>();
+            foreach (string folder in Directory.GetDirectories("/proc"))
+            {
+                if (!int.TryParse(Path.GetFileName(folder), out int id))
+                {
+                    continue;
+                }
+                try
+                {
+                    // "pid (name) state ppid ...": the name may hold spaces and brackets, so
+                    // the fields are counted from the last ')'.
+                    string stat = File.ReadAllText(Path.Combine(folder, "stat"));
+                    parentOf[id] = int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1], CultureInfo.InvariantCulture);
+                }
+                catch (IOException)
+                {
+                    // Ended while the list was read.
+                }
+            }
+            var tree = new List<int> { root };
+            for (int i = 0; i < tree.Count; i++)
+            {
+                int parent = tree[i];
+                tree.AddRange(parentOf.Where(p => p.Value == parent).Select(p => p.Key));
+            }
+            return tree;
+        }
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int kill(int pid, int signal);
     }
 
     public sealed class PowerShellResult
     {
+        internal PowerShellResult(string stdout, string stderr)
+        {
+            Stdout = stdout;
+            Stderr = stderr;
+        }
+
         public string Stdout { get; }
         public string Stderr { get; }
     }
