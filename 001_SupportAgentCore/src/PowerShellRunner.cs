@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -39,16 +37,6 @@ namespace SupportAgent.Core
 
         /// <summary>PowerShell 7 colours its error strings even when they go to a pipe.</summary>
         private static readonly Regex AnsiColour = new Regex("\u001B\\[[0-9;]*m");
-
-        /// <summary>
-        /// Error category and exception names PowerShell prints for a missing right. They are
-        /// not translated, unlike "Access is denied", so they match on any Windows language.
-        /// </summary>
-        private static readonly Regex AccessDenied = new Regex("PermissionDenied|UnauthorizedAccess");
-
-        private const int LinuxSigKill = 9;
-
-        private const int LinuxSigStop = 19;
 
         private readonly string _executable;
 
@@ -106,12 +94,9 @@ namespace SupportAgent.Core
                 if (process.ExitCode != 0)
                 {
                     string reason = errors.Length > 0 ? errors : stdout.Result.Trim();
-                    // Callers pass ADMIN_PERMISSION_REQUIRED on untouched (RestartSpoolerAsync,
-                    // RunSettingAsync), so a right refused to a non-elevated agent says what to do.
-                    bool denied = AccessDenied.IsMatch(reason) && !IsElevated();
                     throw new CommandException(
                         "Lệnh thất bại (mã " + process.ExitCode + "): " + (reason.Length > 0 ? reason : "PowerShell không cho biết lý do."),
-                        denied ? "ADMIN_PERMISSION_REQUIRED" : "UNKNOWN_ERROR");
+                        "UNKNOWN_ERROR");
                 }
                 return new PowerShellResult(stdout.Result, errors);
             }
@@ -164,56 +149,10 @@ namespace SupportAgent.Core
                 }
                 return;
             }
-            // Elsewhere (the PowerShell 7 stand-in) pwsh runs two processes below the launcher
-            // started here. A member may fork between reading /proc and the kill, so the tree is
-            // stopped first and read again until no new member turns up.
-            var tree = new HashSet<int>();
-            List<int> found;
-            while ((found = UnixTree(process.Id).Where(tree.Add).ToList()).Count > 0)
-            {
-                foreach (int id in found)
-                {
-                    kill(id, LinuxSigStop);
-                }
-            }
-            foreach (int id in tree)
-            {
-                kill(id, LinuxSigKill);
-            }
+            // Elsewhere the launcher of the PowerShell stand-in replaces itself with PowerShell,
+            // so the process started here is the whole of it.
+            process.Kill();
         }
-
-        private static List<int> UnixTree(int root)
-        {
-            var parentOf = new Dictionary<int, int>();
-            foreach (string folder in Directory.GetDirectories("/proc"))
-            {
-                if (!int.TryParse(Path.GetFileName(folder), out int id))
-                {
-                    continue;
-                }
-                try
-                {
-                    // "pid (name) state ppid ...": the name may hold spaces and brackets, so
-                    // the fields are counted from the last ')'.
-                    string stat = File.ReadAllText(Path.Combine(folder, "stat"));
-                    parentOf[id] = int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1], CultureInfo.InvariantCulture);
-                }
-                catch (IOException)
-                {
-                    // Ended while the list was read.
-                }
-            }
-            var tree = new List<int> { root };
-            for (int i = 0; i < tree.Count; i++)
-            {
-                int parent = tree[i];
-                tree.AddRange(parentOf.Where(p => p.Value == parent).Select(p => p.Key));
-            }
-            return tree;
-        }
-
-        [DllImport("libc", SetLastError = true)]
-        private static extern int kill(int pid, int signal);
     }
 
     public sealed class PowerShellResult
