@@ -77,7 +77,7 @@ namespace SupportAgent.Tests
             }
 
             Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10));
-            // The launcher, the dotnet tool host and pwsh all inherit the marker variable.
+            // PowerShell and anything it started inherit the marker variable.
             for (int i = 0; i < 40 && ProcessesWith(marker).Any(); i++)
             {
                 await Task.Delay(50);
