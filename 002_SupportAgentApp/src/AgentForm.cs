@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SupportAgent.App.PrinterSetup;
 using SupportAgent.Core;
+using AgentPrinterSetup = SupportAgent.Core.AgentPrinterSetup;
 
 namespace SupportAgent.App
 {

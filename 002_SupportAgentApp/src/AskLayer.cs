@@ -252,7 +252,7 @@ namespace SupportAgent.App
             card.CornerRadius = S(14);
             job.Card = card;
 
-            if (job.Item.Kind == AskKind.Confirm)
+            if (job.Item.Kind == AskKind.Permission)
             {
                 job.Eyebrow = NewLabel("Xin phép bạn", EyebrowFont, UiTheme.Brand);
                 card.Controls.Add(job.Eyebrow);

@@ -43,7 +43,7 @@ namespace SupportAgent.App.PrinterSetup
                 Controls.Add(_action);
             }
 
-            if (card.Guide != AC.PaperGuide.None)
+            if (card.Guide != SupportAgent.Core.PaperLoadKind.None)
             {
                 _guide = new PaperGuideArt(card.Guide) { BackColor = Color.White };
                 Controls.Add(_guide);

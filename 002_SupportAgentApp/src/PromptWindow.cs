@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
+using SupportAgent.Core;
+
+namespace SupportAgent.App
+{
+    internal static class PromptWindow
+    {
+        public static Rectangle AgentWorkArea { get; set; }
+        public static void BringForward(Form window, bool asking) { throw new NotImplementedException(); }
+    }
+}
