@@ -1,0 +1,511 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using SupportAgent.Core;
+using SupportAgent.Core.AgentPrinterSetup;
+using Xunit;
+
+namespace SupportAgent.Tests
+{
+    /// <summary>
+    /// The stand-in's settings are process-wide environment variables, so these tests run one at
+    /// a time and never beside another collection.
+    /// </summary>
+    [CollectionDefinition("PowerShell stand-in", DisableParallelization = true)]
+    public sealed class PowerShellStandInCollection
+    {
+    }
+
+    /// <summary>
+    /// The agent's printer commands, scripts unchanged, through the real PowerShellRunner on the
+    /// stand-in for Windows PowerShell and the print spooler (stubs/powershell), each over a fresh
+    /// copy of the sample state.
+    /// </summary>
+    [Collection("PowerShell stand-in")]
+    public sealed class PrinterCommandsTests : IDisposable
+    {
+        private static readonly string Root = FindRoot();
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "stand-in-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        private readonly string _state;
+        private readonly Dictionary<string, string> _saved = new Dictionary<string, string>();
+        private readonly CommandHandlers _handlers = new CommandHandlers(new PowerShellRunner());
+
+        public PrinterCommandsTests()
+        {
+            Directory.CreateDirectory(_folder);
+            _state = Path.Combine(_folder, "state.json");
+            File.Copy(Path.Combine(Root, "stubs", "powershell", "sample-state.json"), _state);
+            SetEnv("SUPPORT_PRINT_STATE", _state);
+            SetEnv("SUPPORT_POWERSHELL", Path.Combine(Root, "stubs", "powershell", "powershell"));
+        }
+
+        public void Dispose()
+        {
+            foreach (KeyValuePair<string, string> saved in _saved)
+            {
+                Environment.SetEnvironmentVariable(saved.Key, saved.Value);
+            }
+            Directory.Delete(_folder, true);
+        }
+
+        private static string FindRoot()
+        {
+            for (DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
+            {
+                if (File.Exists(Path.Combine(dir.FullName, "dotnet-tools.json")))
+                {
+                    return dir.FullName;
+                }
+            }
+            throw new InvalidOperationException("No dotnet-tools.json above the test assembly.");
+        }
+
+        private void SetEnv(string name, string value)
+        {
+            if (!_saved.ContainsKey(name))
+            {
+                _saved[name] = Environment.GetEnvironmentVariable(name);
+            }
+            Environment.SetEnvironmentVariable(name, value);
+        }
+
+        private JObject State() => JObject.Parse(File.ReadAllText(_state));
+
+        private void Edit(Action<JObject> change)
+        {
+            JObject state = State();
+            change(state);
+            File.WriteAllText(_state, state.ToString());
+        }
+
+        private JObject Printer(string name) => State()["printers"].OfType<JObject>().FirstOrDefault(p => (string)p["name"] == name);
+
+        private static async Task<CommandException> Fails(Func<Task> action) => await Assert.ThrowsAsync<CommandException>(action);
+
+        [Theory]
+        [InlineData("Running", 4, 3)]
+        [InlineData("Stopped", 1, 0)]
+        public async Task GetSystemInfo_ReadsTheMachineAndTheSpooler(string spooler, int status, int printers)
+        {
+            Edit(s => s["spooler"]["status"] = spooler);
+            JObject info = await _handlers.GetSystemInfoAsync();
+            Assert.Equal("Microsoft Windows 10 Pro", (string)info["osCaption"]);
+            Assert.Equal("QUAY-THU-NGAN", (string)info["computerName"]);
+            Assert.Equal(8078, (int)info["totalMemoryMb"]);
+            Assert.Equal(87040, (int)info["systemDriveFreeMb"]);
+            Assert.Equal(1, (int)info["networkAdaptersUp"]);
+            Assert.Equal(status, (int)info["spoolerStatus"]);
+            Assert.Equal(printers, (int)info["printerCount"]);
+        }
+
+        [Fact]
+        public async Task DetectPrinters_ListsTheQueues_AndFailsWhileTheSpoolerIsStopped()
+        {
+            JObject found = await _handlers.DetectPrintersAsync();
+            Assert.Equal(new[] { "XP-80C", "TSC TE200", "Canon LBP2900" }, found["printers"].Select(p => (string)p["Name"]));
+            Assert.Equal(16, (int)found["printers"][1]["PrinterStatus"]);
+
+            Edit(s => s["spooler"]["status"] = "Stopped");
+            await Fails(() => _handlers.DetectPrintersAsync());
+        }
+
+        [Theory]
+        [InlineData("xp-80c", true, "XP-80C")]
+        [InlineData("Máy không có", false, null)]
+        public async Task DiagnosePrinter_ChecksSpoolerQueueAndUsb(string name, bool detected, string? driver)
+        {
+            JObject result = await _handlers.DiagnosePrinterAsync(name);
+            Assert.True((bool)result["spoolerRunning"]);
+            Assert.True((bool)result["usbDetected"]);
+            Assert.Equal(detected, (bool)result["printerDetected"]);
+            Assert.Equal(driver, (string)result["driverName"]);
+        }
+
+        [Fact]
+        public async Task DiscoverPrinters_OffersTheUsbPrinterWithoutDriver()
+        {
+            JObject result = await _handlers.DiscoverPrintersAsync();
+            JObject usb = result["candidates"].OfType<JObject>().Single(c => (string)c["name"] == "Xprinter XP-365B");
+            Assert.Equal("usb", (string)usb["source"]);
+            Assert.Equal("USB002", (string)usb["portName"]);
+            Assert.Equal(new[] { "USB002" }, result["usbPortsFree"].Select(p => (string)p));
+            Assert.Equal(4, (int)result["driverStoreSize"]);
+            Assert.Empty(result["network"]);
+        }
+
+        [Theory]
+        [InlineData("Generic / Text Only", null, false)]
+        [InlineData("XP-80C", null, true)]
+        [InlineData("HP LaserJet 9999", "DRIVER_NOT_FOUND", false)]
+        public async Task InstallPrinterDriver_ByName_AddsItFromTheDriverStore(string model, string? error, bool alreadyPresent)
+        {
+            if (error != null)
+            {
+                Assert.Equal(error, (await Fails(() => _handlers.InstallPrinterDriverAsync(model))).ErrorCode);
+                return;
+            }
+            JObject result = await _handlers.InstallPrinterDriverAsync(model);
+            Assert.True((bool)result["installed"]);
+            Assert.Equal(alreadyPresent, result["alreadyPresent"] != null);
+            Assert.True((bool)State()["drivers"].Single(d => (string)d["name"] == model)["installed"]);
+        }
+
+        [Theory]
+        [InlineData("[Version]\nClass=Printer\nProvider=%Mfg%\n[Manufacturer]\n%Mfg% = Xp, NTamd64\n[Xp.NTamd64]\n\"Xprinter XP-365B\" = Xp365b, USBPRINT\\XPRINTERXP-365B8C1F ; model\n[Strings]\nMfg = \"Xprinter\"\n", null)]
+        [InlineData("; no sections at all\n", "DRIVER_INSTALL_FAILED")]
+        public async Task InstallPrinterDriver_FromServerPackage_RunsTheInfThroughPnputil(string inf, string? error)
+        {
+            Task<JObject> install(string api) => _handlers.InstallPrinterDriverFromServerAsync(
+                "Xprinter XP-365B", 5, "sdt_0123456789abcdefXYZ", api, CancellationToken.None);
+            byte[] package = ZipWith("driver/x64/xp365b.inf", inf);
+            if (error != null)
+            {
+                Assert.Equal(error, (await Fails(() => ServePackage(package, install))).ErrorCode);
+                return;
+            }
+            JObject result = await ServePackage(package, install);
+            Assert.True((bool)result["installed"]);
+            Assert.Equal(new[] { "Xprinter XP-365B" }, result["newDrivers"].Select(d => (string)d));
+            // Plug and Play finished the USB printer that had no driver: it works and has its queue.
+            Assert.Equal("USB002", (string)Printer("Xprinter XP-365B")["portName"]);
+            Assert.Equal(0, (int)State()["pnpDevices"].Single(d => (string)d["friendlyName"] == "Xprinter XP-365B")["problem"]);
+        }
+
+        [Theory]
+        [InlineData("Quầy 2", "USB002", "XP-80C", null)]
+        [InlineData("XP-80C", "USB001", "XP-80C", null)]
+        [InlineData("Quầy 2", "USB009", "XP-80C", "PORT_NOT_FOUND")]
+        [InlineData("Quầy 2", "USB002", "Không có driver", "DRIVER_NOT_FOUND")]
+        public async Task AddPrinter_CreatesTheQueue(string name, string port, string driver, string? error)
+        {
+            if (error != null)
+            {
+                Assert.Equal(error, (await Fails(() => _handlers.AddPrinterAsync(name, port, driver))).ErrorCode);
+                Assert.Equal(3, State()["printers"].Count());
+                return;
+            }
+            JObject result = await _handlers.AddPrinterAsync(name, port, driver);
+            Assert.True((bool)result["added"]);
+            Assert.Equal(port, (string)Printer(name)["portName"]);
+            Assert.Equal(driver, (string)Printer(name)["driverName"]);
+        }
+
+        [Theory]
+        [InlineData("XP-80C", "USB002", null)]
+        [InlineData("Máy không có", "USB002", "PRINTER_NOT_FOUND")]
+        [InlineData("XP-80C", "USB009", "PORT_NOT_FOUND")]
+        public async Task ChangePrinterPort_MovesTheQueue(string name, string port, string? error)
+        {
+            if (error != null)
+            {
+                Assert.Equal(error, (await Fails(() => _handlers.ChangePrinterPortAsync(name, port))).ErrorCode);
+                Assert.Equal("USB001", (string)Printer("XP-80C")["portName"]);
+                return;
+            }
+            JObject result = await _handlers.ChangePrinterPortAsync(name, port);
+            Assert.Equal("USB001", (string)result["previousPort"]);
+            Assert.Equal(port, (string)Printer(name)["portName"]);
+        }
+
+        [Theory]
+        [InlineData("Manual", null)]
+        [InlineData("Disabled", "SPOOLER_RESTART_FAILED")]
+        public async Task RestartSpooler_StartsItAgain(string startType, string? error)
+        {
+            Edit(s => s["spooler"] = new JObject { ["status"] = "Stopped", ["startType"] = startType });
+            if (error != null)
+            {
+                Assert.Equal(error, (await Fails(() => _handlers.RestartSpoolerAsync())).ErrorCode);
+                return;
+            }
+            JObject result = await _handlers.RestartSpoolerAsync();
+            Assert.True((bool)result["running"]);
+            Assert.Equal("Running", (string)State()["spooler"]["status"]);
+        }
+
+        [Fact]
+        public async Task PrintTestPage_ReachesThePrinter()
+        {
+            JObject result = await _handlers.PrintTestPageAsync("XP-80C");
+            Assert.True((bool)result["printed"]);
+            JObject page = (JObject)State()["printed"].Single();
+            Assert.Equal("USB001", (string)page["port"]);
+            Assert.Contains("May in: XP-80C", (string)page["text"]);
+        }
+
+        [Theory]
+        [InlineData("TSC TE200", "hết giấy")]
+        [InlineData("Máy không có", "Không gửi được")]
+        public async Task PrintTestPage_ReportsAPrinterThatCannotPrint(string name, string hint)
+        {
+            CommandException error = await Fails(() => _handlers.PrintTestPageAsync(name));
+            Assert.Equal("PRINT_TEST_FAILED", error.ErrorCode);
+            Assert.Contains(hint, error.Message);
+            Assert.Empty(State()["printed"]);
+        }
+
+        [Theory]
+        [InlineData("XP-80C", null, 1)]
+        [InlineData("Máy không có", "PRINTER_NOT_FOUND", 0)]
+        public async Task SetDefaultPrinter_TurnsOffWindowsManagedDefault(string name, string? error, int legacyMode)
+        {
+            if (error != null)
+            {
+                Assert.Equal(error, (await Fails(() => _handlers.SetDefaultPrinterAsync(name))).ErrorCode);
+            }
+            else
+            {
+                Assert.True((bool)(await _handlers.SetDefaultPrinterAsync(name))["windowsManagedTurnedOff"]);
+                Assert.Equal(name, (string)State()["defaultPrinter"]);
+                Assert.Equal(name, await new AgentPrinterMachine(_handlers, null).ReadDefaultPrinterAsync());
+            }
+            Assert.Equal(legacyMode, (int)State()["registry"]["HKCU:\\Software\\Microsoft\\Windows NT\\CurrentVersion\\Windows"]["LegacyDefaultPrinterMode"]);
+        }
+
+        [Theory]
+        [InlineData(false, false)]
+        [InlineData(true, true)]
+        public async Task ClearPrintQueue_RemovesTheJobs(bool hung, bool flushed)
+        {
+            Edit(s => s["jobs"][0]["hung"] = hung);
+            JObject result = await _handlers.ClearPrintQueueAsync("TSC TE200");
+            Assert.Equal(1, (int)result["jobsRemoved"]);
+            Assert.Equal(flushed, (bool)result["spoolerFlushed"]);
+            Assert.Empty(State()["jobs"]);
+            Assert.Equal("Running", (string)State()["spooler"]["status"]);
+        }
+
+        [Fact]
+        public async Task ClearPrintQueue_UnknownPrinter_TouchesNoJob()
+        {
+            Assert.Equal("PRINTER_NOT_FOUND", (await Fails(() => _handlers.ClearPrintQueueAsync("Máy không có"))).ErrorCode);
+            Assert.Single(State()["jobs"]);
+        }
+
+        [Fact]
+        public async Task SetPrinterOnline_ResumesAndPrintsWhatWaited()
+        {
+            Edit(s =>
+            {
+                s["printers"][0]["workOffline"] = true;
+                s["printers"][0]["status"] = "Paused";
+                ((JArray)s["jobs"]).Add(new JObject { ["id"] = 8, ["printerName"] = "XP-80C", ["status"] = "Normal", ["submittedTime"] = "2025-03-01T02:00:00Z" });
+            });
+            JObject result = await _handlers.SetPrinterOnlineAsync("XP-80C");
+            Assert.True((bool)result["wasOffline"] && (bool)result["wasPaused"]);
+            Assert.Equal("Normal", (string)Printer("XP-80C")["status"]);
+            Assert.Single(State()["printed"]);
+            Assert.Equal("PRINTER_NOT_FOUND", (await Fails(() => _handlers.SetPrinterOnlineAsync("Máy không có"))).ErrorCode);
+        }
+
+        [Theory]
+        [InlineData("TSC TE200", "Tem kho", null)]
+        [InlineData("Máy không có", "Tem kho", "PRINTER_NOT_FOUND")]
+        [InlineData("TSC TE200", "XP-80C", "UNKNOWN_ERROR")]
+        public async Task RenamePrinter_KeepsItsJobs(string name, string newName, string? error)
+        {
+            if (error != null)
+            {
+                Assert.Equal(error, (await Fails(() => _handlers.RenamePrinterAsync(name, newName))).ErrorCode);
+                Assert.NotNull(Printer("TSC TE200"));
+                return;
+            }
+            Assert.True((bool)(await _handlers.RenamePrinterAsync(name, newName))["changed"]);
+            Assert.Null(Printer(name));
+            Assert.Equal(newName, (string)State()["jobs"][0]["printerName"]);
+        }
+
+        [Theory]
+        [InlineData("XP-80C", null)]
+        [InlineData("Máy không có", "PRINTER_NOT_FOUND")]
+        public async Task DuplicatePrinter_SharesDriverAndPort(string name, string? error)
+        {
+            if (error != null)
+            {
+                Assert.Equal(error, (await Fails(() => _handlers.DuplicatePrinterAsync(name, "Bếp"))).ErrorCode);
+                return;
+            }
+            Assert.True((bool)(await _handlers.DuplicatePrinterAsync(name, "Bếp"))["changed"]);
+            Assert.Equal("USB001", (string)Printer("Bếp")["portName"]);
+            Assert.Equal("XP-80C", (string)Printer("Bếp")["driverName"]);
+        }
+
+        [Theory]
+        [InlineData("XP-80C", null)]
+        [InlineData("Máy không có", "PRINTER_NOT_FOUND")]
+        public async Task CreatePrintShortcut_PointsTheBrowserAtThePrinter(string name, string? error)
+        {
+            string chrome = Path.Combine(_folder, "chrome.exe");
+            File.WriteAllText(chrome, string.Empty);
+            Edit(s => s["registry"]["HKLM:\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\App Paths\\chrome.exe"]["(default)"] = chrome);
+            string config = Path.Combine(_folder, "config");
+            string desktop = Path.Combine(_folder, "Desktop");
+            Directory.CreateDirectory(config);
+            Directory.CreateDirectory(desktop);
+            File.WriteAllText(Path.Combine(config, "user-dirs.dirs"), "XDG_DESKTOP_DIR=\"" + desktop + "\"\n");
+            SetEnv("XDG_CONFIG_HOME", config);
+            SetEnv("XDG_DATA_HOME", Path.Combine(_folder, "data"));
+            if (error != null)
+            {
+                Assert.Equal(error, (await Fails(() => _handlers.CreatePrintShortcutAsync(name, "cua-hang-1"))).ErrorCode);
+                return;
+            }
+            JObject result = await _handlers.CreatePrintShortcutAsync(name, "cua-hang-1");
+            Assert.Equal("chrome", (string)result["browser"]);
+            JObject link = JObject.Parse(File.ReadAllText(Path.Combine(desktop, CommandHandlers.PrintShortcutName + ".lnk")));
+            Assert.Equal(chrome, (string)link["TargetPath"]);
+            Assert.Contains("--kiosk-printing", (string)link["Arguments"]);
+            Assert.EndsWith("https://cua-hang-1.kiotviet.vn/sale/#/", (string)link["Arguments"]);
+        }
+
+        [Theory]
+        [InlineData(false, "printer")]
+        [InlineData(true, "in_use")]
+        public async Task DiscoverPosPrinters_AsksTheComPorts(bool inUse, string verdict)
+        {
+            Edit(s => s["serialPorts"][1]["inUse"] = inUse);
+            JObject result = await _handlers.DiscoverPosPrintersAsync();
+            JObject com3 = result["com"].OfType<JObject>().Single(r => (string)r["port"] == "COM3");
+            Assert.Equal("USB-SERIAL CH340 (COM3)", (string)com3["name"]);
+            Assert.Equal(verdict, (string)com3["result"]);
+            Assert.Equal("no_answer", (string)result["com"].Single(r => (string)r["port"] == "COM1")["result"]);
+            if (!inUse)
+            {
+                Assert.Equal(9600, (int)com3["baud"]);
+                Assert.True((bool)com3["status"]["paperNearEnd"]);
+            }
+        }
+
+        [Theory]
+        [InlineData("LIST_PAPER_SIZES", "XP-80C", "UNKNOWN_ERROR")]
+        [InlineData("PRINT_SAMPLE", "XP-80C", "PRINT_TEST_FAILED")]
+        [InlineData("PRINT_SAMPLE", "Máy không có", "PRINTER_NOT_FOUND")]
+        public async Task WindowsOnlyPaperCommands_FailOnTheStandIn(string command, string name, string? error)
+        {
+            Func<Task> run = command == "LIST_PAPER_SIZES"
+                ? () => _handlers.ListPaperSizesAsync(name)
+                : (Func<Task>)(() => _handlers.PrintSampleAsync(name, "receipt", 1));
+            Assert.Equal(error, (await Fails(run)).ErrorCode);
+            Assert.Empty(State()["printed"]);
+        }
+
+        [Fact]
+        public async Task Setup_ListsSerialDevices()
+        {
+            List<SerialDevice> devices = await new AgentPrinterMachine(_handlers, null).ListSerialDevicesAsync();
+            SerialDevice ch340 = devices.Single(d => d.ComPort == "COM3");
+            Assert.Equal("CH340", ch340.Chip);
+            Assert.True(ch340.Usb);
+            Assert.Contains(devices, d => d.ComPort == "COM1" && !d.Usb);
+        }
+
+        [Theory]
+        [InlineData("XP-80C", null)]
+        [InlineData("Máy không có", "PRINTER_NOT_FOUND")]
+        public async Task Setup_RemovesAPrinterWithItsJobs(string name, string? error)
+        {
+            var machine = new AgentPrinterMachine(_handlers, null);
+            if (error != null)
+            {
+                Assert.Equal(error, (await Fails(() => machine.RemovePrinterAsync(name))).ErrorCode);
+                return;
+            }
+            await machine.RemovePrinterAsync("Canon LBP2900");
+            Assert.Null(Printer("Canon LBP2900"));
+            Assert.Null(await machine.ReadDefaultPrinterAsync());
+        }
+
+        [Theory]
+        [InlineData("Generic / Text Only", null)]
+        [InlineData("Không có driver", "DRIVER_NOT_FOUND")]
+        public async Task Setup_ChangesThePrinterDriver(string driver, string? error)
+        {
+            var machine = new AgentPrinterMachine(_handlers, null);
+            if (error != null)
+            {
+                Assert.Equal(error, (await Fails(() => machine.ChangePrinterDriverAsync("XP-80C", driver))).ErrorCode);
+                Assert.Equal("XP-80C", (string)Printer("XP-80C")["driverName"]);
+                return;
+            }
+            await machine.ChangePrinterDriverAsync("XP-80C", driver);
+            Assert.Equal(driver, (string)Printer("XP-80C")["driverName"]);
+        }
+
+        [Fact]
+        public async Task Setup_StartsADisabledSpooler()
+        {
+            Edit(s => s["spooler"] = new JObject { ["status"] = "Stopped", ["startType"] = "Disabled" });
+            await new AgentPrinterMachine(_handlers, null).StartSpoolerAsync();
+            Assert.Equal("Automatic", (string)State()["spooler"]["startType"]);
+            Assert.Equal("Running", (string)State()["spooler"]["status"]);
+        }
+
+        [Theory]
+        [InlineData("USB\\VID_0416&PID_5011\\5&2C3F1A8&0&2", null)]
+        [InlineData("USB\\VID_FFFF&PID_0000\\0", "UNKNOWN_ERROR")]
+        public async Task Setup_RestartsAUsbDevice(string instanceId, string? error)
+        {
+            Edit(s => s["pnpDevices"][1]["problem"] = 43);
+            var machine = new AgentPrinterMachine(_handlers, null);
+            if (error != null)
+            {
+                Assert.Equal(error, (await Fails(() => machine.RestartDeviceAsync(instanceId))).ErrorCode);
+                return;
+            }
+            await machine.RestartDeviceAsync(instanceId);
+            Assert.Equal(0, (int)State()["pnpDevices"][1]["problem"]);
+        }
+
+        private static byte[] ZipWith(string entry, string text)
+        {
+            // The test project has no reference to System.IO.Compression; the framework has it.
+            string dir = Path.Combine(Path.GetTempPath(), "pkg-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            string zip = dir + ".zip";
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, entry)));
+            File.WriteAllText(Path.Combine(dir, entry), text);
+            Type zipFile = Assembly.Load("System.IO.Compression.FileSystem, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089")
+                .GetType("System.IO.Compression.ZipFile");
+            zipFile.GetMethod("CreateFromDirectory", new[] { typeof(string), typeof(string) }).Invoke(null, new object[] { dir, zip });
+            byte[] bytes = File.ReadAllBytes(zip);
+            Directory.Delete(dir, true);
+            File.Delete(zip);
+            return bytes;
+        }
+
+        private static async Task<T> ServePackage<T>(byte[] package, Func<string, Task<T>> run)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                listener.Start();
+                Task serve = Task.Run(async () =>
+                {
+                    HttpListenerContext context = await listener.GetContextAsync();
+                    using (SHA256 sha = SHA256.Create())
+                    {
+                        context.Response.Headers["X-Driver-Sha256"] = string.Concat(sha.ComputeHash(package).Select(b => b.ToString("x2")));
+                    }
+                    context.Response.ContentLength64 = package.Length;
+                    await context.Response.OutputStream.WriteAsync(package, 0, package.Length);
+                    context.Response.Close();
+                });
+                T result = await run("http://127.0.0.1:" + port);
+                await serve;
+                return result;
+            }
+        }
+    }
+}
