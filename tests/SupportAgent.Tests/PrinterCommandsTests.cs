@@ -37,7 +37,7 @@ namespace SupportAgent.Tests
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "stand-in-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         private readonly string _state;
         private readonly Dictionary<string, string> _saved = new Dictionary<string, string>();
-        private readonly CommandHandlers _handlers = new CommandHandlers(new PowerShellRunner());
+        private readonly CommandHandlers _handlers;
 
         public PrinterCommandsTests()
         {
@@ -46,6 +46,8 @@ namespace SupportAgent.Tests
             File.Copy(Path.Combine(Root, "stubs", "powershell", "sample-state.json"), _state);
             SetEnv("SUPPORT_PRINT_STATE", _state);
             SetEnv("SUPPORT_POWERSHELL", Path.Combine(Root, "stubs", "powershell", "powershell"));
+            // The runner reads SUPPORT_POWERSHELL when it is made.
+            _handlers = new CommandHandlers(new PowerShellRunner());
         }
 
         public void Dispose()
