@@ -183,22 +183,25 @@ namespace SupportAgent.Tests
         }
 
         [Theory]
-        [InlineData("Quầy 2", "USB002", "XP-80C", null)]
-        [InlineData("XP-80C", "USB001", "XP-80C", null)]
-        [InlineData("Quầy 2", "USB009", "XP-80C", "PORT_NOT_FOUND")]
-        [InlineData("Quầy 2", "USB002", "Không có driver", "DRIVER_NOT_FOUND")]
-        public async Task AddPrinter_CreatesTheQueue(string name, string port, string driver, string? error)
+        [InlineData("Quầy 2", "USB002", "XP-80C", null, null)]
+        [InlineData("XP-80C", "USB001", "XP-80C", null, null)]
+        [InlineData("Tem kho", "IP_192.168.1.61", "TSC TE200", "192.168.1.61", null)]
+        [InlineData("Quầy 2", "USB009", "XP-80C", null, "PORT_NOT_FOUND")]
+        [InlineData("Tem kho", "IP_192.168.1.61", "TSC TE200", "192.168.1.300", "PORT_NOT_FOUND")]
+        [InlineData("Quầy 2", "USB002", "Không có driver", null, "DRIVER_NOT_FOUND")]
+        public async Task AddPrinter_CreatesTheQueue(string name, string port, string driver, string? address, string? error)
         {
             if (error != null)
             {
-                Assert.Equal(error, (await Fails(() => _handlers.AddPrinterAsync(name, port, driver))).ErrorCode);
+                Assert.Equal(error, (await Fails(() => _handlers.AddPrinterAsync(name, port, driver, address))).ErrorCode);
                 Assert.Equal(3, State()["printers"].Count());
                 return;
             }
-            JObject result = await _handlers.AddPrinterAsync(name, port, driver);
+            JObject result = await _handlers.AddPrinterAsync(name, port, driver, address);
             Assert.True((bool)result["added"]);
             Assert.Equal(port, (string)Printer(name)["portName"]);
             Assert.Equal(driver, (string)Printer(name)["driverName"]);
+            Assert.Equal(address, (string)State()["ports"].Single(p => (string)p["name"] == port)["hostAddress"]);
         }
 
         [Theory]
@@ -389,15 +392,69 @@ namespace SupportAgent.Tests
 
         [Theory]
         [InlineData("LIST_PAPER_SIZES", "XP-80C", "UNKNOWN_ERROR")]
+        [InlineData("SET_PAPER_SIZE", "XP-80C", "UNKNOWN_ERROR")]
         [InlineData("PRINT_SAMPLE", "XP-80C", "PRINT_TEST_FAILED")]
         [InlineData("PRINT_SAMPLE", "Máy không có", "PRINTER_NOT_FOUND")]
-        public async Task WindowsOnlyPaperCommands_FailOnTheStandIn(string command, string name, string? error)
+        public async Task WindowsOnlyPaperCommands_FailOnTheStandIn(string command, string name, string error)
         {
-            Func<Task> run = command == "LIST_PAPER_SIZES"
-                ? () => _handlers.ListPaperSizesAsync(name)
+            // winspool, gdi32 and System.Printing exist only on Windows.
+            Func<Task> run = command == "LIST_PAPER_SIZES" ? () => _handlers.ListPaperSizesAsync(name)
+                : command == "SET_PAPER_SIZE" ? () => _handlers.SetPaperSizeAsync(name, "W72", "gaps")
                 : (Func<Task>)(() => _handlers.PrintSampleAsync(name, "receipt", 1));
             Assert.Equal(error, (await Fails(run)).ErrorCode);
             Assert.Empty(State()["printed"]);
+        }
+
+        [Theory]
+        [InlineData("Running", 3)]
+        [InlineData("Stopped", 0)]
+        public async Task Setup_ReadsPrinterHealth(string spooler, int queues)
+        {
+            Edit(s => s["spooler"]["status"] = spooler);
+            HealthFacts facts = await new AgentPrinterMachine(_handlers, null).ReadPrinterHealthAsync(false);
+            Assert.Equal(spooler == "Running", facts.SpoolerRunning);
+            Assert.Equal(queues, facts.Queues.Count);
+            Assert.Contains(facts.Devices, d => d.Port == "USB002" && d.Problem == 28);
+            Assert.True(facts.ComPorts["COM3"]);
+            if (queues > 0)
+            {
+                Assert.Equal("192.168.1.80", facts.Ports["WSD-6f1c2d3e-9a4b-4c5d-8e7f-0a1b2c3d4e5f"].WsdHost);
+                HealthQueue label = facts.Queues.Single(q => q.Name == "TSC TE200");
+                Assert.Equal(16, label.Status);
+                Assert.Equal(1, label.JobErrors);
+            }
+        }
+
+        [Fact]
+        public async Task Setup_ReadsPrinterHardwareIds()
+        {
+            Dictionary<string, List<string>> ids = await new AgentPrinterMachine(_handlers, null).ReadPrinterHardwareIdsAsync();
+            List<string> xp80 = ids["USBPRINT\\XP-80C\\7&1A2B3C4D&0&USB001"];
+            Assert.Contains("USBPRINT\\XP-80C7A5E", xp80);
+            Assert.Contains("USB\\VID_0416&PID_5011", xp80);
+        }
+
+        [Theory]
+        [InlineData(12, null)]
+        [InlineData(99, "UNKNOWN_ERROR")]
+        public async Task Setup_AddsAndRemovesATemporaryAddress(int index, string? error)
+        {
+            var machine = new AgentPrinterMachine(_handlers, null);
+            WiredAdapter wired = await machine.ReadWiredAdapterAsync();
+            Assert.Equal(12, wired.Index);
+            Assert.Equal("192.168.1.10", wired.Address);
+            if (error != null)
+            {
+                Assert.Equal(error, (await Fails(() => machine.AddTemporaryAddressAsync(index, "192.168.123.5"))).ErrorCode);
+                Assert.Single(State()["ipAddresses"]);
+                return;
+            }
+            await machine.AddTemporaryAddressAsync(index, "192.168.123.5");
+            JObject added = (JObject)State()["ipAddresses"].Single(a => (string)a["ipAddress"] == "192.168.123.5");
+            Assert.True((bool)added["skipAsSource"]);
+            Assert.Equal("ActiveStore", (string)added["policyStore"]);
+            await machine.RemoveTemporaryAddressAsync(index, "192.168.123.5");
+            Assert.Single(State()["ipAddresses"]);
         }
 
         [Fact]
