@@ -457,6 +457,18 @@ namespace SupportAgent.Tests
             Assert.Single(State()["ipAddresses"]);
         }
 
+        [Theory]
+        [InlineData("$ErrorActionPreference = 'SilentlyContinue'; try { Get-NetFirewallRule | Out-Null } catch { }; 'ok'")]
+        [InlineData("& wmic.exe printer list 2>&1 | Out-Null; 'ok'")]
+        [InlineData("Get-Printer -ComputerName KE-TOAN -ErrorAction SilentlyContinue | Out-Null; 'ok'")]
+        [InlineData("Get-CimInstance Win32_Battery -ErrorAction SilentlyContinue | Out-Null; 'ok'")]
+        public async Task WhatTheStandInLacks_FailsTheWholeScript(string script)
+        {
+            // A command, parameter or class Windows has but the stand-in does not must never let
+            // the script run on to a false success.
+            Assert.Equal("UNKNOWN_ERROR", (await Fails(() => new PowerShellRunner().RunAsync(script, 30000))).ErrorCode);
+        }
+
         [Fact]
         public async Task Setup_ListsSerialDevices()
         {
