@@ -163,13 +163,16 @@ function Get-Printer {
 }
 
 function Add-Printer {
-    [CmdletBinding()]
+    [CmdletBinding(DefaultParameterSetName = 'Port')]
     param(
         [Parameter(Mandatory, Position = 0)][string]$Name,
-        [Parameter(Mandatory, Position = 1)][string]$DriverName,
-        [Parameter(Mandatory)][string]$PortName,
+        [Parameter(Mandatory, Position = 1, ParameterSetName = 'Port')][string]$DriverName,
+        [Parameter(Mandatory, ParameterSetName = 'Port')][string]$PortName,
+        [Parameter(Mandatory, ParameterSetName = 'Ipp')][string]$IppURL,
         [Parameter(ValueFromRemainingArguments)]$Unsupported)
     Assert-Supported 'Add-Printer' $Unsupported
+    # Windows would ask the printer itself over IPP; the stand-in has no printer to ask.
+    if ($IppURL) { Stop-StandIn "Add-Printer : the stand-in for Windows cannot reach the IPP printer '$IppURL'." }
     $state = Read-State
     if (-not (Test-Spooler $state $PSCmdlet)) { return }
     if (Find-Item $state.printers $Name) { Write-StandInError $PSCmdlet 'The specified printer already exists.' 'ResourceExists' $Name; return }
