@@ -31,8 +31,8 @@ namespace SupportAgent.Core
         const string PrintNs = "http://schemas.microsoft.com/windows/2006/08/wdp/print";
         const string DevProfile = "http://schemas.xmlsoap.org/ws/2006/02/devprof";
 
-        /// <summary>WS-Discovery's well-known multicast group and port.</summary>
-        static readonly IPEndPoint Multicast = new IPEndPoint(IPAddress.Parse("239.255.255.250"), 3702);
+        /// <summary>WS-Discovery's well-known multicast group and port; SUPPORT_WSD_ADDRESS points the probe elsewhere (a test on this machine).</summary>
+        static IPEndPoint Multicast => new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("SUPPORT_WSD_ADDRESS") ?? "239.255.255.250"), 3702);
 
         /// <summary>One discovery pass - a Probe, whose ProbeMatches say which devices are printers.</summary>
         public static string BuildProbe(Guid messageId)

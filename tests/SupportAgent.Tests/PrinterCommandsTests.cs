@@ -46,6 +46,8 @@ namespace SupportAgent.Tests
             File.Copy(Path.Combine(Root, "stubs", "powershell", "sample-state.json"), _state);
             SetEnv("SUPPORT_PRINT_STATE", _state);
             SetEnv("SUPPORT_POWERSHELL", Path.Combine(Root, "stubs", "powershell", "powershell"));
+            // DISCOVER_PRINTERS' WS-Discovery probe stays on this machine.
+            SetEnv("SUPPORT_WSD_ADDRESS", "127.0.0.1");
             // The runner reads SUPPORT_POWERSHELL when it is made.
             _handlers = new CommandHandlers(new PowerShellRunner());
         }
