@@ -1,3 +1,5 @@
+using System.Threading.Tasks;
+
 namespace SupportAgent.App
 {
     /// <summary>
@@ -6,6 +8,10 @@ namespace SupportAgent.App
     /// </summary>
     internal interface IStartupAsk
     {
+        /// <summary>True when the customer wants the update now.</summary>
+        Task<bool> OfferUpdateAsync(string version, string reason);
+
+        Task ShowNoSessionAsync(string problem);
     }
 
     /// <summary>Where a session stands, as the window shows it.</summary>

@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using SupportAgent.App;
+using SupportAgent.Core;
+using Xunit;
+
+namespace SupportAgent.Tests
+{
+    public sealed class StartupTests
+    {
+        private const string Token = "sit_0123456789abcdef0123";
+
+        [Theory]
+        // The download page's link connects through redeem, to the local server it names.
+        [InlineData("support-hub://redeem?origin=http%3A%2F%2Flocalhost%3A19574&token=" + Token + "&api=http://127.0.0.1:5080/",
+            Token, "http://127.0.0.1:5080", 0)]
+        // Only a loopback server comes through a link; the usual server stays.
+        [InlineData("support-hub://redeem?origin=https://remote-help.example&token=" + Token + "&api=https://evil.example",
+            Token, SupportAgentConfig.DefaultApiBaseUrl, 0)]
+        // A link from a page that is not ours invites nobody.
+        [InlineData("support-hub://redeem?origin=https://evil.example&token=" + Token, null, SupportAgentConfig.DefaultApiBaseUrl, 1)]
+        public void InviteLink_BecomesTheConfigsInvite(string link, string? invite, string api, int unknown)
+        {
+            Environment.SetEnvironmentVariable("SUPPORT_API_BASE", null);
+
+            var config = SupportAgentConfig.FromArgs(Program.WithInvite(new[] { link }), "id", new JObject());
+
+            Assert.Equal(invite, config.InviteToken);
+            Assert.Equal(api, config.ApiBaseUrl);
+            Assert.Equal(unknown, config.UnknownArguments.Count);
+        }
+
+        [Theory]
+        [InlineData(new[] { "--api=http://127.0.0.1:5080", "--preview=connect" }, "connect")]
+        [InlineData(new[] { "--preview-printer=dual", "--consent" }, null)]
+        [InlineData(new[] { "--code=123456" }, null)]
+        public void PreviewFlag_NamesTheFace(string[] args, string? face)
+        {
+            Assert.Equal(face, Program.PreviewFace(args));
+        }
+
+        [Fact]
+        public void DeviceId_IsKeptAcrossStarts_AndRemadeWhenUnreadable()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "device-id-" + Guid.NewGuid().ToString("N"));
+            string path = Path.Combine(folder, "HoTroTuXa", "ma-thiet-bi.txt");
+            try
+            {
+                string first = Program.DeviceId(path);
+                Assert.True(Guid.TryParse(first, out _));
+                Assert.Equal(first, Program.DeviceId(path));
+
+                File.WriteAllText(path, "hỏng");
+                string remade = Program.DeviceId(path);
+                Assert.NotEqual(first, remade);
+                Assert.Equal(remade, Program.DeviceId(path));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public async Task UnusableServerAddress_ShowsTheNoSessionNotice_AndEnds()
+        {
+            var ask = new Ask();
+            var config = new SupportAgentConfig("ftp://may-chu", null, null, "id", null);
+
+            int? exit = await Program.StartAsync(ask, config, "http://127.0.0.1:" + SupportHubFixture.FreePort() + "/m.json");
+
+            Assert.Equal(1, exit);
+            Assert.Equal(new[] { "notice: Địa chỉ máy chủ phải bắt đầu bằng http:// hoặc https://" }, ask.Asked);
+        }
+
+        [Fact]
+        public async Task UpdateCheckThatFails_LetsTheWindowCarryOn()
+        {
+            var ask = new Ask();
+            var config = new SupportAgentConfig("http://127.0.0.1:5080", null, null, "id", null);
+
+            int? exit = await Program.StartAsync(ask, config, "http://127.0.0.1:" + SupportHubFixture.FreePort() + "/m.json");
+
+            Assert.Null(exit);
+            Assert.Empty(ask.Asked);
+        }
+
+        private sealed class Ask : IStartupAsk
+        {
+            public List<string> Asked { get; } = new List<string>();
+
+            public Task<bool> OfferUpdateAsync(string version, string reason)
+            {
+                Asked.Add("update: " + version);
+                return Task.FromResult(false);
+            }
+
+            public Task ShowNoSessionAsync(string problem)
+            {
+                Asked.Add("notice: " + problem);
+                return Task.CompletedTask;
+            }
+        }
+    }
+}
