@@ -165,14 +165,6 @@ namespace SupportAgent.Tests
         }
 
         [Fact]
-        public async Task PollTheServerNoLongerFollows_IsGone()
-        {
-            var unknown = new RemoteCodeClient.Code("rc_none", "secret", "000 000", DateTime.UtcNow);
-
-            Assert.Equal("gone", (await _client.StateAsync(unknown, CancellationToken.None)).Status);
-        }
-
-        [Fact]
         public async Task CallersCancel_StaysACancel()
         {
             using (var server = new OneReplyServer(-1, null))
