@@ -29,7 +29,7 @@ namespace SupportAgent.Tests
         [Fact]
         public void AnimatorRunsTheClockOfShownMovingControlsOnlyAndRestsOtherwise()
         {
-            OnUiThread(() =>
+            UiThread.Run(() =>
             {
                 using (var form = new Form())
                 using (var animator = new Animator())
@@ -74,7 +74,7 @@ namespace SupportAgent.Tests
         [Fact]
         public void ANewStepStartsWithAnEmptyBarInsteadOfEasingDownFromTheLastOne()
         {
-            OnUiThread(() =>
+            UiThread.Run(() =>
             {
                 using (var panel = new ActivityPanel { Size = new Size(400, 110), Title = "Đang cài…" })
                 {
@@ -95,7 +95,7 @@ namespace SupportAgent.Tests
         [Fact]
         public void PreviewWindowRunsADemoScenarioToItsSummary()
         {
-            OnUiThread(() =>
+            UiThread.Run(() =>
             {
                 var errors = new List<Exception>();
                 ThreadExceptionEventHandler caught = (_, e) => errors.Add(e.Exception);
@@ -158,42 +158,6 @@ namespace SupportAgent.Tests
                 Thread.Sleep(5);
             }
             return until();
-        }
-
-        /// <summary>One UI thread for every test here, alive for the whole run: Mono binds every
-        /// WindowsFormsSynchronizationContext to the first thread that made a control, so the view's
-        /// posts from the flow reach only that thread.</summary>
-        private static readonly Lazy<Control> Ui = new Lazy<Control>(() =>
-        {
-            Control marshal = null;
-            var ready = new ManualResetEventSlim();
-            var thread = new Thread(() =>
-            {
-                marshal = new Control();
-                marshal.CreateControl();
-                ready.Set();
-                Application.Run();
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            ready.Wait();
-            return marshal;
-        });
-
-        private static void OnUiThread(Action body)
-        {
-            Exception error = null;
-            using (var done = new ManualResetEventSlim())
-            {
-                Ui.Value.BeginInvoke((Action)(() =>
-                {
-                    try { body(); }
-                    catch (Exception e) { error = e; }
-                    finally { done.Set(); }
-                }));
-                Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "the UI thread did not finish");
-            }
-            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
     }
 }

@@ -1,0 +1,47 @@
+using System;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace SupportAgent.Tests
+{
+    internal static class UiThread
+    {
+        /// <summary>One UI thread for every test that makes a control, alive for the whole run: Mono binds every
+        /// WindowsFormsSynchronizationContext to the first thread that made a control, so the view's
+        /// posts from the flow reach only that thread.</summary>
+        private static readonly Lazy<Control> Ui = new Lazy<Control>(() =>
+        {
+            Control marshal = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                marshal = new Control();
+                marshal.CreateControl();
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            return marshal;
+        });
+
+        public static void Run(Action body)
+        {
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                Ui.Value.BeginInvoke((Action)(() =>
+                {
+                    try { body(); }
+                    catch (Exception e) { error = e; }
+                    finally { done.Set(); }
+                }));
+                Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "the UI thread did not finish");
+            }
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+    }
+}
