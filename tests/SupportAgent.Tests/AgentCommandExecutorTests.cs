@@ -1,0 +1,251 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using SupportAgent.App;
+using SupportAgent.Core;
+using Xunit;
+
+namespace SupportAgent.Tests
+{
+    /// <summary>
+    /// The support server stand-in (stubs/SupportHub, built by `dotnet build stubs/SupportHub`),
+    /// started once for the class on a free port of 127.0.0.1 and driven by its tester lines.
+    /// </summary>
+    public sealed class SupportHubFixture : IDisposable
+    {
+        private readonly Process _hub;
+
+        public SupportHubFixture()
+        {
+            string dll = Path.Combine(AgentCommandExecutorTests.Root, "stubs", "SupportHub", "bin", "Debug", "net10.0", "SupportHub.dll");
+            Assert.True(File.Exists(dll), "Build the server stand-in first: dotnet build stubs/SupportHub");
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            BaseUrl = "http://127.0.0.1:" + port;
+            _hub = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --port " + port)
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            });
+            _hub.OutputDataReceived += (_, __) => { };
+            _hub.BeginOutputReadLine();
+            for (var waited = 0; ; waited += 100)
+            {
+                try
+                {
+                    Web().DownloadString(BaseUrl + "/tester/log");
+                    break;
+                }
+                catch (WebException) when (waited < 20000)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+
+        public string BaseUrl { get; }
+
+        private static WebClient Web() => new WebClient { Encoding = Encoding.UTF8 };
+
+        public Task<string> SayAsync(string line) => Web().UploadStringTaskAsync(BaseUrl + "/tester", line);
+
+        public async Task<string> GrantAsync(int packageId)
+        {
+            string grant = await Web().UploadStringTaskAsync(BaseUrl + "/api/driver-setup/grant", "{\"packageId\":" + packageId + "}");
+            return (string)JObject.Parse(grant)["downloadToken"];
+        }
+
+        /// <summary>The frames the agent of session <paramref name="session"/> has sent, once one passes the test.</summary>
+        public async Task<List<JObject>> FramesUntilAsync(int session, Func<JObject, bool> last)
+        {
+            var line = new Regex(@"\[#" + session + @" <\] (\{.*\})\s*$", RegexOptions.Multiline);
+            for (var waited = 0; waited < 30000; waited += 100)
+            {
+                string log = await Web().DownloadStringTaskAsync(BaseUrl + "/tester/log");
+                List<JObject> frames = line.Matches(log).Cast<Match>().Select(m => JObject.Parse(m.Groups[1].Value)).ToList();
+                if (frames.Any(last)) return frames;
+                await Task.Delay(100);
+            }
+            throw new TimeoutException("The agent of session #" + session + " did not send the awaited frame.");
+        }
+
+        public void Dispose()
+        {
+            _hub.Kill();
+            _hub.Dispose();
+        }
+    }
+
+    [Collection("PowerShell stand-in")]
+    public sealed class AgentCommandExecutorTests : IClassFixture<SupportHubFixture>, IDisposable
+    {
+        internal static readonly string Root = FindRoot();
+        private static readonly SupportAgentConfig Offline = new SupportAgentConfig("http://127.0.0.1:9", "123456", null, "test-device", null);
+        private readonly SupportHubFixture _hub;
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "executor-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        private readonly string _state;
+        private readonly Dictionary<string, string> _saved = new Dictionary<string, string>();
+
+        public AgentCommandExecutorTests(SupportHubFixture hub)
+        {
+            _hub = hub;
+            Directory.CreateDirectory(_folder);
+            _state = Path.Combine(_folder, "state.json");
+            File.Copy(Path.Combine(Root, "stubs", "powershell", "sample-state.json"), _state);
+            SetEnv("SUPPORT_PRINT_STATE", _state);
+            SetEnv("SUPPORT_POWERSHELL", Path.Combine(Root, "stubs", "powershell", "powershell"));
+        }
+
+        public void Dispose()
+        {
+            foreach (KeyValuePair<string, string> saved in _saved)
+            {
+                Environment.SetEnvironmentVariable(saved.Key, saved.Value);
+            }
+            Directory.Delete(_folder, true);
+        }
+
+        private static string FindRoot()
+        {
+            for (DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
+            {
+                if (File.Exists(Path.Combine(dir.FullName, "dotnet-tools.json"))) return dir.FullName;
+            }
+            throw new InvalidOperationException("No dotnet-tools.json above the test assembly.");
+        }
+
+        private void SetEnv(string name, string value)
+        {
+            if (!_saved.ContainsKey(name)) _saved[name] = Environment.GetEnvironmentVariable(name);
+            Environment.SetEnvironmentVariable(name, value);
+        }
+
+        /// <summary>Answers every consent question with one answer, and keeps the questions.</summary>
+        private sealed class Consent : IConsentPrompt
+        {
+            private readonly bool _allow;
+            public Consent(bool allow) { _allow = allow; }
+            public List<string> Asked { get; } = new List<string>();
+
+            public Task<bool> AskAsync(string command, string label, CancellationToken cancellationToken)
+            {
+                Asked.Add(command + ": " + label);
+                return Task.FromResult(_allow);
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task Session_RunsAServerCommand_OnlyWithTheCustomersConsent(bool allow)
+        {
+            string opened = await _hub.SayAsync("open");
+            int session = int.Parse(Regex.Match(opened, @"session #(\d+)").Groups[1].Value);
+            var config = new SupportAgentConfig(_hub.BaseUrl, Regex.Match(opened, @"code (\d{6})").Groups[1].Value, null, "device-" + session, null);
+            var consent = new Consent(allow);
+            using (var stop = new CancellationTokenSource())
+            {
+                Task running = SessionRunner.RunAsync(config, new AgentCommandExecutor(new PowerShellRunner(), config), consent, _ => { }, stop.Token);
+                await _hub.FramesUntilAsync(session, f => (string)f["type"] == "ready");
+                await _hub.SayAsync("cmd SET_DEFAULT_PRINTER {\"printerName\":\"XP-80C\"}");
+                List<JObject> frames = await _hub.FramesUntilAsync(session, f => (string)f["type"] == "result");
+                stop.Cancel();
+                await running;
+
+                Assert.Equal(new[] { "SET_DEFAULT_PRINTER: Đặt máy in mặc định" }, consent.Asked);
+                string[] statuses = frames.Where(f => (string)f["type"] == "status").Select(f => (string)f["status"]).ToArray();
+                JObject result = frames.Single(f => (string)f["type"] == "result");
+                string defaultPrinter = (string)JObject.Parse(File.ReadAllText(_state))["defaultPrinter"];
+                if (allow)
+                {
+                    Assert.Equal(new[] { "WAITING_FOR_USER", "RUNNING" }, statuses);
+                    Assert.True((bool)result["success"]);
+                    Assert.Equal("XP-80C", (string)result["data"]["printer"]);
+                    Assert.Equal("XP-80C", defaultPrinter);
+                }
+                else
+                {
+                    Assert.Equal(new[] { "WAITING_FOR_USER" }, statuses);
+                    Assert.Equal("USER_DENIED", (string)result["errorCode"]);
+                    Assert.Equal("Canon LBP2900", defaultPrinter);
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData("PRINT_TEST_PAGE", "{}", "thiếu tham số printerName")]
+        [InlineData("RENAME_PRINTER", "{'printerName':'XP-80C','newName':'  '}", "thiếu tham số newName")]
+        [InlineData("SET_DEFAULT_PRINTER", "{'printerName':80}", "printerName của lệnh phải là chuỗi")]
+        [InlineData("PRINT_SAMPLE", "{'printerName':'XP-80C','kind':'label','across':'2'}", "across của lệnh phải là số nguyên")]
+        [InlineData("SET_PAPER_SIZE", "{'printerName':'XP-80C','paperSize':'W50H30','reversePortrait':'yes'}", "reversePortrait của lệnh phải là true")]
+        [InlineData("INSTALL_PRINTER_DRIVER", "{'packageId':101,'downloadToken':'sdt_0123456789abcdefXYZ'}", "thiếu tham số model")]
+        [InlineData("ADD_PRINTER", "{'printerName':'Quầy 2','driverName':'XP-80C'}", "thiếu tham số portName")]
+        [InlineData("PRINT_TESTPAGE", "{}", "không biết lệnh: PRINT_TESTPAGE")]
+        [InlineData("RUN_PRINTER_SETUP", "{'mode':'setup'}", "chưa cài máy in")]
+        public async Task BadArgumentsAndCommands_FailBeforeAnythingRuns(string command, string args, string message)
+        {
+            // No PowerShell behind the runner: a handler that ran would throw, not fail.
+            SetEnv("SUPPORT_POWERSHELL", Path.Combine(_folder, "no-powershell"));
+            var executor = new AgentCommandExecutor(new PowerShellRunner(), Offline);
+            CommandExecution result = await executor.ExecuteAsync(command, JObject.Parse(args), CancellationToken.None);
+            Assert.False(result.Success);
+            Assert.Equal("UNKNOWN_ERROR", result.ErrorCode);
+            Assert.Contains(message, result.ErrorMessage);
+        }
+
+        [Theory]
+        [InlineData("SET_DEFAULT_PRINTER", "{'printerName':'Máy không có'}", "PRINTER_NOT_FOUND")]
+        // This handler throws before it returns its task.
+        [InlineData("INSTALL_PRINTER_DRIVER", "{'model':'XP-80C','packageId':101,'downloadToken':'token'}", "DRIVER_DOWNLOAD_FAILED")]
+        public async Task HandlerFailures_KeepTheirCode(string command, string args, string code)
+        {
+            var executor = new AgentCommandExecutor(new PowerShellRunner(), Offline);
+            CommandExecution result = await executor.ExecuteAsync(command, JObject.Parse(args), CancellationToken.None);
+            Assert.False(result.Success);
+            Assert.Equal(code, result.ErrorCode);
+            Assert.Null(result.Data);
+        }
+
+        [Fact]
+        public async Task DriverInstall_FromTheServer_CarriesTheSigningNotes_AndLeavesNoneBehind()
+        {
+            var config = new SupportAgentConfig(_hub.BaseUrl, "123456", null, "test-device", null);
+            var executor = new AgentCommandExecutor(new PowerShellRunner(), config);
+            // No signed catalogue can be trusted on this machine, so the note DriverPublisherTrust
+            // leaves for one is put in by hand.
+            var handlers = (CommandHandlers)typeof(AgentCommandExecutor).GetField("_handlers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(executor);
+            handlers.PublisherNotes.Add("Xprinter: tạm tin trong lúc cài");
+            var args = new JObject { ["model"] = "XP-80C", ["packageId"] = 101, ["downloadToken"] = await _hub.GrantAsync(101) };
+            CommandExecution result = await executor.ExecuteAsync("INSTALL_PRINTER_DRIVER", args, CancellationToken.None);
+            Assert.True(result.Success, result.ErrorMessage);
+            Assert.Equal("xp80c.inf", (string)result.Data["infName"]);
+            Assert.Equal(new[] { "Xprinter: tạm tin trong lúc cài" }, result.Data["publisherNotes"].Select(n => (string)n));
+            Assert.Empty(handlers.PublisherNotes);
+        }
+
+        [Fact]
+        public async Task Cancellation_StopsTheWaitForAHandlerThatTakesNoToken()
+        {
+            var executor = new AgentCommandExecutor(new PowerShellRunner(), Offline);
+            using (var cancel = new CancellationTokenSource())
+            {
+                Task<CommandExecution> running = executor.ExecuteAsync("GET_SYSTEM_INFO", new JObject(), cancel.Token);
+                cancel.Cancel();
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
+            }
+        }
+    }
+}
