@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -17,82 +15,10 @@ using Xunit;
 
 namespace SupportAgent.Tests
 {
-    /// <summary>
-    /// The support server stand-in (stubs/SupportHub, built by `dotnet build stubs/SupportHub`),
-    /// started once for the class on a free port of 127.0.0.1 and driven by its tester lines.
-    /// </summary>
-    public sealed class SupportHubFixture : IDisposable
-    {
-        private readonly Process _hub;
-
-        public SupportHubFixture()
-        {
-            string dll = Path.Combine(AgentCommandExecutorTests.Root, "stubs", "SupportHub", "bin", "Debug", "net10.0", "SupportHub.dll");
-            Assert.True(File.Exists(dll), "Build the server stand-in first: dotnet build stubs/SupportHub");
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseUrl = "http://127.0.0.1:" + port;
-            _hub = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --port " + port)
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            });
-            _hub.OutputDataReceived += (_, __) => { };
-            _hub.BeginOutputReadLine();
-            for (var waited = 0; ; waited += 100)
-            {
-                try
-                {
-                    Web().DownloadString(BaseUrl + "/tester/log");
-                    break;
-                }
-                catch (WebException) when (waited < 20000)
-                {
-                    Thread.Sleep(100);
-                }
-            }
-        }
-
-        public string BaseUrl { get; }
-
-        private static WebClient Web() => new WebClient { Encoding = Encoding.UTF8 };
-
-        public Task<string> SayAsync(string line) => Web().UploadStringTaskAsync(BaseUrl + "/tester", line);
-
-        public async Task<string> GrantAsync(int packageId)
-        {
-            string grant = await Web().UploadStringTaskAsync(BaseUrl + "/api/driver-setup/grant", "{\"packageId\":" + packageId + "}");
-            return (string)JObject.Parse(grant)["downloadToken"];
-        }
-
-        /// <summary>The frames the agent of session <paramref name="session"/> has sent, once one passes the test.</summary>
-        public async Task<List<JObject>> FramesUntilAsync(int session, Func<JObject, bool> last)
-        {
-            var line = new Regex(@"\[#" + session + @" <\] (\{.*\})\s*$", RegexOptions.Multiline);
-            for (var waited = 0; waited < 30000; waited += 100)
-            {
-                string log = await Web().DownloadStringTaskAsync(BaseUrl + "/tester/log");
-                List<JObject> frames = line.Matches(log).Cast<Match>().Select(m => JObject.Parse(m.Groups[1].Value)).ToList();
-                if (frames.Any(last)) return frames;
-                await Task.Delay(100);
-            }
-            throw new TimeoutException("The agent of session #" + session + " did not send the awaited frame.");
-        }
-
-        public void Dispose()
-        {
-            _hub.Kill();
-            _hub.Dispose();
-        }
-    }
-
     [Collection("PowerShell stand-in")]
     public sealed class AgentCommandExecutorTests : IClassFixture<SupportHubFixture>, IDisposable
     {
-        internal static readonly string Root = FindRoot();
+        private static readonly string Root = FindRoot();
         private static readonly SupportAgentConfig Offline = new SupportAgentConfig("http://127.0.0.1:9", "123456", null, "test-device", null);
         private readonly SupportHubFixture _hub;
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "executor-" + Guid.NewGuid().ToString("N").Substring(0, 8));
@@ -127,6 +53,22 @@ namespace SupportAgent.Tests
             throw new InvalidOperationException("No dotnet-tools.json above the test assembly.");
         }
 
+        private static WebClient Web() => new WebClient { Encoding = Encoding.UTF8 };
+
+        /// <summary>The frames the agent of session <paramref name="session"/> has sent to the stand-in, once one passes the test.</summary>
+        private async Task<List<JObject>> FramesUntilAsync(int session, Func<JObject, bool> last)
+        {
+            var line = new Regex(@"\[#" + session + @" <\] (\{.*\})\s*$", RegexOptions.Multiline);
+            for (var waited = 0; waited < 30000; waited += 100)
+            {
+                string log = await Web().DownloadStringTaskAsync(_hub.BaseUrl + "/tester/log");
+                List<JObject> frames = line.Matches(log).Cast<Match>().Select(m => JObject.Parse(m.Groups[1].Value)).ToList();
+                if (frames.Any(last)) return frames;
+                await Task.Delay(100);
+            }
+            throw new TimeoutException("The agent of session #" + session + " did not send the awaited frame.");
+        }
+
         private void SetEnv(string name, string value)
         {
             if (!_saved.ContainsKey(name)) _saved[name] = Environment.GetEnvironmentVariable(name);
@@ -152,16 +94,16 @@ namespace SupportAgent.Tests
         [InlineData(false)]
         public async Task Session_RunsAServerCommand_OnlyWithTheCustomersConsent(bool allow)
         {
-            string opened = await _hub.SayAsync("open");
+            string opened = _hub.Tester("open");
             int session = int.Parse(Regex.Match(opened, @"session #(\d+)").Groups[1].Value);
             var config = new SupportAgentConfig(_hub.BaseUrl, Regex.Match(opened, @"code (\d{6})").Groups[1].Value, null, "device-" + session, null);
             var consent = new Consent(allow);
             using (var stop = new CancellationTokenSource())
             {
                 Task running = SessionRunner.RunAsync(config, new AgentCommandExecutor(new PowerShellRunner(), config), consent, _ => { }, stop.Token);
-                await _hub.FramesUntilAsync(session, f => (string)f["type"] == "ready");
-                await _hub.SayAsync("cmd SET_DEFAULT_PRINTER {\"printerName\":\"XP-80C\"}");
-                List<JObject> frames = await _hub.FramesUntilAsync(session, f => (string)f["type"] == "result");
+                await FramesUntilAsync(session, f => (string)f["type"] == "ready");
+                _hub.Tester("cmd SET_DEFAULT_PRINTER {\"printerName\":\"XP-80C\"}");
+                List<JObject> frames = await FramesUntilAsync(session, f => (string)f["type"] == "result");
                 stop.Cancel();
                 await running;
 
@@ -219,6 +161,12 @@ namespace SupportAgent.Tests
             Assert.Null(result.Data);
         }
 
+        private string GrantFor(int packageId)
+        {
+            string grant = Web().UploadString(_hub.BaseUrl + "/api/driver-setup/grant", "{\"packageId\":" + packageId + "}");
+            return (string)JObject.Parse(grant)["downloadToken"];
+        }
+
         [Fact]
         public async Task DriverInstall_FromTheServer_CarriesTheSigningNotes_AndLeavesNoneBehind()
         {
@@ -228,7 +176,7 @@ namespace SupportAgent.Tests
             // leaves for one is put in by hand.
             var handlers = (CommandHandlers)typeof(AgentCommandExecutor).GetField("_handlers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(executor);
             handlers.PublisherNotes.Add("Xprinter: tạm tin trong lúc cài");
-            var args = new JObject { ["model"] = "XP-80C", ["packageId"] = 101, ["downloadToken"] = await _hub.GrantAsync(101) };
+            var args = new JObject { ["model"] = "XP-80C", ["packageId"] = 101, ["downloadToken"] = GrantFor(101) };
             CommandExecution result = await executor.ExecuteAsync("INSTALL_PRINTER_DRIVER", args, CancellationToken.None);
             Assert.True(result.Success, result.ErrorMessage);
             Assert.Equal("xp80c.inf", (string)result.Data["infName"]);
