@@ -112,12 +112,27 @@ namespace SupportAgent.App
                 case "DISCOVER_POS_PRINTERS":
                     return _handlers.DiscoverPosPrintersAsync(token);
                 case "RUN_PRINTER_SETUP":
-                    // The on-screen setup has its own issue: its progress lines need a frame
-                    // the protocol does not define yet.
-                    throw new CommandException("Bản agent này chưa cài máy in trên màn hình của khách được.", "UNKNOWN_ERROR");
+                    return RunPrinterSetupAsync(args, token);
                 default:
                     throw new CommandException("Bản agent này không biết lệnh: " + command, "UNKNOWN_ERROR");
             }
+        }
+
+        /// <summary>
+        /// The setup runs on the printer page, with the support server's driver catalogue; its
+        /// progress lines reach the staff as the session's chat lines, through the sender of the
+        /// session the command came in on.
+        /// </summary>
+        private Task<JObject> RunPrinterSetupAsync(JObject args, CancellationToken token)
+        {
+            Func<string, CancellationToken, Task> send = _send;
+            return PrinterSetupSession.Shared.RunAsync(args, _handlers, _config.ApiBaseUrl, line =>
+            {
+                if (send == null) return;
+                string frame = new JObject { ["type"] = "chatMessage", ["text"] = line }.ToString(Newtonsoft.Json.Formatting.None);
+                // A line is not worth waiting for: a failed send only loses that line.
+                _ = send(frame, token).ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
+            }, token);
         }
 
         /// <summary>

@@ -12,8 +12,10 @@ namespace SupportAgent.App
     /// </summary>
     internal sealed class DesktopConsentPrompt : IConsentPrompt
     {
+        // The printer setup asks on its own page, which stays up for the run it allows.
         public Task<bool> AskAsync(string command, string label, CancellationToken cancellationToken)
-            => AllowedAsync(AgentAsks.Command(label), cancellationToken);
+            => command == "RUN_PRINTER_SETUP" ? PrinterSetup.PrinterSetupSession.Shared.AskConsentAsync(cancellationToken)
+                : AllowedAsync(AgentAsks.Command(label), cancellationToken);
 
         /// <summary>The answer index: <see cref="AgentAsks.ConnectWithScreen"/>,
         /// <see cref="AgentAsks.ConnectOnly"/>, or the refusal (also what a timeout gives).</summary>

@@ -136,7 +136,6 @@ namespace SupportAgent.Tests
         [InlineData("INSTALL_PRINTER_DRIVER", "{'packageId':101,'downloadToken':'sdt_0123456789abcdefXYZ'}", "thiếu tham số model")]
         [InlineData("ADD_PRINTER", "{'printerName':'Quầy 2','driverName':'XP-80C'}", "thiếu tham số portName")]
         [InlineData("PRINT_TESTPAGE", "{}", "không biết lệnh: PRINT_TESTPAGE")]
-        [InlineData("RUN_PRINTER_SETUP", "{'mode':'setup'}", "chưa cài máy in")]
         public async Task BadArgumentsAndCommands_FailBeforeAnythingRuns(string command, string args, string message)
         {
             // No PowerShell behind the runner: a handler that ran would throw, not fail.

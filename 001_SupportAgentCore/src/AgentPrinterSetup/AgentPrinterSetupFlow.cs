@@ -17,6 +17,9 @@ namespace SupportAgent.Core.AgentPrinterSetup
     {
         internal const string RestartNote = " Windows yêu cầu khởi động lại máy.";
 
+        /// <summary>What a dual pair's card adds to its name.</summary>
+        private const string PairNote = "  (In tem + In hóa đơn)";
+
         private const string FeedHint = "Khi đổi cuộn giấy, giữ nút FEED trên máy in 2–3 giây để máy tự căn khoảng cách giữa các tem.";
 
         private const string NotWiredText = "Máy tính chưa nối mạng (dây mạng hoặc Wi-Fi) cùng modem với máy in.\n\nHoặc in trang tự kiểm tra của máy in (tắt máy, giữ nút FEED rồi bật) để xem IP, rồi bấm \"Thêm máy in…\" → nhập IP.";
@@ -561,7 +564,7 @@ namespace SupportAgent.Core.AgentPrinterSetup
             {
                 // A dual pair is a single card for two queues (label and receipt) created from one
                 // physical printer.
-                var title = p.Name + (p.IsDualPair ? "  (In tem + In hóa đơn)" : string.Empty);
+                var title = p.Name + (p.IsDualPair ? PairNote : string.Empty);
                 var kind = KindOf(p.Name, p.Driver);
                 var caption = InstalledPrinters.PortText(p.Port);
                 string chip, action = null;
@@ -626,10 +629,11 @@ namespace SupportAgent.Core.AgentPrinterSetup
                 Open = _installRunning ? null : open,
             };
             var g = _guide;
-            // Matching uses a prefix, so when a queue such as a label queue is being guided, the
-            // card whose title begins with that queue name gets the guide. The guide replaces the
+            // The guided queue is the card's printer or one of the two queues made from it
+            // ("<name> - In tem", "<name> - In hóa đơn"), so the card whose printer name (a pair's
+            // title less its note) begins the queue's name gets the guide. The guide replaces the
             // card's normal action with "Đã lắp giấy".
-            if (g != null && title.StartsWith(g.Value.Printer, StringComparison.OrdinalIgnoreCase))
+            if (g != null && g.Value.Printer.StartsWith(title.Replace(PairNote, string.Empty), StringComparison.OrdinalIgnoreCase))
             {
                 card.Guide = g.Value.Kind;
                 card.GuideTitle = g.Value.Reason;
