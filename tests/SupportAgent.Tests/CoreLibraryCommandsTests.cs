@@ -61,16 +61,16 @@ namespace SupportAgent.Tests
         }
 
         [Theory]
-        [InlineData("TSC TE200", "http://192.168.1.60:631/ipp/print", null)]
-        [InlineData("Tem kho", "https://192.168.1.60/ipp/print", "UNKNOWN_ERROR")]
+        [InlineData("TSC TE200", "http://127.0.0.60:631/ipp/print", null)]
+        [InlineData("Tem kho", "https://127.0.0.60/ipp/print", "UNKNOWN_ERROR")]
         [InlineData("Tem kho", "http://tem-kho.local/ipp/print", "PORT_NOT_FOUND")]
-        [InlineData("Tem kho", "ipp://192.168.1.60/ipp/print", "PORT_NOT_FOUND")]
+        [InlineData("Tem kho", "ipp://127.0.0.60/ipp/print", "PORT_NOT_FOUND")]
         public async Task AddIppPrinter_KeepsAQueueThatIsThere_AndTakesOnlyAnHttpUrlToAnIPv4Host(string name, string url, string? error)
         {
             if (error == null)
             {
                 JObject added = await _handlers.AddIppPrinterAsync(name, url);
-                Assert.Equal("{\"added\":true,\"printer\":\"TSC TE200\",\"driver\":\"TSC TE200\",\"port\":\"IP_192.168.1.60\"}",
+                Assert.Equal("{\"added\":true,\"printer\":\"TSC TE200\",\"driver\":\"TSC TE200\",\"port\":\"IP_127.0.0.60\"}",
                     added.ToString(Newtonsoft.Json.Formatting.None));
             }
             else

@@ -21,8 +21,19 @@ namespace SupportAgent.Tests
     /// a time and never beside another collection.
     /// </summary>
     [CollectionDefinition("PowerShell stand-in", DisableParallelization = true)]
-    public sealed class PowerShellStandInCollection
+    public sealed class PowerShellStandInCollection : ICollectionFixture<LoopbackDiscovery>
     {
+    }
+
+    /// <summary>
+    /// The printer discovery's WS-Discovery probe stays on this machine for the whole collection
+    /// (the commands and the guided setup both discover printers).
+    /// </summary>
+    public sealed class LoopbackDiscovery : IDisposable
+    {
+        public LoopbackDiscovery() => Environment.SetEnvironmentVariable("SUPPORT_WSD_ADDRESS", "127.0.0.1");
+
+        public void Dispose() => Environment.SetEnvironmentVariable("SUPPORT_WSD_ADDRESS", null);
     }
 
     /// <summary>
@@ -46,8 +57,6 @@ namespace SupportAgent.Tests
             File.Copy(Path.Combine(Root, "stubs", "powershell", "sample-state.json"), _state);
             SetEnv("SUPPORT_PRINT_STATE", _state);
             SetEnv("SUPPORT_POWERSHELL", Path.Combine(Root, "stubs", "powershell", "powershell"));
-            // DISCOVER_PRINTERS' WS-Discovery probe stays on this machine.
-            SetEnv("SUPPORT_WSD_ADDRESS", "127.0.0.1");
             // The runner reads SUPPORT_POWERSHELL when it is made.
             _handlers = new CommandHandlers(new PowerShellRunner());
         }
@@ -420,7 +429,7 @@ namespace SupportAgent.Tests
             Assert.True(facts.ComPorts["COM3"]);
             if (queues > 0)
             {
-                Assert.Equal("192.168.1.80", facts.Ports["WSD-6f1c2d3e-9a4b-4c5d-8e7f-0a1b2c3d4e5f"].WsdHost);
+                Assert.Equal("127.0.0.80", facts.Ports["WSD-6f1c2d3e-9a4b-4c5d-8e7f-0a1b2c3d4e5f"].WsdHost);
                 HealthQueue label = facts.Queues.Single(q => q.Name == "TSC TE200");
                 Assert.Equal(16, label.Status);
                 Assert.Equal(1, label.JobErrors);
@@ -444,7 +453,7 @@ namespace SupportAgent.Tests
             var machine = new AgentPrinterMachine(_handlers, null);
             WiredAdapter wired = await machine.ReadWiredAdapterAsync();
             Assert.Equal(12, wired.Index);
-            Assert.Equal("192.168.1.10", wired.Address);
+            Assert.Equal("127.0.0.10", wired.Address);
             if (error != null)
             {
                 Assert.Equal(error, (await Fails(() => machine.AddTemporaryAddressAsync(index, "192.168.123.5"))).ErrorCode);
