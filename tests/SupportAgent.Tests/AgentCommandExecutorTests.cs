@@ -18,40 +18,16 @@ namespace SupportAgent.Tests
     [Collection("PowerShell stand-in")]
     public sealed class AgentCommandExecutorTests : IClassFixture<SupportHubFixture>, IDisposable
     {
-        private static readonly string Root = FindRoot();
         private static readonly SupportAgentConfig Offline = new SupportAgentConfig("http://127.0.0.1:9", "123456", null, "test-device", null);
         private readonly SupportHubFixture _hub;
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "executor-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-        private readonly string _state;
-        private readonly Dictionary<string, string> _saved = new Dictionary<string, string>();
+        private readonly PrintStandIn _standIn = new PrintStandIn();
 
         public AgentCommandExecutorTests(SupportHubFixture hub)
         {
             _hub = hub;
-            Directory.CreateDirectory(_folder);
-            _state = Path.Combine(_folder, "state.json");
-            File.Copy(Path.Combine(Root, "stubs", "powershell", "sample-state.json"), _state);
-            SetEnv("SUPPORT_PRINT_STATE", _state);
-            SetEnv("SUPPORT_POWERSHELL", Path.Combine(Root, "stubs", "powershell", "powershell"));
         }
 
-        public void Dispose()
-        {
-            foreach (KeyValuePair<string, string> saved in _saved)
-            {
-                Environment.SetEnvironmentVariable(saved.Key, saved.Value);
-            }
-            Directory.Delete(_folder, true);
-        }
-
-        private static string FindRoot()
-        {
-            for (DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
-            {
-                if (File.Exists(Path.Combine(dir.FullName, "dotnet-tools.json"))) return dir.FullName;
-            }
-            throw new InvalidOperationException("No dotnet-tools.json above the test assembly.");
-        }
+        public void Dispose() => _standIn.Dispose();
 
         private static WebClient Web() => new WebClient { Encoding = Encoding.UTF8 };
 
@@ -67,12 +43,6 @@ namespace SupportAgent.Tests
                 await Task.Delay(100);
             }
             throw new TimeoutException("The agent of session #" + session + " did not send the awaited frame.");
-        }
-
-        private void SetEnv(string name, string value)
-        {
-            if (!_saved.ContainsKey(name)) _saved[name] = Environment.GetEnvironmentVariable(name);
-            Environment.SetEnvironmentVariable(name, value);
         }
 
         /// <summary>Answers every consent question with one answer, and keeps the questions.</summary>
@@ -110,7 +80,7 @@ namespace SupportAgent.Tests
                 Assert.Equal(new[] { "SET_DEFAULT_PRINTER: Đặt máy in mặc định" }, consent.Asked);
                 string[] statuses = frames.Where(f => (string)f["type"] == "status").Select(f => (string)f["status"]).ToArray();
                 JObject result = frames.Single(f => (string)f["type"] == "result");
-                string defaultPrinter = (string)JObject.Parse(File.ReadAllText(_state))["defaultPrinter"];
+                string defaultPrinter = (string)JObject.Parse(File.ReadAllText(_standIn.State))["defaultPrinter"];
                 if (allow)
                 {
                     Assert.Equal(new[] { "WAITING_FOR_USER", "RUNNING" }, statuses);
@@ -139,7 +109,7 @@ namespace SupportAgent.Tests
         public async Task BadArgumentsAndCommands_FailBeforeAnythingRuns(string command, string args, string message)
         {
             // No PowerShell behind the runner: a handler that ran would throw, not fail.
-            SetEnv("SUPPORT_POWERSHELL", Path.Combine(_folder, "no-powershell"));
+            _standIn.SetEnv("SUPPORT_POWERSHELL", Path.Combine(_standIn.Folder, "no-powershell"));
             var executor = new AgentCommandExecutor(new PowerShellRunner(), Offline);
             CommandExecution result = await executor.ExecuteAsync(command, JObject.Parse(args), CancellationToken.None);
             Assert.False(result.Success);

@@ -17,29 +17,15 @@ namespace SupportAgent.Tests
     [Collection("PowerShell stand-in")]
     public sealed class CoreLibraryCommandsTests : IDisposable
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "stand-in-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-        private readonly string _state;
-        private readonly Dictionary<string, string> _saved = new Dictionary<string, string>();
+        private readonly PrintStandIn _standIn = new PrintStandIn();
         private readonly CommandHandlers _handlers;
 
         public CoreLibraryCommandsTests()
         {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "dotnet-tools.json"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            Directory.CreateDirectory(_folder);
-            _state = Path.Combine(_folder, "state.json");
-            File.Copy(Path.Combine(root, "stubs", "powershell", "sample-state.json"), _state);
-            foreach (string name in new[] { "SUPPORT_PRINT_STATE", "SUPPORT_POWERSHELL" }) _saved[name] = Environment.GetEnvironmentVariable(name);
-            Environment.SetEnvironmentVariable("SUPPORT_PRINT_STATE", _state);
-            Environment.SetEnvironmentVariable("SUPPORT_POWERSHELL", Path.Combine(root, "stubs", "powershell", "powershell"));
             _handlers = new CommandHandlers(new PowerShellRunner());
         }
 
-        public void Dispose()
-        {
-            foreach (KeyValuePair<string, string> saved in _saved) Environment.SetEnvironmentVariable(saved.Key, saved.Value);
-            Directory.Delete(_folder, true);
-        }
+        public void Dispose() => _standIn.Dispose();
 
         [Fact]
         public async Task FreshUsbPrinter_IsAskedForPaperUntilItsQueueIsRemembered()
@@ -50,7 +36,7 @@ namespace SupportAgent.Tests
             Assert.Equal(new DateTime(2024, 11, 2, 3, 15, 0, DateTimeKind.Utc), installed["usb001"]);
 
             List<InstalledPrinter> printers = InstalledPrinters.From((await _handlers.DetectPrintersAsync())["printers"]);
-            var choices = new DualUseChoices(Path.Combine(_folder, "CaiMayIn", "cach-dung.json"));
+            var choices = new DualUseChoices(Path.Combine(_standIn.Folder, "CaiMayIn", "cach-dung.json"));
             DateTime now = new DateTime(2024, 11, 2, 10, 0, 0, DateTimeKind.Utc);
             string[] Asked() => printers.Where(p => DualUseChoices.PaperUnsetAndFresh(p, choices.All(), installed, now)).Select(p => p.Name).ToArray();
 
@@ -80,7 +66,7 @@ namespace SupportAgent.Tests
                 Assert.Equal(error, failed.ErrorCode);
                 Assert.Contains(error == "PORT_NOT_FOUND" ? url : "Add-Printer", failed.Message);
             }
-            Assert.Equal(3, JObject.Parse(File.ReadAllText(_state))["printers"].Count());
+            Assert.Equal(3, JObject.Parse(File.ReadAllText(_standIn.State))["printers"].Count());
         }
     }
 }

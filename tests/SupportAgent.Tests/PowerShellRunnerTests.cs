@@ -17,13 +17,7 @@ namespace SupportAgent.Tests
 
         private static PowerShellRunner CreateRunner()
         {
-            // CodeBase, not Location: the runner shadow-copies the test assembly elsewhere.
-            string folder = Path.GetDirectoryName(new Uri(typeof(PowerShellRunnerTests).Assembly.CodeBase).LocalPath);
-            while (!File.Exists(Path.Combine(folder, "dotnet-tools.json")))
-            {
-                folder = Path.GetDirectoryName(folder);
-            }
-            Environment.SetEnvironmentVariable("SUPPORT_POWERSHELL", Path.Combine(folder, "stubs", "powershell", "powershell"));
+            Environment.SetEnvironmentVariable("SUPPORT_POWERSHELL", PrintStandIn.Launcher);
             return new PowerShellRunner();
         }
 

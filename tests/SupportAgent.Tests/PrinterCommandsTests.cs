@@ -44,60 +44,19 @@ namespace SupportAgent.Tests
     [Collection("PowerShell stand-in")]
     public sealed class PrinterCommandsTests : IDisposable
     {
-        private static readonly string Root = FindRoot();
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "stand-in-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-        private readonly string _state;
-        private readonly Dictionary<string, string> _saved = new Dictionary<string, string>();
-        private readonly CommandHandlers _handlers;
+        private readonly PrintStandIn _standIn = new PrintStandIn();
+        // After _standIn: the runner reads SUPPORT_POWERSHELL when it is made.
+        private readonly CommandHandlers _handlers = new CommandHandlers(new PowerShellRunner());
 
-        public PrinterCommandsTests()
-        {
-            Directory.CreateDirectory(_folder);
-            _state = Path.Combine(_folder, "state.json");
-            File.Copy(Path.Combine(Root, "stubs", "powershell", "sample-state.json"), _state);
-            SetEnv("SUPPORT_PRINT_STATE", _state);
-            SetEnv("SUPPORT_POWERSHELL", Path.Combine(Root, "stubs", "powershell", "powershell"));
-            // The runner reads SUPPORT_POWERSHELL when it is made.
-            _handlers = new CommandHandlers(new PowerShellRunner());
-        }
+        public void Dispose() => _standIn.Dispose();
 
-        public void Dispose()
-        {
-            foreach (KeyValuePair<string, string> saved in _saved)
-            {
-                Environment.SetEnvironmentVariable(saved.Key, saved.Value);
-            }
-            Directory.Delete(_folder, true);
-        }
-
-        private static string FindRoot()
-        {
-            for (DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
-            {
-                if (File.Exists(Path.Combine(dir.FullName, "dotnet-tools.json")))
-                {
-                    return dir.FullName;
-                }
-            }
-            throw new InvalidOperationException("No dotnet-tools.json above the test assembly.");
-        }
-
-        private void SetEnv(string name, string value)
-        {
-            if (!_saved.ContainsKey(name))
-            {
-                _saved[name] = Environment.GetEnvironmentVariable(name);
-            }
-            Environment.SetEnvironmentVariable(name, value);
-        }
-
-        private JObject State() => JObject.Parse(File.ReadAllText(_state));
+        private JObject State() => JObject.Parse(File.ReadAllText(_standIn.State));
 
         private void Edit(Action<JObject> change)
         {
             JObject state = State();
             change(state);
-            File.WriteAllText(_state, state.ToString());
+            File.WriteAllText(_standIn.State, state.ToString());
         }
 
         private JObject Printer(string name) => State()["printers"].OfType<JObject>().FirstOrDefault(p => (string)p["name"] == name);
@@ -360,16 +319,16 @@ namespace SupportAgent.Tests
         [InlineData("Máy không có", "PRINTER_NOT_FOUND")]
         public async Task CreatePrintShortcut_PointsTheBrowserAtThePrinter(string name, string? error)
         {
-            string chrome = Path.Combine(_folder, "chrome.exe");
+            string chrome = Path.Combine(_standIn.Folder, "chrome.exe");
             File.WriteAllText(chrome, string.Empty);
             Edit(s => s["registry"]["HKLM:\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\App Paths\\chrome.exe"]["(default)"] = chrome);
-            string config = Path.Combine(_folder, "config");
-            string desktop = Path.Combine(_folder, "Desktop");
+            string config = Path.Combine(_standIn.Folder, "config");
+            string desktop = Path.Combine(_standIn.Folder, "Desktop");
             Directory.CreateDirectory(config);
             Directory.CreateDirectory(desktop);
             File.WriteAllText(Path.Combine(config, "user-dirs.dirs"), "XDG_DESKTOP_DIR=\"" + desktop + "\"\n");
-            SetEnv("XDG_CONFIG_HOME", config);
-            SetEnv("XDG_DATA_HOME", Path.Combine(_folder, "data"));
+            _standIn.SetEnv("XDG_CONFIG_HOME", config);
+            _standIn.SetEnv("XDG_DATA_HOME", Path.Combine(_standIn.Folder, "data"));
             if (error != null)
             {
                 Assert.Equal(error, (await Fails(() => _handlers.CreatePrintShortcutAsync(name, "cua-hang-1"))).ErrorCode);

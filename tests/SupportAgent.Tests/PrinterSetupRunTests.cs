@@ -25,29 +25,14 @@ namespace SupportAgent.Tests
     public sealed class PrinterSetupRunTests : IClassFixture<SupportHubFixture>, IDisposable
     {
         private readonly SupportHubFixture _hub;
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "setup-run-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-        private readonly string _state;
-        private readonly string _savedState = Environment.GetEnvironmentVariable("SUPPORT_PRINT_STATE");
-        private readonly string _savedShell = Environment.GetEnvironmentVariable("SUPPORT_POWERSHELL");
+        private readonly PrintStandIn _standIn = new PrintStandIn();
 
         public PrinterSetupRunTests(SupportHubFixture hub)
         {
             _hub = hub;
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "dotnet-tools.json"))) root = Path.GetDirectoryName(root);
-            Directory.CreateDirectory(_folder);
-            _state = Path.Combine(_folder, "state.json");
-            File.Copy(Path.Combine(root, "stubs", "powershell", "sample-state.json"), _state);
-            Environment.SetEnvironmentVariable("SUPPORT_PRINT_STATE", _state);
-            Environment.SetEnvironmentVariable("SUPPORT_POWERSHELL", Path.Combine(root, "stubs", "powershell", "powershell"));
         }
 
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("SUPPORT_PRINT_STATE", _savedState);
-            Environment.SetEnvironmentVariable("SUPPORT_POWERSHELL", _savedShell);
-            Directory.Delete(_folder, true);
-        }
+        public void Dispose() => _standIn.Dispose();
 
         [Fact]
         public async Task ServersCommand_InstallsTheLabelPrinterFromTheCatalogue_OnThePage_AndAnswersWithTheSummary()
@@ -55,11 +40,11 @@ namespace SupportAgent.Tests
             // The planner takes an installed driver that shares one model word with a device for a
             // sure match, so the sample's "XP-80C" would be chosen for the XP-365B ("xp"). This till's
             // receipt driver goes by its other usual name, which leaves the XP-365B to the catalogue.
-            JObject state = JObject.Parse(File.ReadAllText(_state));
+            JObject state = JObject.Parse(File.ReadAllText(_standIn.State));
             foreach (JToken name in state.SelectTokens("drivers[?(@.name == 'XP-80C')].name")
                 .Concat(state.SelectTokens("printers[?(@.driverName == 'XP-80C')].driverName")).ToList())
                 name.Replace("POS-80C");
-            File.WriteAllText(_state, state.ToString());
+            File.WriteAllText(_standIn.State, state.ToString());
 
             string opened = _hub.Tester("open");
             int session = int.Parse(Regex.Match(opened, @"session #(\d+)").Groups[1].Value);
@@ -106,7 +91,7 @@ namespace SupportAgent.Tests
                 // The customer's own default printer is left alone.
                 Assert.Equal(JTokenType.Null, data["madeDefault"].Type);
                 Assert.Equal(new[] { false, false, false }, new[] { "needsRestart", "sessionEnded", "closedByCustomer" }.Select(k => (bool)data[k]));
-                state = JObject.Parse(File.ReadAllText(_state));
+                state = JObject.Parse(File.ReadAllText(_standIn.State));
                 JToken queue = state["printers"].Single(p => (string)p["name"] == "Xprinter XP-365B");
                 Assert.Equal(("USB002", "XP-365B (stand-in)"), ((string)queue["portName"], (string)queue["driverName"]));
                 Assert.Equal("Canon LBP2900", (string)state["defaultPrinter"]);
@@ -144,7 +129,7 @@ namespace SupportAgent.Tests
         public async Task PaperGuide_ReachesTheCardOfADualPrinter_WhileItInstalls_AndAsAPair()
         {
             var host = new Host();
-            var flow = new AgentPrinterSetupFlow(new DemoPrinterMachine("dual"), host, _folder);
+            var flow = new AgentPrinterSetupFlow(new DemoPrinterMachine("dual"), host, _standIn.Folder);
             using (var session = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
             {
                 Task<AgentSetupSummary> run = flow.RunAsync(AgentSetupMode.Setup, null, session.Token);

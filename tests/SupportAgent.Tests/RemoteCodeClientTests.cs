@@ -18,13 +18,7 @@ namespace SupportAgent.Tests
 
         public SupportHubFixture()
         {
-            // CodeBase, not Location: the runner shadow-copies the test assembly elsewhere.
-            string folder = Path.GetDirectoryName(new Uri(typeof(SupportHubFixture).Assembly.CodeBase).LocalPath);
-            while (!File.Exists(Path.Combine(folder, "dotnet-tools.json")))
-            {
-                folder = Path.GetDirectoryName(folder);
-            }
-            string dll = Path.Combine(folder, "stubs", "SupportHub", "bin", "Debug", "net10.0", "SupportHub.dll");
+            string dll = Path.Combine(PrintStandIn.Root, "stubs", "SupportHub", "bin", "Debug", "net10.0", "SupportHub.dll");
             int port = FreePort();
             BaseUrl = "http://127.0.0.1:" + port;
             _hub = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --port " + port)
