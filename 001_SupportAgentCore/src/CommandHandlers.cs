@@ -1290,7 +1290,7 @@ namespace SupportAgent.Core
             }
             try
             {
-                PowerShellResult list = await _runner.RunAsync("Get-Printer | Select-Object Name, DriverName, PrinterStatus | ConvertTo-Json -Compress", 15000).ConfigureAwait(false);
+                PowerShellResult list = await _runner.RunAsync("Get-Printer | Select-Object Name, DriverName, @{ n = 'PrinterStatus'; e = { [string]$_.PrinterStatus } } | ConvertTo-Json -Compress", 15000).ConfigureAwait(false);
                 JArray printers = ParseJsonArray(list.Stdout);
                 JObject match = FindPrinter(printers, printerName);
                 // With no name given, any printer counts as detected, and the first one with a

@@ -72,7 +72,7 @@ namespace SupportAgent.Core
         {
             if (printer.IsDualPair) return false;
             // A printer whose use is already known from its name or driver is never asked about.
-            if (PrintSetup.UseOf(printer.Name, printer.Driver) !=PrinterUse.Unknown) return false;
+            if (PrintSetup.UseOf(printer.Name, printer.Driver) !=PrinterUse.Office) return false;
             return !printer.Queues.Any(chosen.Contains);
         }
 

@@ -228,8 +228,9 @@ namespace SupportAgent.Core
         }
 
         /// <summary>
-        /// Picks the driver in order of certainty: a driver on disk declaring the device's ids, an
-        /// installed driver naming the model, the catalogue's match, then a weaker guess.
+        /// Picks the driver in order of certainty: a driver on disk declaring the device's ids, the
+        /// catalogue's certain match, an installed driver naming the model, the catalogue's other
+        /// match, then a weaker guess.
         /// </summary>
         private static SetupProposal Device(JObject candidate, string name, string connection, string address, string port,
             string instanceId, List<string> ids, PlanInputs inputs, DriverCandidate fallback)
@@ -251,10 +252,11 @@ namespace SupportAgent.Core
                     m["score"]?.Type == JTokenType.Float || m["score"]?.Type == JTokenType.Integer ? (double)m["score"] : 0d,
                     Flag(m, "generic")))
                 .FirstOrDefault();
-            if (installed != null && !installed.Generic && installed.Score >= SureScore)
+            var cloud = inputs.Cloud.TryGetValue(name, out var match);
+            if (installed != null && !installed.Generic && installed.Score >= SureScore && !(cloud && match.Certain))
                 return Make(name, installed, "store", null, true);
 
-            if (inputs.Cloud.TryGetValue(name, out var match))
+            if (cloud)
             {
                 // A name that says nothing would become the queue name; the catalogue's answer
                 // names the printer instead.

@@ -157,6 +157,17 @@ namespace SupportAgent.Tests
             Assert.Equal(asked, DualUseChoices.PaperUnsetAndFresh(printer, new HashSet<string>(), installed, Now));
         }
 
+        [Theory]
+        [InlineData("Máy in quầy", "Máy in quầy 2", null, true)]
+        [InlineData("Máy in quầy", "Máy in quầy", null, false)]
+        [InlineData("XP-80C", "XP-80C", null, false)]
+        [InlineData("Máy in quầy", "Máy in quầy - In tem", "Máy in quầy - In hóa đơn", false)]
+        public void DualUseChoices_AsksTheUseOnlyOfANewPrinterWhoseNameTellsNothing(string name, string queue, string? receiptQueue, bool asked)
+        {
+            var printer = new InstalledPrinter(name, "Generic Driver", "USB001", 0, new[] { queue }, receiptQueue == null ? null : queue, receiptQueue);
+            Assert.Equal(asked, DualUseChoices.NeedsUse(printer, new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "máy in quầy" }));
+        }
+
         [Fact]
         public void IgnoredLanDevices_HidesOnlyUnidentifiedDevicesAtIgnoredAddresses()
         {

@@ -91,15 +91,18 @@ namespace SupportAgent.Tests
         }
 
         [Theory]
-        [InlineData("xp-80c", true, "XP-80C")]
-        [InlineData("Máy không có", false, null)]
-        public async Task DiagnosePrinter_ChecksSpoolerQueueAndUsb(string name, bool detected, string? driver)
+        [InlineData("xp-80c", true, "XP-80C", false)]
+        [InlineData("Canon LBP2900", true, "Canon LBP2900", true)]
+        [InlineData("Máy không có", false, null, null)]
+        public async Task DiagnosePrinter_ChecksSpoolerQueueAndUsb(string name, bool detected, string? driver, bool? offline)
         {
+            Edit(s => s["printers"][2]["status"] = "Offline");
             JObject result = await _handlers.DiagnosePrinterAsync(name);
             Assert.True((bool)result["spoolerRunning"]);
             Assert.True((bool)result["usbDetected"]);
             Assert.Equal(detected, (bool)result["printerDetected"]);
             Assert.Equal(driver, (string)result["driverName"]);
+            Assert.Equal(offline, (bool?)result["offline"]);
         }
 
         [Fact]

@@ -37,15 +37,6 @@ namespace SupportAgent.Tests
         [Fact]
         public async Task ServersCommand_InstallsTheLabelPrinterFromTheCatalogue_OnThePage_AndAnswersWithTheSummary()
         {
-            // The planner takes an installed driver that shares one model word with a device for a
-            // sure match, so the sample's "XP-80C" would be chosen for the XP-365B ("xp"). This till's
-            // receipt driver goes by its other usual name, which leaves the XP-365B to the catalogue.
-            JObject state = JObject.Parse(File.ReadAllText(_standIn.State));
-            foreach (JToken name in state.SelectTokens("drivers[?(@.name == 'XP-80C')].name")
-                .Concat(state.SelectTokens("printers[?(@.driverName == 'XP-80C')].driverName")).ToList())
-                name.Replace("POS-80C");
-            File.WriteAllText(_standIn.State, state.ToString());
-
             string opened = _hub.Tester("open");
             int session = int.Parse(Regex.Match(opened, @"session #(\d+)").Groups[1].Value);
             var config = new SupportAgentConfig(_hub.BaseUrl, Regex.Match(opened, @"code (\d{6})").Groups[1].Value, null, "device-" + session, null);
@@ -91,7 +82,7 @@ namespace SupportAgent.Tests
                 // The customer's own default printer is left alone.
                 Assert.Equal(JTokenType.Null, data["madeDefault"].Type);
                 Assert.Equal(new[] { false, false, false }, new[] { "needsRestart", "sessionEnded", "closedByCustomer" }.Select(k => (bool)data[k]));
-                state = JObject.Parse(File.ReadAllText(_standIn.State));
+                JObject state = JObject.Parse(File.ReadAllText(_standIn.State));
                 JToken queue = state["printers"].Single(p => (string)p["name"] == "Xprinter XP-365B");
                 Assert.Equal(("USB002", "XP-365B (stand-in)"), ((string)queue["portName"], (string)queue["driverName"]));
                 Assert.Equal("Canon LBP2900", (string)state["defaultPrinter"]);
