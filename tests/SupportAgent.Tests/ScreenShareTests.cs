@@ -45,7 +45,13 @@ namespace SupportAgent.Tests
             _screen = new ScreenShareController(_ => { }, on => { lock (_sharing) _sharing.Add(on); });
         }
 
-        public void Dispose() => _screen.StopAll("session_ended");
+        public void Dispose()
+        {
+            _screen.StopAll("session_ended");
+            // The next test's overlay opens once this one's has closed: under Mono, one overlay thread
+            // hiding its forms while another starts can hang them both.
+            Until(() => !Open("FrameForm").Any(), "the overlay to close");
+        }
 
         private Task Keep(JObject frame) { lock (_sent) _sent.Add(frame); return Task.CompletedTask; }
         private List<JObject> Texts { get { lock (_sent) return _sent.Where(f => f["jpeg"] == null).ToList(); } }

@@ -20,7 +20,14 @@ namespace SupportAgent.Tests
                 marshal = new Control();
                 marshal.CreateControl();
                 ready.Set();
-                Application.Run();
+                // Beside the screen share overlay's own loop, Mono's X11 driver now and then ends this one:
+                // Run returns, or throws when this thread's timer or paint list changes while it reads it.
+                // The loop goes on, so one such slip does not fail every later test.
+                while (true)
+                {
+                    try { Application.Run(); }
+                    catch (InvalidOperationException) { }
+                }
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
