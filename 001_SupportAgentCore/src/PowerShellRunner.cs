@@ -19,11 +19,10 @@ namespace SupportAgent.Core
         /// Put before every script. Windows PowerShell writes redirected output in the console
         /// code page, which turns Vietnamese printer names in the JSON into '?'; setting the
         /// console encoding inside the child makes it UTF-8 whatever code page the machine uses.
-        /// NormalView is 5.1's error layout, which WindowsReason parses; PowerShell 7
-        /// (SUPPORT_POWERSHELL) would otherwise print its shorter ConciseView. The prelude shares
-        /// the script's first line because an error raised at the top level quotes that line.
+        /// The prelude shares the script's first line because an error raised at the top level
+        /// quotes that line.
         /// </summary>
-        private const string Prelude = "[Console]::OutputEncoding = [Text.Encoding]::UTF8; $ErrorView = 'NormalView'; ";
+        private const string Prelude = "[Console]::OutputEncoding = [Text.Encoding]::UTF8; ";
 
         /// <summary>
         /// With -EncodedCommand and stderr redirected, PowerShell writes its error stream as
@@ -34,9 +33,6 @@ namespace SupportAgent.Core
         private static readonly Regex ClixmlError = new Regex("<S S=\"Error\">(.*?)</S>", RegexOptions.Singleline);
 
         private static readonly Regex ClixmlChar = new Regex("_x([0-9A-Fa-f]{4})_");
-
-        /// <summary>PowerShell 7 colours its error strings even when they go to a pipe.</summary>
-        private static readonly Regex AnsiColour = new Regex("\u001B\\[[0-9;]*m");
 
         private readonly string _executable;
 
@@ -79,7 +75,7 @@ namespace SupportAgent.Core
                 Task output = Task.WhenAll(stdout, stderr);
                 if (await Task.WhenAny(output, Task.Delay(timeoutMs, stop.Token)).ConfigureAwait(false) != output)
                 {
-                    KillTree(process);
+                    process.Kill();
                     cancellationToken.ThrowIfCancellationRequested();
                     throw new CommandException(
                         "Lệnh PowerShell chạy quá " + ((timeoutMs + 999) / 1000) + " giây nên đã bị dừng.",
@@ -126,32 +122,10 @@ namespace SupportAgent.Core
 
         private static string ErrorText(string stderr)
         {
-            string text = ClixmlBlock.Replace(stderr, block => string.Concat(
+            return ClixmlBlock.Replace(stderr, block => string.Concat(
                 ClixmlError.Matches(block.Value).Cast<Match>().Select(m => ClixmlChar.Replace(
                     WebUtility.HtmlDecode(m.Groups[1].Value),
-                    c => ((char)int.Parse(c.Groups[1].Value, NumberStyles.HexNumber, CultureInfo.InvariantCulture)).ToString()))));
-            return AnsiColour.Replace(text, string.Empty).Trim();
-        }
-
-        private static void KillTree(Process process)
-        {
-            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-            {
-                // Process.Kill on .NET Framework ends PowerShell alone and leaves what the
-                // script started (pnputil, an installer) running; taskkill /T takes the tree.
-                using (Process taskkill = Process.Start(new ProcessStartInfo("taskkill.exe", "/T /F /PID " + process.Id)
-                {
-                    UseShellExecute = false,
-                    CreateNoWindow = true,
-                }))
-                {
-                    taskkill.WaitForExit(5000);
-                }
-                return;
-            }
-            // Elsewhere the launcher of the PowerShell stand-in replaces itself with PowerShell,
-            // so the process started here is the whole of it.
-            process.Kill();
+                    c => ((char)int.Parse(c.Groups[1].Value, NumberStyles.HexNumber, CultureInfo.InvariantCulture)).ToString())))).Trim();
         }
     }
 

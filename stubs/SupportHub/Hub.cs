@@ -348,17 +348,6 @@ namespace SupportHub
             }
         }
 
-        /// <summary>GET chat?token=: the same history by HTTP, the other way PROTOCOL §2.4 leaves open.</summary>
-        public IResult ChatHistory(string? token)
-        {
-            Session? session;
-            lock (_sync)
-            {
-                session = _sessions.FirstOrDefault(s => s.Token != null && s.Token == token);
-            }
-            return session == null ? Wire.Error(401, "Phiên không còn.") : Wire.Json(History(session));
-        }
-
         // ---- read-out codes (RemoteCodeClient) ----
 
         public async Task<IResult> CreateCodeAsync(HttpRequest request)

@@ -49,7 +49,6 @@ app.UseWebSockets();
 app.MapPost("/api/support/agent/join", (HttpRequest request) => hub.JoinAsync(request, "sessionCode"));
 app.MapPost("/api/support/agent/redeem", (HttpRequest request) => hub.JoinAsync(request, "inviteToken"));
 app.Map("/api/support/agent/ws", (HttpContext context) => hub.AgentSocketAsync(context));
-app.MapGet("/api/support/agent/chat", (string? token) => hub.ChatHistory(token));
 
 app.MapPost("/api/support/agent/codes", (HttpRequest request) => hub.CreateCodeAsync(request));
 app.MapGet("/api/support/agent/codes/{codeId}", (string codeId, string? secret) => hub.CodeState(codeId, secret));

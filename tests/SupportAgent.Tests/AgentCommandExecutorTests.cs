@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -137,20 +136,15 @@ namespace SupportAgent.Tests
         }
 
         [Fact]
-        public async Task DriverInstall_FromTheServer_CarriesTheSigningNotes_AndLeavesNoneBehind()
+        public async Task DriverInstall_FromTheServer_InstallsThePackage()
         {
             var config = new SupportAgentConfig(_hub.BaseUrl, "123456", null, "test-device", null);
             var executor = new AgentCommandExecutor(new PowerShellRunner(), config);
-            // No signed catalogue can be trusted on this machine, so the note DriverPublisherTrust
-            // leaves for one is put in by hand.
-            var handlers = (CommandHandlers)typeof(AgentCommandExecutor).GetField("_handlers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(executor);
-            handlers.PublisherNotes.Add("Xprinter: tạm tin trong lúc cài");
             var args = new JObject { ["model"] = "XP-80C", ["packageId"] = 101, ["downloadToken"] = GrantFor(101) };
             CommandExecution result = await executor.ExecuteAsync("INSTALL_PRINTER_DRIVER", args, CancellationToken.None);
             Assert.True(result.Success, result.ErrorMessage);
             Assert.Equal("xp80c.inf", (string)result.Data["infName"]);
-            Assert.Equal(new[] { "Xprinter: tạm tin trong lúc cài" }, result.Data["publisherNotes"].Select(n => (string)n));
-            Assert.Empty(handlers.PublisherNotes);
+            Assert.Empty(result.Data["publisherNotes"]);
         }
 
         [Fact]

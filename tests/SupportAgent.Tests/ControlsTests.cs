@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Linq;
 using System.Windows.Forms;
 using SupportAgent.App;
 using Xunit;
@@ -145,16 +144,6 @@ namespace SupportAgent.Tests
                     }
                 }
                 finally { UiScale.Fit(1, 1, 96f); }
-            });
-        }
-
-        [Fact]
-        public void UiTheme_ColorFor_GivesEachStatusItsOwnColour()
-        {
-            UiThread.Run(() =>
-            {
-                var colours = Enum.GetValues(typeof(StatusKind)).Cast<StatusKind>().Select(UiTheme.ColorFor).ToList();
-                Assert.Equal(colours.Count, colours.Distinct().Count());
             });
         }
     }

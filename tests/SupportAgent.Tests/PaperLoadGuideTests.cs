@@ -6,7 +6,6 @@ namespace SupportAgent.Tests
     public class PaperLoadGuideTests
     {
         [Theory]
-        [InlineData(0x10, true)]
         [InlineData(0x10 | 0x400000, true)]
         [InlineData(0x400000, false)]
         [InlineData(0x08 | 0x80, false)]

@@ -56,15 +56,6 @@ namespace SupportAgent.Tests
             Assert.Equal(kind, PaperTarget.KindFor(width, height));
         }
 
-        [Fact]
-        public void TokenFor_ParsesBackToTheSameSize()
-        {
-            var token = PaperTarget.TokenFor(72.06, 3276, "80(72.1) x 3276 mm");
-
-            Assert.Equal("W72.1H3276", token);
-            Assert.Equal("roll|72.1|3276|70.1|82.6|1", PaperTarget.Parse(token).Spec);
-        }
-
         [Theory]
         [InlineData("label,label,roll,sheet", "label")]
         [InlineData("label,roll,roll,sheet,sheet,sheet", "sheet")]

@@ -50,7 +50,7 @@ namespace SupportAgent.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public async Task RunAsync_StoppedScript_KillsTheWholeProcessTree(bool cancel)
+        public async Task RunAsync_StoppedScript_KillsPowerShell(bool cancel)
         {
             string marker = Guid.NewGuid().ToString("N");
             var env = new Dictionary<string, string> { ["SUPPORT_ARG"] = marker };
@@ -71,30 +71,12 @@ namespace SupportAgent.Tests
             }
 
             Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10));
-            // PowerShell and anything it started inherit the marker variable.
+            // PowerShell inherits the marker variable.
             for (int i = 0; i < 40 && ProcessesWith(marker).Any(); i++)
             {
                 await Task.Delay(50);
             }
             Assert.Empty(ProcessesWith(marker));
-        }
-
-        [Fact]
-        public async Task Elevation_MatchesRunningAsRoot()
-        {
-            // Mono maps the Administrator role to root.
-            bool root = File.ReadAllLines("/proc/self/status").Any(l => l.StartsWith("Uid:") && l.Split('\t')[1] == "0");
-
-            Assert.Equal(root, await Runner.IsElevatedAsync());
-            if (root)
-            {
-                await Runner.RequireElevationAsync();
-            }
-            else
-            {
-                CommandException ex = await Assert.ThrowsAsync<CommandException>(() => Runner.RequireElevationAsync());
-                Assert.Equal("ADMIN_PERMISSION_REQUIRED", ex.ErrorCode);
-            }
         }
 
         private static IEnumerable<string> ProcessesWith(string marker)

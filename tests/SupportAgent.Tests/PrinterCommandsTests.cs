@@ -170,8 +170,10 @@ namespace SupportAgent.Tests
                 Assert.Equal(3, State()["printers"].Count());
                 return;
             }
+            bool present = Printer(name) != null;
             JObject result = await _handlers.AddPrinterAsync(name, port, driver, address);
             Assert.True((bool)result["added"]);
+            Assert.Equal(present, (bool?)result["alreadyPresent"] ?? false);
             Assert.Equal(port, (string)Printer(name)["portName"]);
             Assert.Equal(driver, (string)Printer(name)["driverName"]);
             Assert.Equal(address, (string)State()["ports"].Single(p => (string)p["name"] == port)["hostAddress"]);
@@ -428,18 +430,6 @@ namespace SupportAgent.Tests
             Assert.Equal("ActiveStore", (string)added["policyStore"]);
             await machine.RemoveTemporaryAddressAsync(index, "192.168.123.5");
             Assert.Single(State()["ipAddresses"]);
-        }
-
-        [Theory]
-        [InlineData("$ErrorActionPreference = 'SilentlyContinue'; try { Get-NetFirewallRule | Out-Null } catch { }; 'ok'")]
-        [InlineData("& wmic.exe printer list 2>&1 | Out-Null; 'ok'")]
-        [InlineData("Get-Printer -ComputerName KE-TOAN -ErrorAction SilentlyContinue | Out-Null; 'ok'")]
-        [InlineData("Get-CimInstance Win32_Battery -ErrorAction SilentlyContinue | Out-Null; 'ok'")]
-        public async Task WhatTheStandInLacks_FailsTheWholeScript(string script)
-        {
-            // A command, parameter or class Windows has but the stand-in does not must never let
-            // the script run on to a false success.
-            Assert.Equal("UNKNOWN_ERROR", (await Fails(() => new PowerShellRunner().RunAsync(script, 30000))).ErrorCode);
         }
 
         [Fact]

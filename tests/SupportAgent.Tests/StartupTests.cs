@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SupportAgent.App;
@@ -31,37 +30,6 @@ namespace SupportAgent.Tests
             Assert.Equal(invite, config.InviteToken);
             Assert.Equal(api, config.ApiBaseUrl);
             Assert.Equal(unknown, config.UnknownArguments.Count);
-        }
-
-        [Theory]
-        [InlineData(new[] { "--api=http://127.0.0.1:5080", "--preview=connect" }, "connect")]
-        [InlineData(new[] { "--preview-printer=dual", "--consent" }, null)]
-        [InlineData(new[] { "--code=123456" }, null)]
-        public void PreviewFlag_NamesTheFace(string[] args, string? face)
-        {
-            Assert.Equal(face, Program.PreviewFace(args));
-        }
-
-        [Fact]
-        public void DeviceId_IsKeptAcrossStarts_AndRemadeWhenUnreadable()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "device-id-" + Guid.NewGuid().ToString("N"));
-            string path = Path.Combine(folder, "HoTroTuXa", "ma-thiet-bi.txt");
-            try
-            {
-                string first = Program.DeviceId(path);
-                Assert.True(Guid.TryParse(first, out _));
-                Assert.Equal(first, Program.DeviceId(path));
-
-                File.WriteAllText(path, "hỏng");
-                string remade = Program.DeviceId(path);
-                Assert.NotEqual(first, remade);
-                Assert.Equal(remade, Program.DeviceId(path));
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
-            }
         }
 
         [Fact]

@@ -24,6 +24,12 @@ if ($script:StatePath -and -not $env:SystemRoot) {
     $env:SystemRoot = Join-Path ([IO.Path]::GetDirectoryName($script:StatePath)) 'Windows'
 }
 
+# Windows PowerShell 5.1 writes its errors in NormalView and without colour, as the agent reads
+# them (CommandHandlers.WindowsReason); PowerShell 7 would write its shorter, coloured ConciseView.
+$global:ErrorView = 'NormalView'
+$PSStyle.Formatting.Error = ''
+$PSStyle.Formatting.ErrorAccent = ''
+
 # A command the stand-in lacks must fail the whole script, whatever -ErrorAction, try/catch or
 # $ErrorActionPreference the script uses: on its own PowerShell only skips the statement.
 $ExecutionContext.InvokeCommand.CommandNotFoundAction = {
