@@ -562,7 +562,7 @@ namespace SupportAgent.Core
                 // the script applied, not the requested size.
                 lengthAuto = SeagullVariableLength.Apply(
                     printerName, ParseMm(result["widthMm"]), ParseMm(result["heightMm"]), marginInches ?? 0);
-                if (lengthAuto.Value)
+                if (lengthAuto == true)
                 {
                     mediaNote += " Giấy dừng khi hết nội dung.";
                 }

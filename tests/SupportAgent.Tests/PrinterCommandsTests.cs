@@ -365,18 +365,42 @@ namespace SupportAgent.Tests
             }
         }
 
-        [Theory]
-        [InlineData("LIST_PAPER_SIZES", "XP-80C", "UNKNOWN_ERROR")]
-        [InlineData("SET_PAPER_SIZE", "XP-80C", "UNKNOWN_ERROR")]
-        [InlineData("PRINT_SAMPLE", "XP-80C", "PRINT_TEST_FAILED")]
-        [InlineData("PRINT_SAMPLE", "Máy không có", "PRINTER_NOT_FOUND")]
-        public async Task WindowsOnlyPaperCommands_FailOnTheStandIn(string command, string name, string error)
+        [Fact]
+        public async Task ListPaperSizes_GivesTheDriversSizesInOrder()
         {
-            // winspool, gdi32 and System.Printing exist only on Windows.
-            Func<Task> run = command == "LIST_PAPER_SIZES" ? () => _handlers.ListPaperSizesAsync(name)
-                : command == "SET_PAPER_SIZE" ? () => _handlers.SetPaperSizeAsync(name, "W72", "gaps")
-                : (Func<Task>)(() => _handlers.PrintSampleAsync(name, "receipt", 1));
-            Assert.Equal(error, (await Fails(run)).ErrorCode);
+            JObject list = await _handlers.ListPaperSizesAsync("TSC TE200");
+            Assert.Equal(new[] { "W50.8H25.4", "W50H30", "W101.6H76.2", "W101.6H152.4" }, list["sizes"].Select(s => (string)s["token"]));
+            Assert.All(list["sizes"], s => Assert.Equal("label", (string)s["kind"]));
+            Assert.Equal(108, (double)list["extent"]["maxWidthMm"]);
+            Assert.True((bool)list["supportsCustom"]);
+            Assert.Equal("PRINTER_NOT_FOUND", (await Fails(() => _handlers.ListPaperSizesAsync("Máy không có"))).ErrorCode);
+        }
+
+        [Fact]
+        public async Task SetPaperSize_SetsWhatTheDriverTakes()
+        {
+            // A listed size becomes the user default page, which the read-back measures.
+            await _handlers.SetPaperSizeAsync("TSC TE200", "W50H30");
+            Assert.Equal(258, (int)Printer("TSC TE200")["userPage"]["paperSize"]);
+            // The receipt driver has no such size and takes no custom size: its sizes are named.
+            CommandException lacking = await Fails(() => _handlers.SetPaperSizeAsync("XP-80C", "W50H30"));
+            Assert.Equal("UNSUPPORTED_PRINTER", lacking.ErrorCode);
+            Assert.Contains("80(72.1) x 297 mm (80x297mm)", lacking.Message);
+            // A custom size within the label driver's extent, and one wider than it.
+            JObject custom = await _handlers.SetPaperSizeAsync("TSC TE200", "W60H40");
+            Assert.Equal("tuỳ chỉnh 60 x 40 mm", (string)custom["paperName"]);
+            Assert.Equal(600, (int)Printer("TSC TE200")["userPage"]["paperWidth"]);
+            CommandException tooWide = await Fails(() => _handlers.SetPaperSizeAsync("TSC TE200", "W120H30"));
+            Assert.Contains("tối đa 108 mm", tooWide.Message);
+            // A variable-length roll on a driver that keeps no such setting.
+            JObject roll = await _handlers.SetPaperSizeAsync("XP-80C", "W72H400", "variable");
+            Assert.Equal(JTokenType.Null, roll["lengthAuto"].Type);
+        }
+
+        [Fact]
+        public async Task PrintSample_MissingPrinter_IsNotFound()
+        {
+            Assert.Equal("PRINTER_NOT_FOUND", (await Fails(() => _handlers.PrintSampleAsync("Máy không có", "receipt", 1))).ErrorCode);
             Assert.Empty(State()["printed"]);
         }
 

@@ -85,6 +85,8 @@ namespace SupportAgent.Tests
                 JObject state = JObject.Parse(File.ReadAllText(_standIn.State));
                 JToken queue = state["printers"].Single(p => (string)p["name"] == "Xprinter XP-365B");
                 Assert.Equal(("USB002", "XP-365B (stand-in)"), ((string)queue["portName"], (string)queue["driverName"]));
+                // Two labels across: 72 × 23.1 mm, a custom size the driver takes.
+                Assert.Equal((256, 720, 231), ((int)queue["userPage"]["paperSize"], (int)queue["userPage"]["paperWidth"], (int)queue["userPage"]["paperLength"]));
                 Assert.Equal("Canon LBP2900", (string)state["defaultPrinter"]);
             }
             finally { Close(form); }

@@ -3,7 +3,8 @@
 # Add-Printer, Get-PrintJob, Out-Printer, ...), the Spooler service cmdlets, CIM (Win32_Printer,
 # Win32_OperatingSystem, Win32_ComputerSystem, Win32_LogicalDisk, Win32_PnPEntity), PnP devices,
 # network adapters and addresses, the registry values the scripts read, the WScript.Shell
-# shortcut object, sc.exe, pnputil and the machine's COM ports ([System.IO.Ports.SerialPort]).
+# shortcut object, sc.exe, pnputil, the machine's COM ports ([System.IO.Ports.SerialPort]) and
+# the spooler's paper calls that scripts P/Invoke (winspool.drv, gdi32.dll).
 #
 # Every answer is computed from, and every change written to, ONE JSON state file whose path is
 # the setting SUPPORT_PRINT_STATE (a sample: ../sample-state.json; copy it, the file changes).
@@ -985,21 +986,196 @@ function Add-Type {
         [switch]$PassThru,
         [Parameter(ValueFromRemainingArguments)]$Unsupported)
     Assert-Supported 'Add-Type' $Unsupported
-    # P/Invoke into a Windows DLL compiles here but can only fail when called, and a failed call
-    # leaves the script running on empty values: stop where the Windows-only code comes in.
+    # P/Invoke into the spooler's paper calls binds the class it names to the stand-in's own
+    # versions of them (StandInWinspool, StandInGdi). Into any other Windows DLL or entry point it
+    # compiles here but can only fail when called, and a failed call leaves the script running on
+    # empty values: stop where the Windows-only code comes in.
     $code = "$MemberDefinition $TypeDefinition"
-    if ($code -match 'DllImport\(\s*"([^"]+\.(dll|drv))"') {
-        Stop-StandIn "Add-Type : '$($Matches[1])' is a Windows DLL; the stand-in for Windows does not have it."
+    if ($code -match 'DllImport') {
+        $class = $null
+        foreach ($import in [regex]::Matches($code, 'DllImport\(\s*"([^"]+)"[^\]]*\][^(]*\s(\w+)\s*\(')) {
+            $dll, $entry = $import.Groups[1].Value, $import.Groups[2].Value
+            $own = $script:PaperDlls[$dll]
+            if ($TypeDefinition -or -not $own -or -not $own.GetMethod($entry) -or ($class -and $class -ne $own)) {
+                Stop-StandIn "Add-Type : '$dll' is a Windows DLL; the stand-in for Windows does not have its $entry."
+            }
+            $class = $own
+        }
+        [psobject].Assembly.GetType('System.Management.Automation.TypeAccelerators')::Add("$Namespace.$Name", $class)
+        return
     }
     $forward = @{} + $PSBoundParameters
     $forward.Remove('Unsupported')
     if ($AssemblyName) {
+        # PowerShell 7 loads System.Drawing here, but its printing needs Windows' GDI+ and device contexts.
+        if ($AssemblyName -contains 'System.Drawing') { Stop-StandIn "Add-Type : the stand-in for Windows does not draw or print through GDI+ (System.Drawing)." }
         try { Microsoft.PowerShell.Utility\Add-Type @forward -ErrorAction Stop }
         catch { Stop-StandIn "Add-Type : the stand-in for Windows cannot load '$($AssemblyName -join ', ')': $($_.Exception.Message)" }
         return
     }
     Microsoft.PowerShell.Utility\Add-Type @forward
 }
+
+# ------------------------------------------------------- paper calls (winspool.drv, gdi32.dll)
+
+# The paper a printer's driver reports is the state's driverPaper entry for its driver name: the
+# forms (id, name, width and height in mm), the extent a custom size may take (none: the driver
+# takes no custom size) and the resolution its device contexts measure in. A printer's user
+# default page (SetPrinter level 9) is its userPage, as DEVMODE holds it (tenths of a mm); none
+# set, it is the driver's first form.
+
+function Get-DriverPaper($State, $Printer) {
+    $paper = if ($State.driverPaper) { $State.driverPaper[$Printer.driverName] }
+    if ($paper) { $paper } else { @{ forms = @(); dpi = 0 } }
+}
+
+function ConvertTo-Page($Form) {
+    @{ paperSize = [int]$Form.id; paperWidth = [int]($Form.width * 10); paperLength = [int]($Form.height * 10) }
+}
+
+function Get-UserPage($State, $Printer) {
+    if ($Printer.userPage) { return $Printer.userPage }
+    $first = @((Get-DriverPaper $State $Printer).forms)[0]
+    if ($first) { ConvertTo-Page $first } else { @{ paperSize = 0; paperWidth = 0; paperLength = 0 } }
+}
+
+# The page the driver makes of a DEVMODE's paper: one of its forms, a custom size (DMPAPER_USER)
+# within its extent, or else the page it had.
+function Resolve-Page($State, $Printer, [IntPtr]$DevMode) {
+    $M = [Runtime.InteropServices.Marshal]
+    $fields = $M::ReadInt32($DevMode, 72)
+    $id = $M::ReadInt16($DevMode, 78)
+    $paper = Get-DriverPaper $State $Printer
+    $form = @($paper.forms | Where-Object { $_.id -eq $id })[0]
+    if (($fields -band 2) -and $form) { return ConvertTo-Page $form }
+    $w = $M::ReadInt16($DevMode, 82); $h = $M::ReadInt16($DevMode, 80); $e = $paper.extent
+    if (($fields -band 14) -eq 14 -and $id -eq 256 -and $e -and $w -ge $e.minWidth * 10 -and $w -le $e.maxWidth * 10 -and
+        $h -ge $e.minHeight * 10 -and $h -le $e.maxHeight * 10) {
+        return @{ paperSize = 256; paperWidth = [int]$w; paperLength = [int]$h }
+    }
+    Get-UserPage $State $Printer
+}
+
+function Write-DevMode([IntPtr]$Out, [string]$Device, $Page) {
+    # DEVMODEW with no private part: the device name, dmSpecVersion, dmSize, dmFields
+    # (DM_PAPERSIZE | DM_PAPERLENGTH | DM_PAPERWIDTH) and the paper, the rest zero.
+    $M = [Runtime.InteropServices.Marshal]
+    $bytes = [byte[]]::new(220)
+    $name = [Text.Encoding]::Unicode.GetBytes($Device)
+    [Array]::Copy($name, $bytes, [Math]::Min($name.Length, 62))
+    $M::Copy($bytes, 0, $Out, 220)
+    $M::WriteInt16($Out, 64, 0x401); $M::WriteInt16($Out, 68, 220); $M::WriteInt32($Out, 72, 14)
+    $M::WriteInt16($Out, 78, [int16]$Page.paperSize); $M::WriteInt16($Out, 80, [int16]$Page.paperLength); $M::WriteInt16($Out, 82, [int16]$Page.paperWidth)
+}
+
+class StandInWinspool {
+    # winspool.drv's paper calls, for the printers of the state; a handle names an open printer.
+    static [hashtable]$Handles = @{}
+    static [long]$Next = 0x5000
+
+    static [int] DeviceCapabilitiesW([string]$device, [string]$port, [int]$capability, [IntPtr]$output, [IntPtr]$devMode) {
+        $state = Read-State
+        $printer = Find-Item $state.printers $device
+        if (-not $printer) { return -1 }
+        $paper = Get-DriverPaper $state $printer
+        if ($capability -in 4, 5) {
+            # DC_MINEXTENT, DC_MAXEXTENT: width and height in one LONG, tenths of a mm.
+            $e = $paper.extent
+            if (-not $e) { return 0 }
+            $w, $h = if ($capability -eq 4) { $e.minWidth, $e.minHeight } else { $e.maxWidth, $e.maxHeight }
+            return ([int]($h * 10) -shl 16) -bor [int]($w * 10)
+        }
+        if ($capability -notin 2, 3, 16) { Stop-StandIn "DeviceCapabilitiesW : the stand-in for Windows does not answer capability $capability." }
+        $forms = @($paper.forms)
+        $M = [Runtime.InteropServices.Marshal]
+        for ($i = 0; $output -ne [IntPtr]::Zero -and $i -lt $forms.Count; $i++) {
+            $f = $forms[$i]
+            switch ($capability) {
+                2 { $M::WriteInt16($output, $i * 2, [int16]$f.id) }
+                3 { $M::WriteInt32($output, $i * 8, [int]($f.width * 10)); $M::WriteInt32($output, $i * 8 + 4, [int]($f.height * 10)) }
+                16 {
+                    $name = [byte[]]::new(128)
+                    $text = [Text.Encoding]::Unicode.GetBytes($f.name)
+                    [Array]::Copy($text, $name, [Math]::Min($text.Length, 126))
+                    $M::Copy($name, 0, [IntPtr]::Add($output, $i * 128), 128)
+                }
+            }
+        }
+        return $forms.Count
+    }
+
+    static [bool] OpenPrinter([string]$name, [ref]$handle, [IntPtr]$defaults) {
+        $handle.Value = [IntPtr]::Zero
+        if (-not (Find-Item (Read-State).printers $name)) { return $false }
+        [StandInWinspool]::Next++
+        [StandInWinspool]::Handles[[StandInWinspool]::Next] = $name
+        $handle.Value = [IntPtr][StandInWinspool]::Next
+        return $true
+    }
+
+    static [bool] ClosePrinter([IntPtr]$handle) {
+        $known = [StandInWinspool]::Handles.ContainsKey([long]$handle)
+        [StandInWinspool]::Handles.Remove([long]$handle)
+        return $known
+    }
+
+    static [int] DocumentPropertiesW([IntPtr]$window, [IntPtr]$handle, [string]$device, [IntPtr]$output, [IntPtr]$inBuffer, [int]$mode) {
+        $state = Read-State
+        $printer = Find-Item $state.printers ([StandInWinspool]::Handles[[long]$handle])
+        if (-not $printer) { return -1 }
+        if ($mode -eq 0) { return 220 }
+        # DM_IN_BUFFER (8) merges the caller's DEVMODE; DM_OUT_BUFFER (2) writes the result.
+        $page = if (($mode -band 8) -and $inBuffer -ne [IntPtr]::Zero) { Resolve-Page $state $printer $inBuffer } else { Get-UserPage $state $printer }
+        if ($mode -band 2) { Write-DevMode $output $printer.name $page }
+        return 1
+    }
+
+    static [bool] SetPrinter([IntPtr]$handle, [int]$level, [IntPtr]$info, [int]$command) {
+        if ($level -ne 9) { Stop-StandIn "SetPrinter : the stand-in for Windows sets only level 9 (the user's default DEVMODE), not level $level." }
+        $state = Read-State
+        $printer = Find-Item $state.printers ([StandInWinspool]::Handles[[long]$handle])
+        if (-not $printer) { return $false }
+        $printer.userPage = Resolve-Page $state $printer ([Runtime.InteropServices.Marshal]::ReadIntPtr($info))
+        Save-State $state
+        return $true
+    }
+}
+
+class StandInGdi {
+    # gdi32.dll's printer device contexts: each measures the printer's user default page as it
+    # was when the context was made.
+    static [hashtable]$Contexts = @{}
+    static [long]$Next = 0x6000
+
+    static [IntPtr] CreateDC([string]$driver, [string]$device, [string]$output, [IntPtr]$devMode) {
+        if ($driver -ne 'WINSPOOL') { Stop-StandIn "CreateDC : the stand-in for Windows makes device contexts of printers (WINSPOOL) only, not of '$driver'." }
+        $state = Read-State
+        $printer = Find-Item $state.printers $device
+        if (-not $printer) { return [IntPtr]::Zero }
+        [StandInGdi]::Next++
+        [StandInGdi]::Contexts[[StandInGdi]::Next] = @{ page = Get-UserPage $state $printer; dpi = [int](Get-DriverPaper $state $printer).dpi }
+        return [IntPtr][StandInGdi]::Next
+    }
+
+    static [int] GetDeviceCaps([IntPtr]$dc, [int]$index) {
+        $c = [StandInGdi]::Contexts[[long]$dc]
+        if (-not $c) { return 0 }
+        # LOGPIXELSX, LOGPIXELSY in dots per inch; PHYSICALWIDTH, PHYSICALHEIGHT in dots.
+        if ($index -in 88, 90) { return $c.dpi }
+        if ($index -eq 110) { return [Math]::Round($c.page.paperWidth / 254 * $c.dpi) }
+        if ($index -eq 111) { return [Math]::Round($c.page.paperLength / 254 * $c.dpi) }
+        Stop-StandIn "GetDeviceCaps : the stand-in for Windows does not answer index $index."
+        return 0
+    }
+
+    static [bool] DeleteDC([IntPtr]$dc) {
+        $known = [StandInGdi]::Contexts.ContainsKey([long]$dc)
+        [StandInGdi]::Contexts.Remove([long]$dc)
+        return $known
+    }
+}
+
+$script:PaperDlls = @{ 'winspool.drv' = [StandInWinspool]; 'gdi32.dll' = [StandInGdi] }
 
 # ------------------------------------------------------------------------------- COM ports
 
