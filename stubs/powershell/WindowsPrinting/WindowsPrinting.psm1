@@ -1056,14 +1056,20 @@ function Resolve-Page($State, $Printer, [IntPtr]$DevMode) {
     Get-UserPage $State $Printer
 }
 
+function Write-WideName([IntPtr]$At, [string]$Text, [int]$Chars) {
+    # A name field of $Chars WCHARs: the text, cut to leave its terminating zero, then zeros.
+    $bytes = [byte[]]::new($Chars * 2)
+    $name = [Text.Encoding]::Unicode.GetBytes($Text)
+    [Array]::Copy($name, $bytes, [Math]::Min($name.Length, $Chars * 2 - 2))
+    [Runtime.InteropServices.Marshal]::Copy($bytes, 0, $At, $bytes.Length)
+}
+
 function Write-DevMode([IntPtr]$Out, [string]$Device, $Page) {
     # DEVMODEW with no private part: the device name, dmSpecVersion, dmSize, dmFields
     # (DM_PAPERSIZE | DM_PAPERLENGTH | DM_PAPERWIDTH) and the paper, the rest zero.
     $M = [Runtime.InteropServices.Marshal]
-    $bytes = [byte[]]::new(220)
-    $name = [Text.Encoding]::Unicode.GetBytes($Device)
-    [Array]::Copy($name, $bytes, [Math]::Min($name.Length, 62))
-    $M::Copy($bytes, 0, $Out, 220)
+    $M::Copy([byte[]]::new(220), 0, $Out, 220)
+    Write-WideName $Out $Device 32
     $M::WriteInt16($Out, 64, 0x401); $M::WriteInt16($Out, 68, 220); $M::WriteInt32($Out, 72, 14)
     $M::WriteInt16($Out, 78, [int16]$Page.paperSize); $M::WriteInt16($Out, 80, [int16]$Page.paperLength); $M::WriteInt16($Out, 82, [int16]$Page.paperWidth)
 }
@@ -1093,12 +1099,7 @@ class StandInWinspool {
             switch ($capability) {
                 2 { $M::WriteInt16($output, $i * 2, [int16]$f.id) }
                 3 { $M::WriteInt32($output, $i * 8, [int]($f.width * 10)); $M::WriteInt32($output, $i * 8 + 4, [int]($f.height * 10)) }
-                16 {
-                    $name = [byte[]]::new(128)
-                    $text = [Text.Encoding]::Unicode.GetBytes($f.name)
-                    [Array]::Copy($text, $name, [Math]::Min($text.Length, 126))
-                    $M::Copy($name, 0, [IntPtr]::Add($output, $i * 128), 128)
-                }
+                16 { Write-WideName ([IntPtr]::Add($output, $i * 128)) $f.name 64 }
             }
         }
         return $forms.Count
