@@ -398,10 +398,31 @@ namespace SupportAgent.Tests
         }
 
         [Fact]
-        public async Task PrintSample_MissingPrinter_IsNotFound()
+        public async Task PrintSample_SpoolsTheSampleItDraws_OnThePrintersPage()
         {
             Assert.Equal("PRINTER_NOT_FOUND", (await Fails(() => _handlers.PrintSampleAsync("Máy không có", "receipt", 1))).ErrorCode);
             Assert.Empty(State()["printed"]);
+            Assert.Single(State()["jobs"]);
+
+            JObject receipt = await _handlers.PrintSampleAsync("XP-80C", "receipt", 1);
+            Assert.True((bool)receipt["printed"]);
+            Assert.Equal((80.0, 297.0), ((double)receipt["widthMm"], (double)receipt["heightMm"]));
+            JToken printed = Assert.Single(State()["printed"]);
+            Assert.Equal(("XP-80C", "In mau - Ho tro tu xa"), ((string)printed["printer"], (string)printed["document"]));
+            string[] lines = ((string)printed["text"]).Split('\n');
+            Assert.Equal(new[] { "CỬA HÀNG MẪU", "HÓA ĐƠN IN THỬ" }, lines.Take(2));
+            Assert.Equal(new[] { "Sữa tươi 180ml x2", "24.000", "Bánh mì", "15.000", "Nước suối 500ml", "8.000", "TỔNG CỘNG", "47.000đ", "Cảm ơn quý khách!" }, lines.Skip(3));
+
+            // Out of paper: the two labels across wait in the queue.
+            await _handlers.PrintSampleAsync("TSC TE200", "label", 2);
+            JToken label = State()["jobs"].Last();
+            Assert.Equal(("TSC TE200", "PaperOut"), ((string)label["printerName"], (string)label["status"]));
+            string[] across = { "Sữa tươi Vinamilk 180ml", "12.000đ", "8935001234562" };
+            Assert.Equal(across.Concat(across), ((string)label["text"]).Split('\n'));
+
+            // The arrow's caption and hint have fonts of their own, so the hint's place is still a number.
+            await _handlers.PrintSampleAsync("Canon LBP2900", "orient", 1);
+            Assert.Equal("ĐẦU TEM\nMũi tên chỉ lên đầu tem", (string)State()["printed"].Last()["text"]);
         }
 
         [Theory]

@@ -40,12 +40,14 @@ namespace SupportAgent.Tests
             string opened = _hub.Tester("open");
             int session = int.Parse(Regex.Match(opened, @"session #(\d+)").Groups[1].Value);
             var config = new SupportAgentConfig(_hub.BaseUrl, Regex.Match(opened, @"code (\d{6})").Groups[1].Value, null, "device-" + session, null);
-            // The page's questions and their answers: its own consent, the dual printer's use, two labels across.
+            // The page's questions and their answers: its own consent, the dual printer's use, two
+            // labels across, the sample came out.
             var answers = new Dictionary<string, int>
             {
                 [AgentPrinterSetupFlow.ConsentAsk().Title] = 0,
                 ["Máy in Xprinter XP-365B"] = 0,
                 ["Khổ tem — Xprinter XP-365B"] = 1,
+                ["Tem mẫu — Xprinter XP-365B"] = 0,
             };
             AgentForm form = null;
             UiThread.Run(() => { form = new AgentForm(config, new PowerShellRunner()); form.Show(); });
@@ -88,6 +90,7 @@ namespace SupportAgent.Tests
                 // Two labels across: 72 × 23.1 mm, a custom size the driver takes.
                 Assert.Equal((256, 720, 231), ((int)queue["userPage"]["paperSize"], (int)queue["userPage"]["paperWidth"], (int)queue["userPage"]["paperLength"]));
                 Assert.Equal("Canon LBP2900", (string)state["defaultPrinter"]);
+                Assert.Contains(state["printed"], j => (string)j["printer"] == "Xprinter XP-365B" && (string)j["document"] == "In mau - Ho tro tu xa");
             }
             finally { Close(form); }
         }

@@ -3,8 +3,9 @@
 # Add-Printer, Get-PrintJob, Out-Printer, ...), the Spooler service cmdlets, CIM (Win32_Printer,
 # Win32_OperatingSystem, Win32_ComputerSystem, Win32_LogicalDisk, Win32_PnPEntity), PnP devices,
 # network adapters and addresses, the registry values the scripts read, the WScript.Shell
-# shortcut object, sc.exe, pnputil, the machine's COM ports ([System.IO.Ports.SerialPort]) and
-# the spooler's paper calls that scripts P/Invoke (winspool.drv, gdi32.dll).
+# shortcut object, sc.exe, pnputil, the machine's COM ports ([System.IO.Ports.SerialPort]), the
+# spooler's paper calls that scripts P/Invoke (winspool.drv, gdi32.dll) and GDI+ printing
+# (System.Drawing's PrintDocument), which draws nothing.
 #
 # Every answer is computed from, and every change written to, ONE JSON state file whose path is
 # the setting SUPPORT_PRINT_STATE (a sample: ../sample-state.json; copy it, the file changes).
@@ -377,21 +378,25 @@ function Out-Printer {
         $target = if ($Name) { $Name } else { $state.defaultPrinter }
         $p = Find-Item $state.printers $target
         if (-not $p) { Write-StandInError $PSCmdlet "Settings to access printer '$target' are not valid." 'InvalidArgument' $target; return }
-        $state.lastJobId = [int]$state.lastJobId + 1
-        # The device's own fault marks the new job; otherwise it waits its turn (Save-State prints
-        # it at once when the printer is ready and nothing is stuck ahead of it).
-        $fault = ([PrinterStatus]$p.status) -band $script:Halting -band -bnot [PrinterStatus]::Paused
-        $status = if (-not (Find-Item $state.ports $p.portName)) { 'Error' }
-            elseif ($fault -band [PrinterStatus]::Offline) { 'Offline' }
-            elseif ($fault -band [PrinterStatus]::PaperOut) { 'PaperOut' }
-            elseif ($fault) { 'Error' }
-            else { 'Normal' }
-        $state.jobs = @($state.jobs) + [ordered]@{
-            id = $state.lastJobId; printerName = $p.name; documentName = 'Windows PowerShell'; userName = $state.computer.userName
-            status = $status; submittedTime = [DateTime]::UtcNow.ToString('o'); totalPages = 1; text = ($items | Out-String).TrimEnd()
-        }
-        Save-State $state
+        Add-Job $state $p 'Windows PowerShell' 1 ($items | Out-String).TrimEnd()
     }
+}
+
+function Add-Job($State, $Printer, [string]$Document, [int]$Pages, [string]$Text) {
+    $State.lastJobId = [int]$State.lastJobId + 1
+    # The device's own fault marks the new job; otherwise it waits its turn (Save-State prints
+    # it at once when the printer is ready and nothing is stuck ahead of it).
+    $fault = ([PrinterStatus]$Printer.status) -band $script:Halting -band -bnot [PrinterStatus]::Paused
+    $status = if (-not (Find-Item $State.ports $Printer.portName)) { 'Error' }
+        elseif ($fault -band [PrinterStatus]::Offline) { 'Offline' }
+        elseif ($fault -band [PrinterStatus]::PaperOut) { 'PaperOut' }
+        elseif ($fault) { 'Error' }
+        else { 'Normal' }
+    $State.jobs = @($State.jobs) + [ordered]@{
+        id = $State.lastJobId; printerName = $Printer.name; documentName = $Document; userName = $State.computer.userName
+        status = $status; submittedTime = [DateTime]::UtcNow.ToString('o'); totalPages = $Pages; text = $Text
+    }
+    Save-State $State
 }
 
 # -------------------------------------------------------------------------- Spooler service
@@ -1007,8 +1012,9 @@ function Add-Type {
     $forward = @{} + $PSBoundParameters
     $forward.Remove('Unsupported')
     if ($AssemblyName) {
-        # PowerShell 7 loads System.Drawing here, but its printing needs Windows' GDI+ and device contexts.
-        if ($AssemblyName -contains 'System.Drawing') { Stop-StandIn "Add-Type : the stand-in for Windows does not draw or print through GDI+ (System.Drawing)." }
+        # The script's System.Drawing names were bound to the stand-in's GDI+ printing when the
+        # module loaded (below): PowerShell 7's own System.Drawing.Common needs Windows' gdiplus.dll.
+        if ($AssemblyName -contains 'System.Drawing') { return }
         try { Microsoft.PowerShell.Utility\Add-Type @forward -ErrorAction Stop }
         catch { Stop-StandIn "Add-Type : the stand-in for Windows cannot load '$($AssemblyName -join ', ')': $($_.Exception.Message)" }
         return
@@ -1177,6 +1183,90 @@ class StandInGdi {
 }
 
 $script:PaperDlls = @{ 'winspool.drv' = [StandInWinspool]; 'gdi32.dll' = [StandInGdi] }
+
+# ------------------------------------------------------------ GDI+ printing (System.Drawing)
+
+# A PrintDocument prints as the spooler does with a GDI+ job, over the state: each page's
+# PrintPage handler draws on a Graphics that draws nothing but keeps the strings it is given, and
+# the job (the pages raised, that text one string a line) goes into the printer's queue as
+# Out-Printer's does. The names are bound before the script is compiled, so its type literals
+# reach these classes and not PowerShell 7's System.Drawing.Common. PointF and RectangleF stay .NET's.
+
+enum StandInGraphicsUnit { Point = 3; Millimeter = 6 }
+enum StandInTextRenderingHint { SingleBitPerPixelGridFit = 1 }
+enum StandInFontStyle { Regular = 0; Bold = 1 }
+enum StandInStringAlignment { Near = 0; Center = 1; Far = 2 }
+
+class StandInInk {
+    # [System.Drawing.Brushes] and [System.Drawing.Pens]: the black the scripts draw with.
+    static [string]$Black = 'Black'
+}
+
+class StandInFont {
+    StandInFont([string]$name, [single]$size, [StandInFontStyle]$style, [StandInGraphicsUnit]$unit) { }
+}
+
+class StandInStringFormat { [StandInStringAlignment]$Alignment }
+
+class StandInMargins {
+    StandInMargins([int]$left, [int]$right, [int]$top, [int]$bottom) { }
+}
+
+class StandInPrintController { }
+
+class StandInGraphics {
+    $PageUnit
+    $TextRenderingHint
+    hidden [Collections.Generic.List[string]]$Text
+
+    StandInGraphics([Collections.Generic.List[string]]$text) { $this.Text = $text }
+
+    [void] DrawString([string]$s, $font, $brush, [System.Drawing.RectangleF]$layout) { $this.Text.Add($s) }
+    [void] DrawString([string]$s, $font, $brush, [System.Drawing.RectangleF]$layout, $format) { $this.Text.Add($s) }
+    [void] DrawRectangle($pen, [single]$x, [single]$y, [single]$width, [single]$height) { }
+    [void] DrawLine($pen, [single]$x1, [single]$y1, [single]$x2, [single]$y2) { }
+    [void] FillRectangle($brush, [single]$x, [single]$y, [single]$width, [single]$height) { }
+    [void] FillPolygon($brush, [System.Drawing.PointF[]]$points) { }
+}
+
+class StandInPrintDocument {
+    $PrinterSettings = [pscustomobject]@{ PrinterName = '' }
+    [string]$DocumentName = 'document'
+    $PrintController
+    $DefaultPageSettings = [pscustomobject]@{ Margins = $null; PaperSize = $null; Landscape = $false }
+    hidden [Collections.Generic.List[scriptblock]]$Handlers = [Collections.Generic.List[scriptblock]]::new()
+
+    [void] add_PrintPage([scriptblock]$handler) { $this.Handlers.Add($handler) }
+
+    [void] Print() {
+        $spool = Read-State
+        $name = $this.PrinterSettings.PrinterName
+        $printer = Find-Item $spool.printers $name
+        if ($spool.spooler.status -ne 'Running' -or -not $printer) { throw "Settings to access printer '$name' are not valid." }
+        # The page is the printer's user default, in hundredths of an inch.
+        $page = Get-UserPage $spool $printer
+        $this.DefaultPageSettings.PaperSize = [pscustomobject]@{
+            Width = [int][Math]::Round($page.paperWidth / 2.54); Height = [int][Math]::Round($page.paperLength / 2.54)
+        }
+        $text = [Collections.Generic.List[string]]::new()
+        $pages = 0
+        do {
+            $e = [pscustomobject]@{ Graphics = [StandInGraphics]::new($text); PageSettings = $this.DefaultPageSettings; HasMorePages = $false }
+            foreach ($handler in $this.Handlers) { $handler.Invoke($this, $e) }
+            $pages++
+        } while ($e.HasMorePages)
+        Add-Job $spool $printer $this.DocumentName $pages ($text -join "`n")
+    }
+}
+
+$script:Gdi = @{
+    'System.Drawing.Printing.PrintDocument' = [StandInPrintDocument]; 'System.Drawing.Printing.StandardPrintController' = [StandInPrintController]
+    'System.Drawing.Printing.Margins' = [StandInMargins]; 'System.Drawing.GraphicsUnit' = [StandInGraphicsUnit]
+    'System.Drawing.Text.TextRenderingHint' = [StandInTextRenderingHint]; 'System.Drawing.Brushes' = [StandInInk]; 'System.Drawing.Pens' = [StandInInk]
+    'System.Drawing.Font' = [StandInFont]; 'System.Drawing.FontStyle' = [StandInFontStyle]
+    'System.Drawing.StringFormat' = [StandInStringFormat]; 'System.Drawing.StringAlignment' = [StandInStringAlignment]
+}
+foreach ($name in $script:Gdi.Keys) { [psobject].Assembly.GetType('System.Management.Automation.TypeAccelerators')::Add($name, $script:Gdi[$name]) }
 
 # ------------------------------------------------------------------------------- COM ports
 
