@@ -64,6 +64,9 @@ enum ServiceStartMode { Boot = 0; System = 1; Automatic = 2; Manual = 3; Disable
 # Printer conditions that keep the spooler from sending jobs to the device.
 $script:Halting = [PrinterStatus]'Paused, Error, PendingDeletion, PaperJam, PaperOut, PaperProblem, Offline, OutputBinFull, NotAvailable, NoToner, UserIntervention, OutOfMemory, DoorOpen, ServerUnknown'
 
+# PowerShell's type accelerators: a type name the scripts use, bound to one of the stand-in's classes.
+$script:TypeAccelerators = [psobject].Assembly.GetType('System.Management.Automation.TypeAccelerators')
+
 # ------------------------------------------------------------------------------------- helpers
 
 function Stop-StandIn([string]$Message) {
@@ -1006,7 +1009,7 @@ function Add-Type {
             }
             $class = $own
         }
-        [psobject].Assembly.GetType('System.Management.Automation.TypeAccelerators')::Add("$Namespace.$Name", $class)
+        $script:TypeAccelerators::Add("$Namespace.$Name", $class)
         return
     }
     $forward = @{} + $PSBoundParameters
@@ -1266,7 +1269,7 @@ $script:Gdi = @{
     'System.Drawing.Font' = [StandInFont]; 'System.Drawing.FontStyle' = [StandInFontStyle]
     'System.Drawing.StringFormat' = [StandInStringFormat]; 'System.Drawing.StringAlignment' = [StandInStringAlignment]
 }
-foreach ($name in $script:Gdi.Keys) { [psobject].Assembly.GetType('System.Management.Automation.TypeAccelerators')::Add($name, $script:Gdi[$name]) }
+foreach ($name in $script:Gdi.Keys) { $script:TypeAccelerators::Add($name, $script:Gdi[$name]) }
 
 # ------------------------------------------------------------------------------- COM ports
 
@@ -1319,7 +1322,7 @@ class StandInSerialPort {
     [void] Close() { $this.Port = $null }
 }
 
-[psobject].Assembly.GetType('System.Management.Automation.TypeAccelerators')::Add('System.IO.Ports.SerialPort', [StandInSerialPort])
+$script:TypeAccelerators::Add('System.IO.Ports.SerialPort', [StandInSerialPort])
 
 Export-ModuleMember -Alias pnputil -Function @(
     'Get-Printer', 'Add-Printer', 'Set-Printer', 'Rename-Printer', 'Remove-Printer', 'Get-PrinterDriver', 'Add-PrinterDriver',
