@@ -90,7 +90,9 @@ namespace SupportAgent.Core {
                     if (_endedByServer) break;
                     if (connected) attempt = 0; // phiên ngắn vẫn phải nối lại nhanh, không được rơi vào backoff cả phút
                 }
-                catch (OperationCanceledException) {
+                // An HttpClient timeout is an OperationCanceledException too; only the caller's
+                // cancel stops the loop, a timeout backs off and tries again.
+                catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) {
                     break;
                 }
                 catch (JoinRefusedException ex) {

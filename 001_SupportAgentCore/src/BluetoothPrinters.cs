@@ -293,8 +293,8 @@ public sealed class BluetoothChoices
     }
 
     /// <summary>
-    /// Adds an address to a list in the file, sorted and capped at 64. A corrupt or unreadable
-    /// file counts as none, and the save writes it back whole.
+    /// Adds an address to a list in the file, sorted and capped at 64. A corrupt file counts as
+    /// none, and the save writes it back whole; one that cannot be read is not written.
     /// </summary>
     private void Add(string list, string address)
     {
@@ -307,18 +307,23 @@ public sealed class BluetoothChoices
         try
         {
             // A corrupt file is replaced by an empty root, so its other lists and queues are lost
-            // on save.
+            // on save. One that cannot be read just now (locked, no rights) is left as it is.
             root = System.IO.File.Exists(_path) ? JObject.Parse(System.IO.File.ReadAllText(_path)) : new JObject();
+        }
+        catch (JsonException)
+        {
+            root = new JObject();
         }
         catch (Exception)
         {
-            root = new JObject();
+            return;
         }
         var array = root[list] as JArray ?? new JArray();
         // Adding to a set means repeating a mark does not duplicate the address.
         var existing = new HashSet<string>(array.Select(t => t.ToString()), StringComparer.Ordinal) { addr };
-        // Sorted before the cap, so the 64 kept are the lowest addresses in ordinal order.
-        root[list] = new JArray(existing.OrderBy(a => a, StringComparer.Ordinal).Take(64));
+        // The new address is always kept; past the cap of 64 the highest of the others go.
+        root[list] = new JArray(existing.OrderBy(a => a != addr).ThenBy(a => a, StringComparer.Ordinal).Take(64)
+            .OrderBy(a => a, StringComparer.Ordinal));
         try
         {
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_path));

@@ -1630,7 +1630,7 @@ namespace SupportAgent.Core
             {
                 start.Arguments = string.Join(" ", arguments);
             }
-            Process process = Process.Start(start);
+            using Process process = Process.Start(start);
             if (process == null)
             {
                 throw new CommandException("Không mở được bộ cài của hãng trên máy này.", "DRIVER_INSTALL_FAILED");

@@ -163,8 +163,7 @@ namespace SupportAgent.Core
             // Falls back to the raw type string, so the consent prompt never shows an empty label
             // for a non-empty type.
             string label;
-            // A null type throws here; HandleAsync computes the label before its own null check,
-            // so a null Command surfaces as an exception rather than a RESULT.
+            // A null type throws here; HandleAsync asks for the label only after its empty check.
             return Labels.TryGetValue(type, out label) ? label : type;
         }
     }

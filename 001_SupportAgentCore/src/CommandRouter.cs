@@ -36,9 +36,7 @@ namespace SupportAgent.Core
         /// </summary>
         public async Task HandleAsync(ServerFrame frame, Func<string, Task> send, CancellationToken sessionToken)
         {
-            // LabelFor runs before the empty check below; a null type throws inside LabelFor
-            // before that check is reached.
-            string type = frame.Command, label = CommandRegistry.LabelFor(type);
+            string type = frame.Command;
             int id = frame.CommandId;
             if (string.IsNullOrEmpty(type))
             {
@@ -47,6 +45,8 @@ namespace SupportAgent.Core
                 await send(AgentFrames.Result(id, false, "failed", null, "UNKNOWN_ERROR", "Máy chủ gửi một lệnh không có tên lệnh.")).ConfigureAwait(false);
                 return;
             }
+            // Only after the empty check: LabelFor throws on a null type.
+            string label = CommandRegistry.LabelFor(type);
             // Unknown types are refused before any STATUS or consent, so the customer is never
             // asked about them.
             if (!CommandRegistry.IsKnown(type))
@@ -63,14 +63,9 @@ namespace SupportAgent.Core
                 {
                     // A replayed COMMAND frame can reuse a predecessor's numeric id before that
                     // predecessor has reached its cleanup. The stale registration must not own the
-                    // replacement's cleanup.
-                    RunningCommand stale;
-                    // The stale source is disposed so a later Cancel on this id cannot reach the
-                    // predecessor.
-                    if (_running.TryGetValue(id, out stale) && stale != null)
-                    {
-                        try { stale.Source.Dispose(); } catch (ObjectDisposedException) { }
-                    }
+                    // replacement's cleanup. Its source is left to the predecessor, which still
+                    // uses it and disposes it itself; a later Cancel on this id finds only the
+                    // newest registration.
                     // The newest registration always wins; the finally block only removes its own
                     // entry.
                     _running[id] = running;

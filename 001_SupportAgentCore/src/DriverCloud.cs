@@ -238,10 +238,11 @@ namespace SupportAgent.Core
                 try
                 {
                     // A timeout surfaces as TaskCanceledException, so it is retried like a dropped
-                    // connection.
+                    // connection; the caller's own cancel stays a cancellation.
                     response = await http.PostAsync(root + path, content, cancellationToken).ConfigureAwait(false);
                 }
-                catch (Exception error) when (error is HttpRequestException || error is TaskCanceledException)
+                catch (Exception error) when ((error is HttpRequestException || error is TaskCanceledException)
+                    && !cancellationToken.IsCancellationRequested)
                 {
                     // Offline between jobs is a normal device state, not a driver-acquisition defect.
                     throw Retryable("Không kết nối được kho driver (kiểm tra mạng Internet).");

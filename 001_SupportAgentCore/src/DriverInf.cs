@@ -13,7 +13,7 @@ namespace SupportAgent.Core
         /// Directory names that mark an architecture section; matched whole-segment and
         /// case-insensitively.
         /// </summary>
-        private static readonly string[] For64Bit = { "x64", "amd64", "ntamd64", "x86_64", "ia64" };
+        private static readonly string[] For64Bit = { "x64", "amd64", "ntamd64", "x86_64" };
         private static readonly string[] For32Bit = { "win32", "x86", "i386", "ntx86" };
 
         public static string? Choose(IEnumerable<string> extractedPaths, string? preferredName, bool is64Bit)
@@ -50,7 +50,8 @@ namespace SupportAgent.Core
         }
 
         /// <summary>0 = matches this system, 1 = no architecture marker (often a shared .inf),
-        /// 2 = the other architecture. Walks path segments only (never substring-matches "x64-driver.inf").</summary>
+        /// 2 = the other architecture, or Itanium (ia64), which neither system installs. Walks path
+        /// segments only (never substring-matches "x64-driver.inf").</summary>
         private static int ArchitecturePenalty(string key, bool is64Bit)
         {
             var segments = key.Split('/');
@@ -58,6 +59,7 @@ namespace SupportAgent.Core
             // tested and the innermost marker wins.
             for (var i = segments.Length - 2; i >= 0; i--)
             {
+                if (string.Equals(segments[i], "ia64", StringComparison.OrdinalIgnoreCase)) return 2;
                 if (Contains(For64Bit, segments[i])) return is64Bit ? 0 : 2;
                 if (Contains(For32Bit, segments[i])) return is64Bit ? 2 : 0;
             }

@@ -99,11 +99,9 @@ namespace SupportAgent.Core
                         // Publishers.
                         using (var chain =new X509Chain())
                         {
-                            // Revocation is not consulted, and an expired signer or chain still
-                            // builds. Only the chain to a trusted root is required here.
-                            chain.ChainPolicy.RevocationMode =X509RevocationMode.NoCheck;
-                            chain.ChainPolicy.VerificationFlags=
-                                X509VerificationFlags.IgnoreNotTimeValid;
+                            // Revocation is checked online and the signer must be in date, so a
+                            // revoked or expired signer is left for Windows to ask about.
+                            chain.ChainPolicy.RevocationMode =X509RevocationMode.Online;
                             if (!chain.Build(cert))
                             {
                                 trust.Notes.Add(name +": chữ ký không hợp lệ, để Windows hỏi");

@@ -122,10 +122,9 @@ namespace SupportAgent.Core
         /// checkpoint. Passing null disarms (Hide).</summary>
         public void Watch(GuideRect? box)
         {
-            // Resetting press state here keeps a press that began under the old box from
-            // completing against the new one.
+            // Only the press's inside flag is reset: the button's state is kept, so a press that
+            // began under the old box is not seen again as a fresh press under the new one.
             _box = box;
-            _down = false;
             _downInside = false;
         }
 

@@ -49,6 +49,10 @@ namespace SupportAgent.Core
         /// </summary>
         public void Add(IEnumerable<string> addresses)
         {
+            // A file that is there but cannot be read just now (locked, no rights) is not written
+            // over: All() reads it as empty, and the save would drop every device it holds.
+            try { if (File.Exists(_path)) File.ReadAllBytes(_path); }
+            catch (Exception) { return; }
             var all =All();
             foreach (var raw in addresses)
             {

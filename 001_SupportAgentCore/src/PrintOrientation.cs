@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace SupportAgent.Core
@@ -76,7 +77,7 @@ namespace SupportAgent.Core
         public string Get(string queue)
         {
             JToken token;
-            if (!Load().TryGetValue(queue, StringComparison.OrdinalIgnoreCase, out token))
+            if (Load()?.TryGetValue(queue, StringComparison.OrdinalIgnoreCase, out token) != true)
             {
                 return null;
             }
@@ -92,6 +93,7 @@ namespace SupportAgent.Core
             string value = PrintOrientation.Parse(orientation)
                 ?? throw new ArgumentException("unknown orientation", nameof(orientation));
             JObject all = Load();
+            if (all == null) return;
             foreach (
                 string key in
                     all.Properties()
@@ -108,6 +110,7 @@ namespace SupportAgent.Core
         public void Forget(string queue)
         {
             JObject all = Load();
+            if (all == null) return;
             var keys =
                 all.Properties()
                     .Where(p => string.Equals(p.Name, queue, StringComparison.OrdinalIgnoreCase))
@@ -125,8 +128,9 @@ namespace SupportAgent.Core
         }
 
         /// <summary>
-        /// A missing or unreadable file counts as empty, so a bad file is replaced on the next
-        /// Save.
+        /// A missing or malformed file counts as empty, so a bad file is replaced on the next
+        /// Save. A file that cannot be read just now (locked, no rights) gives null, and is not
+        /// saved over, so the other queues' orientations in it are kept.
         /// </summary>
         private JObject Load()
         {
@@ -134,9 +138,13 @@ namespace SupportAgent.Core
             {
                 return File.Exists(_path) ? JObject.Parse(File.ReadAllText(_path)) : new JObject();
             }
-            catch (Exception)
+            catch (JsonException)
             {
                 return new JObject();
+            }
+            catch (Exception)
+            {
+                return null;
             }
         }
 

@@ -96,6 +96,46 @@ namespace SupportAgent.Tests
             }
         }
 
+        /// <summary>Holds each consent question open until the test answers it.</summary>
+        private sealed class HeldConsent : IConsentPrompt
+        {
+            public List<TaskCompletionSource<bool>> Asked { get; } = new List<TaskCompletionSource<bool>>();
+
+            public Task<bool> AskAsync(string command, string label, CancellationToken cancellationToken)
+            {
+                var answer = new TaskCompletionSource<bool>();
+                Asked.Add(answer);
+                return answer.Task;
+            }
+        }
+
+        [Fact]
+        public async Task Router_SendsOneResult_ForACommandWithoutName_AndForEachOfTwoThatShareAnId()
+        {
+            var results = new List<string>();
+            Func<string, Task> send = frame =>
+            {
+                JObject sent = JObject.Parse(frame);
+                if ((string)sent["type"] == "result") lock (results) results.Add(sent["commandId"] + ":" + sent["errorCode"]);
+                return Task.CompletedTask;
+            };
+            var consent = new HeldConsent();
+            var router = new CommandRouter(new AgentCommandExecutor(new PowerShellRunner(), Offline), consent);
+
+            await router.HandleAsync(ServerFrame.TryParse("{'type':'command','commandId':7}"), send, CancellationToken.None);
+
+            // The second frame reuses the id while the first still waits for the customer.
+            ServerFrame frame = ServerFrame.TryParse("{'type':'command','commandId':8,'command':'SET_DEFAULT_PRINTER','params':{'printerName':'XP-80C'}}");
+            Task first = router.HandleAsync(frame, send, CancellationToken.None);
+            Task second = router.HandleAsync(frame, send, CancellationToken.None);
+            consent.Asked[1].SetResult(false);
+            await second;
+            consent.Asked[0].SetResult(true);
+            await first;
+
+            Assert.Equal(new[] { "7:UNKNOWN_ERROR", "8:USER_DENIED", "8:" }, results);
+        }
+
         [Theory]
         [InlineData("PRINT_TEST_PAGE", "{}", "thiếu tham số printerName")]
         [InlineData("RENAME_PRINTER", "{'printerName':'XP-80C','newName':'  '}", "thiếu tham số newName")]

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SupportAgent.App;
@@ -54,6 +57,33 @@ namespace SupportAgent.Tests
 
             Assert.Null(exit);
             Assert.Empty(ask.Asked);
+        }
+
+        [Fact]
+        public async Task JoinThatTimesOut_IsTriedAgain()
+        {
+            // The server takes the connection and never answers, so the join times out.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var config = new SupportAgentConfig("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port, "123456", null, "id", null)
+            {
+                ConnectionTimeoutMs = 300,
+                ReconnectBackoffMs = new[] { 50 },
+            };
+            using (var connection = new AgentConnection(config))
+            using (var stop = new CancellationTokenSource())
+            {
+                Task running = connection.RunAsync(stop.Token);
+                using (await silent.AcceptTcpClientAsync())
+                {
+                    Task<TcpClient> again = silent.AcceptTcpClientAsync();
+                    Assert.Same(again, await Task.WhenAny(again, running, Task.Delay(10000)));
+                    again.Result.Dispose();
+                }
+                stop.Cancel();
+                await running;
+            }
+            silent.Stop();
         }
 
         private sealed class Ask : IStartupAsk

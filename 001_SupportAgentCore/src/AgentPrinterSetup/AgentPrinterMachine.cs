@@ -299,7 +299,7 @@ namespace SupportAgent.Core.AgentPrinterSetup
             }
             // UseShellExecute lets the installer request elevation through the shell; a null
             // process means nothing was started.
-            var process = System.Diagnostics.Process.Start(
+            using var process = System.Diagnostics.Process.Start(
                 new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = path,

@@ -1828,7 +1828,9 @@ namespace SupportAgent.Core.AgentPrinterSetup
                     Choices = options,
                     Selected = options.IndexOf(want),
                 }).ConfigureAwait(false);
-                if (ok.Index != 1) break;
+                // The last round ends on the orientation it applied, so the summary names one
+                // that is set.
+                if (ok.Index != 1 || round == options.Count) break;
                 // If Next returns null the same orientation is reapplied.
                 want = PrintOrientation.Next(want, options) ?? want;
             }
@@ -2031,6 +2033,8 @@ namespace SupportAgent.Core.AgentPrinterSetup
                             SetBusy(false);
                             reinstall = await ReinstallDriverAsync(printer).ConfigureAwait(false);
                             SetBusy(true);
+                            // Declined (null): nothing was done, so it is not ticked as done.
+                            if (reinstall == null) continue;
                             break;
                     }
                     done.Add("✓ " + fix.FixText);
