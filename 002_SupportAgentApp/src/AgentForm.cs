@@ -1453,7 +1453,6 @@ namespace SupportAgent.App
                     var who = RemoteCodeClient.WhoAsks(state);
                     _codeHint.Text = who + " đã nhập mã — đang kết nối.";
                     AppendLog(who + " đã nhập mã, đang kết nối.");
-                    _screenPreApproved = true;
                     string sessionCode;
                     try { sessionCode = await _codes.AnswerAsync(code, true, cancellationToken).ConfigureAwait(true); }
                     catch (RemoteCodeClient.RemoteCodeException error)
@@ -1478,6 +1477,9 @@ namespace SupportAgent.App
                     ApplyMode(CodeMode.Enter);
                     Relayout();
                     _code.Value = sessionCode;
+                    // Set only once the staff member is let in, so a refusal or a failed answer
+                    // leaves no approval behind for a later session.
+                    _screenPreApproved = true;
                     BeginSession(sessionCode, null);
                     return;
                 }
@@ -1565,7 +1567,14 @@ namespace SupportAgent.App
             if (!ReferenceEquals(_myCodeInfo, code)) return;
             _myCodeInfo = null;
             _codeWait?.Cancel();
-            await _codes.ReportAsync(code, CancellationToken.None).ConfigureAwait(true);
+            try { await _codes.ReportAsync(code, CancellationToken.None).ConfigureAwait(true); }
+            catch (RemoteCodeClient.RemoteCodeException error)
+            {
+                AppendLog("[lỗi] " + error.Message);
+                SetStatus(StatusKind.Failed, "Chưa báo được lừa đảo", error.Message);
+                SetMode(CodeMode.Choose);
+                return;
+            }
             AppendLog("Đã báo lừa đảo cho Support Hub AI; mã đã huỷ.");
             SetStatus(StatusKind.Done, "Đã báo cho Support Hub AI", "Cảm ơn bạn. Mã đã huỷ, không ai vào được máy này.");
             SetMode(CodeMode.Choose);
@@ -1683,10 +1692,11 @@ namespace SupportAgent.App
         {
             Post(() =>
             {
-                // Auto-scroll only when the view was already within three lines of the end; a user
-                // scrolled back up to read older lines keeps their place. The list is capped at
-                // 1000 lines, oldest dropped first.
-                var follow = _log.Items.Count == 0 || _log.TopIndex >= _log.Items.Count - 3;
+                // Auto-scroll only when the bottom of the view was already within three lines of
+                // the end, or the lines all fit; a user scrolled back up to read older lines keeps
+                // their place. The list is capped at 1000 lines, oldest dropped first.
+                var bottom = _log.IndexFromPoint(0, _log.ClientSize.Height - 1);
+                var follow = _log.Items.Count == 0 || bottom == ListBox.NoMatches || bottom >= _log.Items.Count - 3;
                 _log.Items.Add(new LogLine(DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture), line));
                 while (_log.Items.Count > 1000) _log.Items.RemoveAt(0);
                 if (follow) _log.TopIndex = Math.Max(0, _log.Items.Count - 1);

@@ -347,9 +347,10 @@ namespace SupportAgent.App
                         return Rectangle.Empty;
                     case "arrow":
                         if (points.Length < 2) return Rectangle.Empty;
+                        using (var cap = new AdjustableArrowCap(4, 4, true))
                         using (var arrow = new Pen(color, 5))
                         {
-                            arrow.CustomEndCap = new AdjustableArrowCap(4, 4, true);
+                            arrow.CustomEndCap = cap;
                             g.DrawLine(arrow, points[0], points[points.Length - 1]);
                         }
                         return Rectangle.Empty;

@@ -1,12 +1,16 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using SupportAgent.App;
+using SupportAgent.Core;
 using Xunit;
 
 namespace SupportAgent.Tests
@@ -169,6 +173,86 @@ namespace SupportAgent.Tests
                 await Assert.ThrowsAnyAsync<OperationCanceledException>(
                     () => client.CreateAsync("device-4", "PC-04", cancel.Token));
             }
+        }
+
+        // One reply for every call of the window: the code, its state and the answer to the staff.
+        private const string Reply = "{\"codeId\":\"rc_1\",\"secret\":\"s\",\"display\":\"123 456\",\"expiresAt\":\"2099-01-01T00:00:00Z\",\"status\":";
+
+        [Fact]
+        public async Task StaffRefused_LeavesNoScreenApprovalForTheNextSession()
+        {
+            using (var server = new OneReplyServer(200, Reply + "\"claimed\",\"sessionCode\":null}"))
+            {
+                AgentForm form = Window(server.BaseUrl);
+                try
+                {
+                    await Until(form, "Đã từ chối");
+                    UiThread.Run(() => Assert.False((bool)Field(form, "_screenPreApproved")));
+                }
+                finally { Close(form); }
+            }
+        }
+
+        [Fact]
+        public async Task ReportThatFails_IsShownAsAFailure()
+        {
+            var server = new OneReplyServer(200, Reply + "\"waiting\"}");
+            AgentForm form = Window(server.BaseUrl);
+            try
+            {
+                await Until(form, "Đang chờ nhân viên nhập mã");
+                Task report = null;
+                UiThread.Run(() => report = (Task)typeof(AgentForm).GetMethod("ReportMyCodeAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null));
+                // The server is gone when the customer confirms the report.
+                server.Dispose();
+                UiThread.Run(() =>
+                {
+                    var all = form.Controls.Cast<Control>().ToList();
+                    for (var i = 0; i < all.Count; i++) all.AddRange(all[i].Controls.Cast<Control>());
+                    Control confirm = all.OfType<RoundButton>().First(b => b.AccessibleName == "Báo lừa đảo, huỷ mã");
+                    typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(confirm, new object[] { EventArgs.Empty });
+                });
+                await report;
+                await Until(form, "Chưa báo được lừa đảo");
+            }
+            finally
+            {
+                Close(form);
+                server.Dispose();
+            }
+        }
+
+        private static AgentForm Window(string api)
+        {
+            AgentForm form = null;
+            UiThread.Run(() => { form = new AgentForm(new SupportAgentConfig(api, null, null, "device-5", null), new PowerShellRunner()); form.Show(); });
+            return form;
+        }
+
+        private static object Field(AgentForm form, string name)
+            => typeof(AgentForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+
+        /// <summary>Waits up to 10 seconds for the window's status title.</summary>
+        private static async Task Until(AgentForm form, string title)
+        {
+            string shown = null;
+            for (var i = 0; i < 100 && shown != title; i++)
+            {
+                await Task.Delay(100);
+                UiThread.Run(() => shown = ((Label)Field(form, "_statusTitle")).Text);
+            }
+            Assert.Equal(title, shown);
+        }
+
+        private static void Close(AgentForm form)
+        {
+            UiThread.Run(() =>
+            {
+                form.Close();
+                form.Dispose();
+                // The window fits itself to the screen; the other tests' controls are made at full size.
+                UiScale.Fit(1, 1, 96f);
+            });
         }
 
         /// <summary>Answers every request with one status and body; 0 closes the port first (nothing

@@ -206,7 +206,8 @@ internal sealed class PaperGuideArt : AnimatedControl
             StartCap = LineCap.Round,
             EndCap = LineCap.ArrowAnchor,
         };
-        arrow.CustomEndCap = new AdjustableArrowCap(4, 4);
+        using var cap = new AdjustableArrowCap(4, 4);
+        arrow.CustomEndCap = cap;
         switch (PhaseName)
         {
             case "open" when move < 1:

@@ -9,9 +9,9 @@ namespace SupportAgent.App.PrinterSetup
 {
     /// <summary>Opens the printer-setup screen against FAKE printers, so it can be looked at and passed without
     /// installing drivers or running real print jobs. Used by:
-    ///   --preview-printer[=usb|offline|failing]
+    ///   --preview-printer[=usb|dual|mixed|weak|none]
     ///     The full flow, end to end, over a simulated machine; the outcome is written to the console.
-    ///   --preview-printer --consent[=usb|offline]
+    ///   --preview-printer[=usb|dual|mixed|weak|none] --consent
     ///     The consent flow, handed to the main window's preview with the chosen scenario.</summary>
     internal static class PrinterSetupPreview
     {
