@@ -78,7 +78,7 @@ namespace SupportAgent.Tests
                 {
                     Task<TcpClient> again = silent.AcceptTcpClientAsync();
                     Assert.Same(again, await Task.WhenAny(again, running, Task.Delay(10000)));
-                    again.Result.Dispose();
+                    (await again).Dispose();
                 }
                 stop.Cancel();
                 await running;
