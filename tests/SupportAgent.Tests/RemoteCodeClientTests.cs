@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -201,18 +202,19 @@ namespace SupportAgent.Tests
             try
             {
                 await Until(form, "Đang chờ nhân viên nhập mã");
-                Task report = null;
-                UiThread.Run(() => report = (Task)typeof(AgentForm).GetMethod("ReportMyCodeAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null));
+                UiThread.Run(() =>
+                {
+                    LinkLabel report = All(form).OfType<LinkLabel>().First(l => l.Text == "Báo lừa đảo");
+                    typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(report, new object[] { new LinkLabelLinkClickedEventArgs(report.Links[0]) });
+                });
                 // The server is gone when the customer confirms the report.
                 server.Dispose();
                 UiThread.Run(() =>
                 {
-                    var all = form.Controls.Cast<Control>().ToList();
-                    for (var i = 0; i < all.Count; i++) all.AddRange(all[i].Controls.Cast<Control>());
-                    Control confirm = all.OfType<RoundButton>().First(b => b.AccessibleName == "Báo lừa đảo, huỷ mã");
+                    Control confirm = All(form).OfType<RoundButton>().First(b => b.AccessibleName == "Báo lừa đảo, huỷ mã");
                     typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(confirm, new object[] { EventArgs.Empty });
                 });
-                await report;
                 await Until(form, "Chưa báo được lừa đảo");
             }
             finally
@@ -232,16 +234,18 @@ namespace SupportAgent.Tests
         private static object Field(AgentForm form, string name)
             => typeof(AgentForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 
-        /// <summary>Waits up to 10 seconds for the window's status title.</summary>
+        private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        /// <summary>Waits up to 10 seconds for a label of the window to read the title.</summary>
         private static async Task Until(AgentForm form, string title)
         {
-            string shown = null;
-            for (var i = 0; i < 100 && shown != title; i++)
+            var shown = false;
+            for (var i = 0; i < 100 && !shown; i++)
             {
                 await Task.Delay(100);
-                UiThread.Run(() => shown = ((Label)Field(form, "_statusTitle")).Text);
+                UiThread.Run(() => shown = All(form).OfType<Label>().Any(l => l.Text == title));
             }
-            Assert.Equal(title, shown);
+            Assert.True(shown, title);
         }
 
         private static void Close(AgentForm form)
