@@ -112,7 +112,6 @@ namespace SupportAgent.Tests
             public void On(Control target) => InvokeOnClick(target, EventArgs.Empty);
         }
 
-        private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
         private static Form Shown(EdgeDock dock, string status)
         {
@@ -134,7 +133,7 @@ namespace SupportAgent.Tests
                 try
                 {
                     dock.SetStatus("Chỉ xem màn hình hay điều khiển khi bạn cho phép.");
-                    var controls = All(window).ToList();
+                    var controls = UiThread.All(window).ToList();
                     var view = controls.OfType<ChatView>().Single();
                     var click = new Clicker();
 
@@ -177,7 +176,7 @@ namespace SupportAgent.Tests
                 var window = Shown(dock, "Đang được hỗ trợ");
                 try
                 {
-                    var controls = All(window).ToList();
+                    var controls = UiThread.All(window).ToList();
                     var input = controls.OfType<TextBox>().Single();
                     input.Text = "Dạ";
                     new Clicker().On(controls.Single(c => c.Text == "Gửi"));

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -63,7 +62,7 @@ namespace SupportAgent.Tests
                         if (asked != null)
                         {
                             Assert.True(answers.TryGetValue(asked.Ask.Title, out int pick), "unexpected question: " + asked.Ask.Title + " · " + asked.Ask.Message);
-                            Click(Layer(form), asked.Ask.Options[pick]);
+                            UiThread.Click(Layer(form), asked.Ask.Options[pick]);
                         }
                         // Once the install is done the cards offer "Xong", which ends the run.
                         AgentScreenState page = form.Controls.OfType<PrinterSetupView>().SingleOrDefault()?.State;
@@ -186,21 +185,11 @@ namespace SupportAgent.Tests
             return value;
         }
 
-        /// <summary>Presses an option of the question on the window's ask layer, as a click does.</summary>
-        private static void Click(Control layer, string option)
-        {
-            var all = new List<Control>();
-            void Walk(Control c) { all.Add(c); foreach (Control child in c.Controls) Walk(child); }
-            Walk(layer);
-            Control button = all.OfType<RoundButton>().First(b => b.AccessibleName == option);
-            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(button, new object[] { EventArgs.Empty });
-        }
-
         private static Task Answer(AgentForm form, string title, string option)
             => Until(() => Ui(() =>
             {
                 if (Layer(form).Queue.Current?.Ask.Title != title) return false;
-                Click(Layer(form), option);
+                UiThread.Click(Layer(form), option);
                 return true;
             }), 20);
 

@@ -204,17 +204,13 @@ namespace SupportAgent.Tests
                 await Until(form, "Đang chờ nhân viên nhập mã");
                 UiThread.Run(() =>
                 {
-                    LinkLabel report = All(form).OfType<LinkLabel>().First(l => l.Text == "Báo lừa đảo");
+                    LinkLabel report = UiThread.All(form).OfType<LinkLabel>().First(l => l.Text == "Báo lừa đảo");
                     typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
                         .Invoke(report, new object[] { new LinkLabelLinkClickedEventArgs(report.Links[0]) });
                 });
                 // The server is gone when the customer confirms the report.
                 server.Dispose();
-                UiThread.Run(() =>
-                {
-                    Control confirm = All(form).OfType<RoundButton>().First(b => b.AccessibleName == "Báo lừa đảo, huỷ mã");
-                    typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(confirm, new object[] { EventArgs.Empty });
-                });
+                UiThread.Run(() => UiThread.Click(form, "Báo lừa đảo, huỷ mã"));
                 await Until(form, "Chưa báo được lừa đảo");
             }
             finally
@@ -234,7 +230,6 @@ namespace SupportAgent.Tests
         private static object Field(AgentForm form, string name)
             => typeof(AgentForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 
-        private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
         /// <summary>Waits up to 10 seconds for a label of the window to read the title.</summary>
         private static async Task Until(AgentForm form, string title)
@@ -243,7 +238,7 @@ namespace SupportAgent.Tests
             for (var i = 0; i < 100 && !shown; i++)
             {
                 await Task.Delay(100);
-                UiThread.Run(() => shown = All(form).OfType<Label>().Any(l => l.Text == title));
+                UiThread.Run(() => shown = UiThread.All(form).OfType<Label>().Any(l => l.Text == title));
             }
             Assert.True(shown, title);
         }

@@ -104,8 +104,6 @@ namespace SupportAgent.Tests
             }
         }
 
-        private static IEnumerable<Control> All(Control root)
-            => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
         private static IEnumerable<Form> Open(string type)
             => Application.OpenForms.Cast<Form>().ToList().Where(f => f.GetType().Name == type);
@@ -115,7 +113,7 @@ namespace SupportAgent.Tests
         private static Control Find(string text, string type, Form window = null)
         {
             Control found = null;
-            Until(() => (found = (window != null ? new[] { window } : Open(type)).SelectMany(f => All(f).Where(c => c.Visible || !f.Visible))
+            Until(() => (found = (window != null ? new[] { window } : Open(type)).SelectMany(f => UiThread.All(f).Where(c => c.Visible || !f.Visible))
                 .FirstOrDefault(c => c.Text == text)) != null, text);
             return found;
         }
@@ -326,7 +324,7 @@ namespace SupportAgent.Tests
                 Find(AgentAsks.Allow, null, window);
                 _screen.StopAll("session_ended");
                 Assert.Equal("session_ended", (string)Next("screenState", "stopped")["reason"]);
-                Until(() => !All(window).Any(c => c.Text == AgentAsks.Allow), "the question to go");
+                Until(() => !UiThread.All(window).Any(c => c.Text == AgentAsks.Allow), "the question to go");
                 Assert.Equal(2, Texts.Count(t => (string)t["state"] == "granted"));
             }
             finally

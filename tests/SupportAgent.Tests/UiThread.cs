@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
+using SupportAgent.App;
 using Xunit;
 
 namespace SupportAgent.Tests
@@ -49,6 +53,16 @@ namespace SupportAgent.Tests
                 Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "the UI thread did not finish");
             }
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
+        /// <summary>Every control under root, at any depth.</summary>
+        public static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        /// <summary>Presses the button of that option under root, as a click does.</summary>
+        public static void Click(Control root, string option)
+        {
+            Control button = All(root).OfType<RoundButton>().First(b => b.AccessibleName == option);
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(button, new object[] { EventArgs.Empty });
         }
     }
 }
