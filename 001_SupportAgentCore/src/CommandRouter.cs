@@ -62,12 +62,10 @@ namespace SupportAgent.Core
                 lock (_sync)
                 {
                     // A replayed COMMAND frame can reuse a predecessor's numeric id before that
-                    // predecessor has reached its cleanup. The stale registration must not own the
-                    // replacement's cleanup. Its source is left to the predecessor, which still
-                    // uses it and disposes it itself; a later Cancel on this id finds only the
-                    // newest registration.
-                    // The newest registration always wins; the finally block only removes its own
-                    // entry.
+                    // predecessor has reached its cleanup. The newest registration always wins, so a
+                    // later Cancel on this id finds only it, and the finally block only removes its
+                    // own entry. The predecessor's source stays its own: it still uses it and
+                    // disposes it itself.
                     _running[id] = running;
                 }
 
