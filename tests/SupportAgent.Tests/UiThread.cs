@@ -21,6 +21,7 @@ namespace SupportAgent.Tests
             var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
+                Application.AddMessageFilter(new DisposedPaints());
                 marshal = new Control();
                 marshal.CreateControl();
                 ready.Set();
@@ -38,6 +39,29 @@ namespace SupportAgent.Tests
             ready.Wait();
             return marshal;
         });
+
+        /// <summary>Mono's X11 driver now and then keeps a paint pending for a control already disposed: its
+        /// WM_PAINT then throws before the paint is taken off the queue, and comes back on every turn of
+        /// the loop, so nothing posted to that thread runs again. This filter ends such a paint the way
+        /// a control's own paint does, through Mono's driver, and drops it.</summary>
+        private sealed class DisposedPaints : IMessageFilter
+        {
+            private static readonly Type Driver = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI");
+            private static readonly MethodInfo Start = Driver?.GetMethod("PaintEventStart", BindingFlags.NonPublic | BindingFlags.Static);
+            private static readonly MethodInfo End = Driver?.GetMethod("PaintEventEnd", BindingFlags.NonPublic | BindingFlags.Static);
+
+            public bool PreFilterMessage(ref Message m)
+            {
+                const int WM_PAINT = 0x000F;
+                if (m.Msg != WM_PAINT || Start == null || End == null) return false;
+                Control control = Control.FromHandle(m.HWnd);
+                if (control == null || !control.IsDisposed) return false;
+                object[] args = { m, m.HWnd, true };
+                object paint = Start.Invoke(null, args);
+                End.Invoke(null, new[] { args[0], m.HWnd, true, paint });
+                return true;
+            }
+        }
 
         public static void Run(Action body)
         {
