@@ -82,11 +82,11 @@ namespace SupportAgent.Tests
             return found;
         }
 
-        // The tiles of the first whole picture after these frames.
-        private List<JObject> Keyframe(int after)
+        // The tiles of the first whole picture after these frames (of this width).
+        private List<JObject> Keyframe(int after, int width = 0)
         {
             List<JObject> tiles = null;
-            Until(() => (tiles = Frames.Skip(after).Where(f => f["w"] != null).GroupBy(f => (int)f["frame"])
+            Until(() => (tiles = Frames.Skip(after).Where(f => f["w"] != null && (width == 0 || (int)f["width"] == width)).GroupBy(f => (int)f["frame"])
                 .Select(g => g.ToList()).FirstOrDefault(g => g.Count == TileGrid.Cols * TileGrid.Rows)) != null, "a whole picture");
             return tiles;
         }
@@ -230,7 +230,8 @@ namespace SupportAgent.Tests
             Send("{type:'screenQuality',quality:0.4,maxWidth:640}");
             int width = (int)Next("screenState", "sharing")["width"];
             Assert.Equal(Math.Min(640, Screen.AllScreens[0].Bounds.Width), width);
-            Assert.All(Keyframe(sent), f => Assert.Equal(width, (int)f["width"]));
+            // A picture at the old width may still be on its way, as the overlay's frame first shows.
+            Keyframe(sent, width);
 
             // A monitor the machine does not have is its last one.
             sent = Frames.Count;
