@@ -212,6 +212,9 @@ namespace SupportAgent.Tests
             Send("{type:'screenAnnotate',kind:'label',points:[[0.6,0.6]],text:'Bấm vào đây',color:'#16a34a',ttl:1}");
             var marks = new[] { (0.8, 0.3, "#d97706"), (0.2, 0.3, "#2563eb"), (0.6, 0.6, "#16a34a") };
             Until(() => marks.All(m => Pixel(frame, m.Item1, m.Item2) == ColorTranslator.FromHtml(m.Item3).ToArgb()), "the marks");
+            // Under Mono, on a loaded machine, looking at the frame without a pause keeps its thread too
+            // busy for the expiry timer: the marks' second passes before the next look.
+            Thread.Sleep(1500);
             Until(() => marks.All(m => Pixel(frame, m.Item1, m.Item2) == key), "the marks to expire");
 
             // No ttl: it stays until the staff clears the screen.
