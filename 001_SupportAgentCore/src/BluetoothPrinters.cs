@@ -114,9 +114,9 @@ public static class BluetoothPrinters
     /// </summary>
     public static string ComPortFor(string address, IEnumerable<(string Name, string InstanceId)> ports)
     {
-        var address_ = CompactAddress(address);
+        var compact = CompactAddress(address);
         // Any input that is not a full 12-digit address has no port.
-        if (address_.Length != 12)
+        if (compact.Length != 12)
         {
             return null;
         }
@@ -125,7 +125,7 @@ public static class BluetoothPrinters
             var link = LinkOf(port.Name, port.InstanceId);
             // The first matching port wins. Any later ports with the same address are not looked
             // at.
-            if (link is { } found && found.Address == address_)
+            if (link is { } found && found.Address == compact)
             {
                 return found.Port;
             }

@@ -462,9 +462,9 @@ namespace SupportAgent.Core
                 {
                     // The script returns the number of margin parameters it set, 0 to 2. Any
                     // non-integer value is read as 0.
-                    int applied2 = ticket["margins"] is JValue mg && mg.Type == JTokenType.Integer ? ticket["margins"].Value<int>() : 0;
-                    marginsApplied = applied2;
-                    if (applied2 > 0)
+                    int marginsSet = ticket["margins"] is JValue mg && mg.Type == JTokenType.Integer ? ticket["margins"].Value<int>() : 0;
+                    marginsApplied = marginsSet;
+                    if (marginsSet > 0)
                     {
                         mediaNote += " Lề trên/dưới " + marginInches.Value.ToString("0.0#", CultureInfo.InvariantCulture) + " inch.";
                     }
@@ -950,14 +950,14 @@ namespace SupportAgent.Core
                 "$chrome = AppPath 'chrome.exe' @(([IO.Path]::Combine([string]$env:ProgramFiles, 'Google\\Chrome\\Application\\chrome.exe')), ([IO.Path]::Combine([string]${env:ProgramFiles(x86)}, 'Google\\Chrome\\Application\\chrome.exe')), ([IO.Path]::Combine([string]$env:LOCALAPPDATA, 'Google\\Chrome\\Application\\chrome.exe')));",
                 "$edge = AppPath 'msedge.exe' @(([IO.Path]::Combine([string]${env:ProgramFiles(x86)}, 'Microsoft\\Edge\\Application\\msedge.exe')), ([IO.Path]::Combine([string]$env:ProgramFiles, 'Microsoft\\Edge\\Application\\msedge.exe')));",
                 "[pscustomobject]@{ found = $has; progId = $prog; chrome = $chrome; edge = $edge } | ConvertTo-Json -Compress");
-            JObject found = await RunSettingAsync(probe, "CREATE_PRINT_SHORTCUT", printerName, null).ConfigureAwait(false);
-            if (!(found["found"]?.Value<bool>() ?? false))
+            JObject probeResult = await RunSettingAsync(probe, "CREATE_PRINT_SHORTCUT", printerName, null).ConfigureAwait(false);
+            if (!(probeResult["found"]?.Value<bool>() ?? false))
             {
                 throw PrinterMissing(printerName);
             }
-            string progId = found["progId"]?.Value<string>() ?? "";
-            string chrome = found["chrome"]?.Value<string>();
-            string edge = found["edge"]?.Value<string>();
+            string progId = probeResult["progId"]?.Value<string>() ?? "";
+            string chrome = probeResult["chrome"]?.Value<string>();
+            string edge = probeResult["edge"]?.Value<string>();
 
             string browser;
             string exe;

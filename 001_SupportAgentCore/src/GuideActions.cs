@@ -162,11 +162,11 @@ namespace SupportAgent.Core
             if (!buttonDown && _down)
             {
                 _down = false;
-                var held = _downInside;
+                var pressedInside = _downInside;
                 _downInside = false;
                 // Both the press and the release must be inside the padded box; pressing outside
                 // and dragging in does not count.
-                if (!held || !Inside(box.Value, x, y)) return false;
+                if (!pressedInside || !Inside(box.Value, x, y)) return false;
                 if (Math.Abs(x - _downX) > MaxMovePixels || Math.Abs(y - _downY) > MaxMovePixels)
                     return false;
                 // Inclusive limits: exactly 1500 ms of hold, or exactly 12 px of movement, is

@@ -70,7 +70,7 @@ namespace SupportAgent.Core
                 }
             }
 
-            string inf =null, classGuid =null, provider =null;
+            string className =null, classGuid =null, provider =null;
             // Tokens in Version values are resolved against Strings, so the Strings section has to
             // be collected first.
             if (sections.TryGetValue("version", out var version))
@@ -80,16 +80,16 @@ namespace SupportAgent.Core
                     var pair =SplitPair(line);
                     if (pair ==null) continue;
                     var value =Resolve(Unquote(pair.Value.Value), strings);
-                    if (pair.Value.Key.Equals("class", StringComparison.OrdinalIgnoreCase)) inf=value;
+                    if (pair.Value.Key.Equals("class", StringComparison.OrdinalIgnoreCase)) className=value;
                     else if (pair.Value.Key.Equals("classguid", StringComparison.OrdinalIgnoreCase)) classGuid=value;
                     else if (pair.Value.Key.Equals("provider", StringComparison.OrdinalIgnoreCase)) provider=value;
                 }
             }
 
             InfKind kind;
-            if (string.Equals(inf, "printer", StringComparison.OrdinalIgnoreCase) ||
+            if (string.Equals(className, "printer", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(classGuid, PrinterClassGuid, StringComparison.OrdinalIgnoreCase)) kind =InfKind.Printer;
-            else if (string.Equals(inf, "ports", StringComparison.OrdinalIgnoreCase) ||
+            else if (string.Equals(className, "ports", StringComparison.OrdinalIgnoreCase) ||
                      string.Equals(classGuid, PortsClassGuid, StringComparison.OrdinalIgnoreCase)) kind =InfKind.Ports;
             else return models;
 
@@ -112,8 +112,8 @@ namespace SupportAgent.Core
                         var device =SplitPair(entry);
                         if (device ==null) continue;
                         // Lines whose name is a bare GUID are skipped.
-                        var device_name =Resolve(Unquote(device.Value.Key), strings).Trim();
-                        if (device_name.Length ==0 || GuidName.IsMatch(device_name)) continue;
+                        var deviceName =Resolve(Unquote(device.Value.Key), strings).Trim();
+                        if (deviceName.Length ==0 || GuidName.IsMatch(deviceName)) continue;
                         // The first field after '=' is the install section, so only the remaining
                         // fields are hardware ids.
                         var ids =device.Value.Value.Split(',').Skip(1)
@@ -122,8 +122,8 @@ namespace SupportAgent.Core
                             .ToList();
                         // The same name with the same ids, reached through several decorated
                         // sections, is added only once.
-                        if (!seen.Add(device_name +"|" +string.Join(",", ids))) continue;
-                        models.Add(new InfModel(infPath, kind, device_name,
+                        if (!seen.Add(deviceName +"|" +string.Join(",", ids))) continue;
+                        models.Add(new InfModel(infPath, kind, deviceName,
                             provider ??manufacturerName, ids, source));
                     }
                 }

@@ -36,7 +36,7 @@ namespace SupportAgent.Core
             "192.168.192.",
         };
 
-        static readonly Func<string, byte> _b = byte.Parse;
+        static readonly Func<string, byte> _parseByte = byte.Parse;
         static readonly Func<string, string> _normalize = NetworkAddress.Normalize;
         static readonly Func<string, int> _parseInt = int.Parse;
         static readonly Func<string, string> _subnetOf = SubnetOf;
@@ -45,13 +45,13 @@ namespace SupportAgent.Core
         {
             // Normalization must yield four dotted decimal octets; byte.Parse throws on any octet
             // above 255.
-            var four = NetworkAddress.Normalize(address)?.Split('.').Select(_b).ToArray()
+            var octets = NetworkAddress.Normalize(address)?.Split('.').Select(_parseByte).ToArray()
                        ?? throw new ArgumentException("not an IPv4 address", nameof(address));
             var cmd = new List<byte> { 0x1F, 0x1B, 0x1F, 0x91, 0x00, 0x49 };
             cmd.Add(0x50);
             // The four address octets follow the fixed prefix in address order, making a ten-byte
             // command.
-            cmd.AddRange(four);
+            cmd.AddRange(octets);
             return cmd.ToArray();
         }
 

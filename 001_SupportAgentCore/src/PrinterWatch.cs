@@ -151,9 +151,9 @@ namespace SupportAgent.Core
             int waiting = queues.Sum(q => q.Jobs);
             // Any finding that would be reported, using the same waiting rule as Notices, means
             // the printer needs fixing before its online state is looked at.
-            bool patched = PrinterDoctor.Diagnose(printer, facts)
+            bool needsFix = PrinterDoctor.Diagnose(printer, facts)
                 .Any(f => !OnlyWhenWaiting.Contains(f.Code) || waiting != 0);
-            if (patched)
+            if (needsFix)
             {
                 return PrinterState.NeedsFix;
             }
@@ -177,7 +177,7 @@ namespace SupportAgent.Core
             {
                 bool answered;
                 // No reachability result yet for the target gives Unknown rather than Off.
-                if (!facts.Reachable.TryGetValue(PrinterDoctor.Key(netTarget.Value.Item1, netTarget.Value.Item2), out answered))
+                if (!facts.Reachable.TryGetValue(PrinterDoctor.Key(netTarget.Value.Host, netTarget.Value.Port), out answered))
                 {
                     return PrinterState.Unknown;
                 }

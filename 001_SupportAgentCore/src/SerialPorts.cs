@@ -91,7 +91,7 @@ namespace SupportAgent.Core
                 var bridge = instanceId == null ? null : VendorId.Match(instanceId);
                 string chip;
                 // An unrecognised vendor id leaves Chip null instead of failing the row.
-                var chipId = bridge != null && bridge.Success && Chips.TryGetValue(bridge.Groups[1].Value, out chip) ? chip : null;
+                var chipName = bridge != null && bridge.Success && Chips.TryGetValue(bridge.Groups[1].Value, out chip) ? chip : null;
 
                 // A Ports-class row reported in Error is treated as needing its driver, not as a
                 // usable port.
@@ -102,7 +102,7 @@ namespace SupportAgent.Core
                 var key = printPort ? com.Groups[1].Value : instanceId ?? name;
                 if (!seen.Add(key)) continue;
                 // COM numbers are upper-cased so "com3" and "COM3" read the same downstream.
-                found.Add(new SerialDevice(name, instanceId, printPort ? com.Groups[1].Value.ToUpperInvariant() : null, chipId, !printPort, isUsb));
+                found.Add(new SerialDevice(name, instanceId, printPort ? com.Groups[1].Value.ToUpperInvariant() : null, chipName, !printPort, isUsb));
             }
             return found;
         }

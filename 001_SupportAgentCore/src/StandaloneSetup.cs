@@ -252,11 +252,11 @@ namespace SupportAgent.Core
                     m["score"]?.Type == JTokenType.Float || m["score"]?.Type == JTokenType.Integer ? (double)m["score"] : 0d,
                     Flag(m, "generic")))
                 .FirstOrDefault();
-            var cloud = inputs.Cloud.TryGetValue(name, out var match);
-            if (installed != null && !installed.Generic && installed.Score >= SureScore && !(cloud && match.Certain))
+            var hasCloudMatch = inputs.Cloud.TryGetValue(name, out var match);
+            if (installed != null && !installed.Generic && installed.Score >= SureScore && !(hasCloudMatch && match.Certain))
                 return Make(name, installed, "store", null, true);
 
-            if (cloud)
+            if (hasCloudMatch)
             {
                 // A name that says nothing would become the queue name; the catalogue's answer
                 // names the printer instead.

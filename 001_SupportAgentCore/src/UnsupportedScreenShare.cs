@@ -19,12 +19,12 @@ namespace SupportAgent.Core
                     channel.SendTextAsync(ControlFrames.State("unsupported"));
                     break;
                 case "screenElements":
-                    var unsupportedId = ScreenElements.RequestIdOf(frame.Raw);
+                    var requestId = ScreenElements.RequestIdOf(frame.Raw);
                     // Without a request id there is nothing to correlate an error with, so no
                     // reply is sent.
-                    if (unsupportedId != null)
+                    if (requestId != null)
                         channel.SendTextAsync(ScreenElements.Error(
-                            unsupportedId, "not_sharing"));
+                            requestId, "not_sharing"));
                     break;
             }
         }

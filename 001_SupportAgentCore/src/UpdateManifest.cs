@@ -135,24 +135,24 @@ namespace SupportAgent.Core
 
         public static bool SameTrustedHost(string downloadUrl, string manifestUri)
         {
-            Uri first;
-            Uri second;
-            if (!Uri.TryCreate(downloadUrl, UriKind.Absolute, out first) || first == null)
+            Uri download;
+            Uri manifest;
+            if (!Uri.TryCreate(downloadUrl, UriKind.Absolute, out download) || download == null)
             {
                 return false;
             }
 
-            if (!Uri.TryCreate(manifestUri, UriKind.Absolute, out second) || second == null)
+            if (!Uri.TryCreate(manifestUri, UriKind.Absolute, out manifest) || manifest == null)
             {
                 return false;
             }
 
-            if (first.Scheme != Uri.UriSchemeHttps || second.Scheme != Uri.UriSchemeHttps)
+            if (download.Scheme != Uri.UriSchemeHttps || manifest.Scheme != Uri.UriSchemeHttps)
             {
                 return false;
             }
 
-            return string.Equals(first.Host, second.Host, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(download.Host, manifest.Host, StringComparison.OrdinalIgnoreCase);
         }
 
         private static UpdateDecision None(string reason)

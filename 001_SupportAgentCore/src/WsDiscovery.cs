@@ -242,9 +242,8 @@ namespace SupportAgent.Core
                         {
                             if (response.IsSuccessStatusCode)
                             {
-                                string docs = pair.Key;
-                                string bytes = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                                entry = ParseMetadata(docs, bytes);
+                                string xml = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                                entry = ParseMetadata(pair.Key, xml);
                             }
                         }
                     }

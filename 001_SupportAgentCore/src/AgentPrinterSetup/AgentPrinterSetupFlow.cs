@@ -1458,12 +1458,12 @@ namespace SupportAgent.Core.AgentPrinterSetup
         private async Task<PaperState?> ReadPaperAsync(string printer)
         {
             // Máy in mạng: hỏi thẳng máy in trước.
-            var lan = _plan.FirstOrDefault(p => p.Connection == "lan"
+            var address = _plan.FirstOrDefault(p => p.Connection == "lan"
                 && string.Equals(p.PrinterName, printer, StringComparison.OrdinalIgnoreCase))?.Address
                 ?? IpOfQueue(printer);
             // A network printer is asked directly first. If it does not answer (null), the
             // driver's queue status is used instead.
-            if (lan != null) { var ask = await _machine.ReadPaperStateAsync(lan).ConfigureAwait(false); if (ask != null) return ask; }
+            if (address != null) { var reported = await _machine.ReadPaperStateAsync(address).ConfigureAwait(false); if (reported != null) return reported; }
 
             // Máy trên cáp, hoặc máy mạng chưa trả lời — hỏi driver qua tình trạng hàng in.
             var status = await ReadQueueStatusAsync(printer).ConfigureAwait(false);
@@ -1698,7 +1698,7 @@ namespace SupportAgent.Core.AgentPrinterSetup
             // A skipped dialog (-1) or "Quay lại" does nothing.
             if (pick < 0 || order[pick] < 0) return;
 
-            var endAction = order[pick];
+            var actionCode = order[pick];
             // Set directly so later SetBusy calls without a title show this printer's name.
             _activityTitle = printer.Name;
             _progress = null;
@@ -1706,7 +1706,7 @@ namespace SupportAgent.Core.AgentPrinterSetup
 
             try
             {
-                switch (endAction)
+                switch (actionCode)
                 {
                     case 0: report = (await SetupPaperAsync(printer.MainQueue, printer.Driver).ConfigureAwait(false)).Detail; break;
                     case 1:
@@ -1714,10 +1714,10 @@ namespace SupportAgent.Core.AgentPrinterSetup
                         report = await PrintCheckAsync(printer.MainQueue, printer.Driver).ConfigureAwait(false);
                         if (printer.ReceiptQueue != null)
                         {
-                            var a = report;
+                            var mainReport = report;
                             // A dual pair prints a check on both queues and joins the two reports.
-                            var b = await PrintCheckAsync(printer.ReceiptQueue, printer.Driver).ConfigureAwait(false);
-                            report = a + " " + b;
+                            var receiptReport = await PrintCheckAsync(printer.ReceiptQueue, printer.Driver).ConfigureAwait(false);
+                            report = mainReport + " " + receiptReport;
                         }
                         break;
                     case 2: SetBusy(true); report = await FixPrinterAsync(printer).ConfigureAwait(false); break;
