@@ -146,7 +146,7 @@ namespace SupportAgent.Core {
                         throw new HttpRequestException($"Máy chủ đang bận hoặc khởi động lại (HTTP {httpStatus}).");
                     }
                     throw new JoinRefusedException(string.IsNullOrEmpty(error)
-                        ? $"Không thể tham gia phiên hỗ trợ (HTTP {(int)response.StatusCode})."
+                        ? $"Không thể tham gia phiên hỗ trợ (HTTP {httpStatus})."
                         : error);
                 }
             }

@@ -574,12 +574,12 @@ namespace SupportAgent.Core
                 ["printer"] = printerName,
                 ["paperSize"] = target.Token,
                 ["paperName"] = paperName,
-                ["media"] = media == null ? (JToken)JValue.CreateNull() : new JValue(media),
+                ["media"] = media == null ? JValue.CreateNull() : new JValue(media),
                 ["mediaApplied"] = mediaApplied,
                 ["reversedApplied"] = reversedApplied,
-                ["ticketError"] = ticketError == null ? (JToken)JValue.CreateNull() : new JValue(ticketError),
+                ["ticketError"] = ticketError == null ? JValue.CreateNull() : new JValue(ticketError),
                 ["marginsApplied"] = marginsApplied,
-                ["lengthAuto"] = lengthAuto == null ? (JToken)JValue.CreateNull() : new JValue((bool)lengthAuto),
+                ["lengthAuto"] = lengthAuto == null ? JValue.CreateNull() : new JValue((bool)lengthAuto),
                 ["note"] = "Đã đặt khổ " + paperName + " cho máy in '" + printerName + "'." + mediaNote,
             };
         }
@@ -2385,11 +2385,11 @@ namespace SupportAgent.Core
                 ["network"] = network,
                 ["candidates"] = candidates,
                 ["driverStoreSize"] = store.Count,
-                ["driverStore"] = new JArray((object)store.OfType<JObject>()
+                ["driverStore"] = new JArray(store.OfType<JObject>()
                     .Select(driver => StringField(driver, "Name"))
                     .Where(name => name != null)
                     .Take(200)),
-                ["usbPortsFree"] = new JArray((object)PrinterInventory.FreeUsbPorts(ports, existing["printers"])),
+                ["usbPortsFree"] = new JArray(PrinterInventory.FreeUsbPorts(ports, existing["printers"])),
                 ["usbPortsFreeDetail"] = PrinterInventory.FreeUsbPortDetails(ports, existing["printers"]),
             };
         }

@@ -144,7 +144,7 @@ namespace SupportAgent.Core
                 result.Add(new JObject
                 {
                     ["driver"] = candidate.Driver,
-                    ["manufacturer"] = candidate.Manufacturer == null ? (JToken)JValue.CreateNull() : new JValue(candidate.Manufacturer),
+                    ["manufacturer"] = candidate.Manufacturer == null ? JValue.CreateNull() : new JValue(candidate.Manufacturer),
                     ["score"] = candidate.Score,
                     ["generic"] = candidate.Generic,
                 });

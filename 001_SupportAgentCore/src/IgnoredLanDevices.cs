@@ -37,8 +37,7 @@ namespace SupportAgent.Core
                 if (!File.Exists(_path)) return new HashSet<string>();
                 return new HashSet<string>(JArray.Parse(File.ReadAllText(_path))
                     .Select(t =>NetworkAddress.Normalize(t.ToString()))
-                    .Where(a=>a !=null)
-                    .Select(a=>a));
+                    .Where(a=>a !=null));
             }
             catch (Exception) { return new HashSet<string>(); }
         }

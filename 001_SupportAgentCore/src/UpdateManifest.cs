@@ -86,7 +86,7 @@ namespace SupportAgent.Core
 
             var installed = Parse(currentVersion);
             var target = Parse(version);
-            if (installed == (Version)null || target == (Version)null)
+            if (installed == null || target == null)
             {
                 return None("Không so sánh được phiên bản.");
             }
@@ -96,7 +96,7 @@ namespace SupportAgent.Core
             if (minimum != null)
             {
                 var required = Parse(minimum);
-                if (required != (Version)null && Compare(installed, required) < 0)
+                if (required != null && Compare(installed, required) < 0)
                 {
                     return new UpdateDecision(
                         UpdateAction.Required,
@@ -163,7 +163,7 @@ namespace SupportAgent.Core
         private static string Text(JObject source, string name)
         {
             var token = source[name];
-            if ((object)token == null || token.Type != JTokenType.String)
+            if (token == null || token.Type != JTokenType.String)
             {
                 return null;
             }
@@ -175,7 +175,7 @@ namespace SupportAgent.Core
         private static long Number(JObject source, string name)
         {
             var token = source[name];
-            if ((object)token == null || token.Type != JTokenType.Integer)
+            if (token == null || token.Type != JTokenType.Integer)
             {
                 return 0;
             }

@@ -583,12 +583,9 @@ namespace SupportAgent.Core.AgentPrinterSetup
                     if (!_installRunning)
                     {
                         action = "Gỡ máy này";
-                        // Copies the loop variable into a local so each card's lambda is bound to
-                        // its own printer.
-                        var captured = p;
                         run = Act(async () =>
                         {
-                            await RemovePrinterAsync(captured).ConfigureAwait(false);
+                            await RemovePrinterAsync(p).ConfigureAwait(false);
                             await ScanAsync(quick: true).ConfigureAwait(false);
                         });
                     }
@@ -603,12 +600,11 @@ namespace SupportAgent.Core.AgentPrinterSetup
                 {
                     chip = "Cần sửa"; tone = AgentCardTone.Warn;
                     caption = healthNote;
-                    if (!_installRunning) { action = "Sửa ngay"; var captured = p; run = Act(() => FixAndRedrawAsync(captured)); }
+                    if (!_installRunning) { action = "Sửa ngay"; run = Act(() => FixAndRedrawAsync(p)); }
                 }
                 else { chip = "Đang chạy tốt"; tone = AgentCardTone.Ok; }
 
-                var captured2 = p;
-                list.Add(NewCard(kind, title, caption, chip, tone, action, run, Act(() => PrinterOptionsAsync(captured2))));
+                list.Add(NewCard(kind, title, caption, chip, tone, action, run, Act(() => PrinterOptionsAsync(p))));
             }
 
             return list;
@@ -2397,7 +2393,7 @@ namespace SupportAgent.Core.AgentPrinterSetup
             // Subnets of old fixed addresses come first, each paired with the old host to probe
             // directly. Other subnets to try are added after them, without a host and without
             // repeating a subnet.
-            var targets = oldHosts.Select(h => (PosNetSet.SubnetOf(h), (string)h)).ToList();
+            var targets = oldHosts.Select(h => (PosNetSet.SubnetOf(h), h)).ToList();
             targets.AddRange(PosNetSet.SubnetsToTry(own)
                 .Where(s => targets.All(t => t.Item1 != s)).Select(s => (s, (string)null)));
 
