@@ -12,7 +12,7 @@ using Newtonsoft.Json.Linq;
 namespace SupportAgent.Core
 {
     /// <summary>Cloud driver library: the HTTP calls and JSON shapes the driver service speaks for
-    /// the source-3/4 lookup.</summary>
+    /// the driver lookup.</summary>
     public static class DriverCloud
     {
         /// <summary>
@@ -202,7 +202,7 @@ namespace SupportAgent.Core
             }
         }
 
-        /// <summary>Obtain a delivery token for a source-3 package before its fetch.</summary>
+        /// <summary>Obtain a delivery token for a package of the driver library before its fetch.</summary>
         public static async Task<string> GrantAsync(string apiBaseUrl, int packageId, CancellationToken cancellationToken)
         {
             var response = await PostAsync(

@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 namespace SupportAgent.Core
 {
     /// <summary>
-    /// The guide bar state message (guide-bar-design §3.4): the helper has
+    /// The guide bar state message: the helper has
     /// no model, so the server tells it WHICH step to show, not what to say
     /// — and any malformed value is confined to presentation. An unreadable
     /// `state` is a protocol error (the caller warns and ignores); an
