@@ -117,7 +117,7 @@ namespace SupportAgent.Core {
                 return PromptReply.Typed(typed);
             }
             // Yes/no buttons are Có at 0, Không at 1, Skip at 2.
-            if (prompt.IsYesNo) return index == 1 ? PromptReply.Chose("no") : index == 0 ? PromptReply.Chose("yes") : PromptReply.None;
+            if (prompt.IsYesNo) return index == 1 ? PromptReply.Chose(CustomerPrompt.NoId) : index == 0 ? PromptReply.Chose(CustomerPrompt.YesId) : PromptReply.None;
             // An index equal to Options.Count is the Skip button and yields None.
             return index < prompt.Options.Count ? PromptReply.Chose(prompt.Options[index].Id) : PromptReply.None;
         }

@@ -429,7 +429,7 @@ namespace SupportAgent.Core
             // An explicit orientation wins over the reversePortrait flag. reversePortrait is then
             // redefined as "some orientation was requested", and the rest of the method reads it
             // that way.
-            string turn = PrintOrientation.Parse(orientation) ?? (reversePortrait ? "ReversePortrait" : null);
+            string turn = PrintOrientation.Parse(orientation) ?? (reversePortrait ? PrintOrientation.ReversePortrait : null);
             reversePortrait = turn != null;
             // The Print Ticket step runs only when media, orientation or a positive margin was
             // asked for. A plain size change never touches the ticket.
@@ -1792,18 +1792,7 @@ namespace SupportAgent.Core
             {
                 await RescanHardwareAsync().ConfigureAwait(false);
             }
-            const string script =
-                "$ErrorActionPreference = 'SilentlyContinue';"
-                + "$wmi = @{}; foreach ($p in @(Get-CimInstance Win32_Printer)) { $wmi[$p.Name] = $p };"
-                + "$queues = @(foreach ($p in @(Get-Printer)) { $jobs = @(Get-PrintJob -PrinterName $p.Name); $old = 0; if ($jobs.Count) { $t = ($jobs | Sort-Object SubmittedTime | Select-Object -First 1).SubmittedTime; if ($t) { $old = [int]((Get-Date) - $t).TotalMinutes } }; [pscustomobject]@{ name = $p.Name; port = $p.PortName; driver = $p.DriverName; status = [int]$p.PrinterStatus; workOffline = [bool]$wmi[$p.Name].WorkOffline; jobs = $jobs.Count; jobErrors = @($jobs | Where-Object { [string]$_.JobStatus -match 'Error|Blocked|Offline|PaperOut|UserIntervention' }).Count; oldestJobMinutes = $old } });"
-                + "$devices = @(Get-PnpDevice | Where-Object { $_.InstanceId -like 'USBPRINT\\*' } | ForEach-Object { [pscustomobject]@{ id = $_.InstanceId; name = $_.FriendlyName; present = [bool]$_.Present; problem = $(if ($_.Present) { [int]$_.ConfigManagerErrorCode } else { 0 }) } });"
-                + "$usbProblems = @(Get-PnpDevice -PresentOnly | Where-Object { $_.InstanceId -like 'USB\\*' -and $_.Status -eq 'Error' -and [int]$_.ConfigManagerErrorCode -eq 43 } | ForEach-Object { [string]$_.FriendlyName });"
-                + "$drivers = @(Get-PrinterDriver | ForEach-Object { [string]$_.Name });"
-                + "$ports = @(Get-PrinterPort | ForEach-Object { $wh = $null; $wn = 0; if ($_.Name -like 'WSD-*') { $loc = (Get-PnpDeviceProperty -InstanceId ('SWD\\PRINTENUM\\' + $_.Name) -KeyName DEVPKEY_Device_LocationInfo).Data; $u = $null; if ($loc -and [uri]::TryCreate([string]$loc, 'Absolute', [ref]$u)) { $wh = $u.Host; $wn = $u.Port } }; [pscustomobject]@{ name = $_.Name; host = [string]$_.PrinterHostAddress; number = [int]$_.PortNumber; wsdHost = $wh; wsdNumber = $wn } });"
-                + "$btPorts = @(Get-PnpDevice -PresentOnly -Class Ports | Where-Object { $_.InstanceId -like 'BTHENUM\\*' } | ForEach-Object { [pscustomobject]@{ id = $_.InstanceId; name = $_.FriendlyName } });"
-                + "$s = Get-Service -Name Spooler;"
-                + "[pscustomobject]@{ queues = $queues; devices = $devices; usbProblems = $usbProblems; drivers = $drivers; ports = $ports; btPorts = $btPorts; spooler = [pscustomobject]@{ status = [string]$s.Status; startType = [string]$s.StartType } } | ConvertTo-Json -Compress -Depth 4";
-            PowerShellResult result = await _runner.RunAsync(script, 60000).ConfigureAwait(false);
+            PowerShellResult result = await _runner.RunAsync(PrinterDoctor.Script, 60000).ConfigureAwait(false);
             HealthFacts facts = HealthFacts.Parse(ParseJsonObject(result.Stdout));
             foreach (SerialDevice device in await ListSerialDevicesAsync().ConfigureAwait(false))
             {
@@ -1977,7 +1966,7 @@ namespace SupportAgent.Core
             try
             {
                 PowerShellResult result = await _runner.RunAsync(
-                    "Get-PnpDevice -PresentOnly | Where-Object { $_.Class -eq 'Ports' -or $_.InstanceId -match '^(USB|FTDIBUS)\\\\VID_(1A86|067B|0403|10C4)&' } | Select-Object FriendlyName, InstanceId, Class, Status | ConvertTo-Json -Compress",
+                    SerialPorts.Script,
                     25000).ConfigureAwait(false);
                 return SerialPorts.Classify(ParseJsonArray(result.Stdout));
             }
@@ -2215,42 +2204,13 @@ namespace SupportAgent.Core
         public async Task<JObject> DiscoverPosPrintersAsync(CancellationToken cancellationToken = default)
         {
             DateTime started = DateTime.UtcNow;
-            const string comScript =
-                "$ErrorActionPreference = 'Stop'\n"
-                + "$names = @{}\n"
-                + "try { Get-CimInstance Win32_PnPEntity | Where-Object { $_.Name -match '\\((COM\\d+)\\)' } | ForEach-Object { if ($_.Name -match '\\((COM\\d+)\\)') { $names[$matches[1]] = $_.Name } } } catch {}\n"
-                + "$out = @()\n"
-                + "foreach ($p in ([System.IO.Ports.SerialPort]::GetPortNames() | Sort-Object -Unique | Select-Object -First 12)) {\n"
-                + "  $n = $names[$p]\n"
-                + "  $r = [ordered]@{ port = $p; name = $n }\n"
-                + "  if ($n -match 'Bluetooth|modem|scale|GPS|UPS|fingerprint|card reader|Active Management|AMT|SOL') { $r.skipped = 'not_printer'; $out += [pscustomobject]$r; continue }\n"
-                + "  foreach ($b in 9600, 19200, 38400, 115200) {\n"
-                + "    $s = New-Object System.IO.Ports.SerialPort $p, $b, 'None', 8, 'One'\n"
-                + "    $s.ReadTimeout = 300; $s.WriteTimeout = 300\n"
-                + "    try { $s.Open() } catch { if ($_.Exception -is [System.UnauthorizedAccessException] -or $_.Exception.InnerException -is [System.UnauthorizedAccessException]) { $r.inUse = $true } else { $r.openFailed = $true }; break }\n"
-                + "    try {\n"
-                + "      $s.DiscardInBuffer(); $s.Write([byte[]](16, 4, 1), 0, 3); Start-Sleep -Milliseconds 150\n"
-                + "      $s1 = -1; if ($s.BytesToRead -gt 0) { $s1 = $s.ReadByte() }\n"
-                + "      if ($s1 -ge 0 -and (($s1 -band 147) -eq 18)) {\n"
-                + "        $s.DiscardInBuffer(); $s.Write([byte[]](16, 4, 2), 0, 3); Start-Sleep -Milliseconds 150\n"
-                + "        $s2 = -1; if ($s.BytesToRead -gt 0) { $s2 = $s.ReadByte() }\n"
-                + "        $s.DiscardInBuffer(); $s.Write([byte[]](16, 4, 4), 0, 3); Start-Sleep -Milliseconds 150\n"
-                + "        $s4 = -1; if ($s.BytesToRead -gt 0) { $s4 = $s.ReadByte() }\n"
-                + "        $r.baud = $b; $r.s1 = $s1; $r.s2 = $s2; $r.s4 = $s4; break\n"
-                + "      }\n"
-                + "    } catch {} finally { $s.Close() }\n"
-                + "  }\n"
-                + "  $out += [pscustomobject]$r\n"
-                + "}\n"
-                + "ConvertTo-Json -InputObject @($out) -Compress -Depth 3\n";
-
             // The COM scan runs on the pool while the LAN scan runs in parallel. A COM failure
             // gives an empty list and never cancels the LAN result.
             Task<JArray> comTask = Task.Run<JArray>(async () =>
             {
                 try
                 {
-                    PowerShellResult result = await _runner.RunAsync(comScript, 60000, null, cancellationToken).ConfigureAwait(false);
+                    PowerShellResult result = await _runner.RunAsync(PosPrinterScan.ComProbeScript, 60000, null, cancellationToken).ConfigureAwait(false);
                     return PosPrinterScan.ReadComRows(ParseJsonArray(result.Stdout));
                 }
                 catch (CommandException)

@@ -150,7 +150,7 @@ namespace SupportAgent.Core
             {
                 using (var client = new TcpClient())
                 {
-                    var connect = client.ConnectAsync(printer, 9100);
+                    var connect = client.ConnectAsync(printer, PosPrinterScan.RawPort);
                     // A connect that loses the race to the delay is still running; it is
                     // abandoned, and disposing the client ends it.
                     if (await Task.WhenAny(connect, Task.Delay(timeoutMs)).ConfigureAwait(false) != connect

@@ -346,7 +346,7 @@ ConvertTo-Json -InputObject @($out) -Compress -Depth 3
                     var request = GetRequest(Environment.TickCount & 0x7FFF, SysDescr);
                     await udp.SendAsync(request, request.Length, host, 161).ConfigureAwait(false);
                     var receive = udp.ReceiveAsync();
-                    var won = await Task.WhenAny(receive, Task.Delay(800)).ConfigureAwait(false);
+                    var won = await Task.WhenAny(receive, Task.Delay(SnmpTimeoutMs)).ConfigureAwait(false);
                     if (won != receive || receive.IsFaulted)
                     {
                         _ = receive.ContinueWith(
@@ -568,7 +568,7 @@ ConvertTo-Json -InputObject @($out) -Compress -Depth 3
                         await stream.WriteAsync(new byte[] { 16, 4, n }, 0, 3).ConfigureAwait(false);
                         var buffer = new byte[4];
                         var read = stream.ReadAsync(buffer, 0, buffer.Length);
-                        if (await Task.WhenAny(read, Task.Delay(800)).ConfigureAwait(false) != read || read.IsFaulted)
+                        if (await Task.WhenAny(read, Task.Delay(EscPosTimeoutMs)).ConfigureAwait(false) != read || read.IsFaulted)
                         {
                             _ = read.ContinueWith(
                                 t => { _ = t.Exception; }, // non-answers are allowed by the protocol
@@ -673,7 +673,7 @@ ConvertTo-Json -InputObject @($out) -Compress -Depth 3
                     await stream.WriteAsync(new byte[] { 16, 4, 1 }, 0, 3).ConfigureAwait(false);
                     var buffer = new byte[8];
                     var read = stream.ReadAsync(buffer, 0, buffer.Length);
-                    if (await Task.WhenAny(read, Task.Delay(800)).ConfigureAwait(false) != read || read.IsFaulted)
+                    if (await Task.WhenAny(read, Task.Delay(EscPosTimeoutMs)).ConfigureAwait(false) != read || read.IsFaulted)
                     {
                         _ = read.ContinueWith(
                             t => { _ = t.Exception; }, // silence is a valid answer — never surface it as an exception

@@ -58,7 +58,7 @@ namespace SupportAgent.Core
             // A host from config or from the port name is only used if it passes
             // NetworkAddress.IsValid. Otherwise the printer counts as having no network target.
             if (!NetworkAddress.IsValid(host)) return null;
-            return (NetworkAddress.Normalize(host), config != null && config.Number > 0 ? config.Number : 9100);
+            return (NetworkAddress.Normalize(host), config != null && config.Number > 0 ? config.Number : PosPrinterScan.RawPort);
         }
 
         // Địa chỉ gửi tới được: cổng mạng của máy in, hoặc địa chỉ WSD của cổng.

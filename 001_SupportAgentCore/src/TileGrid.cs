@@ -74,7 +74,7 @@ namespace SupportAgent.Core
         public static long Adapt(long quality, long sendMs)
         {
             if (sendMs > 120) return Math.Max(QualityFloor, quality - 10);
-            if (sendMs < QualityFloor) return Math.Min(QualityTop, quality + 5);
+            if (sendMs < 40) return Math.Min(QualityTop, quality + 5);
             return quality;
         }
     }

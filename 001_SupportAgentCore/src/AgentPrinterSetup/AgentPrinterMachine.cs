@@ -68,8 +68,8 @@ namespace SupportAgent.Core.AgentPrinterSetup
         public Task<List<string>> OpenOnAsync(IEnumerable<string> hosts)
         {
             // Port 9100 on each host, at most 128 probes at once with a 400 ms wait each.
-            return PosPrinterScan.OpenOnAsync(hosts, 9100,
-                CancellationToken.None, 128, 400);
+            return PosPrinterScan.OpenOnAsync(hosts, PosPrinterScan.RawPort,
+                CancellationToken.None, 128, PosPrinterScan.ConnectTimeoutMs);
         }
 
         /// <summary>Sweeps the local network for a printer a device did not name.</summary>
@@ -93,7 +93,7 @@ namespace SupportAgent.Core.AgentPrinterSetup
         public async Task<bool> AnswersAsync(string address)
         {
             // The printing port first; failing that, an answer to a ping counts.
-            if (await CommandHandlers.CanConnectAsync(address, 9100, 800).ConfigureAwait(false))
+            if (await CommandHandlers.CanConnectAsync(address, PosPrinterScan.RawPort, 800).ConfigureAwait(false))
             {
                 return true;
             }

@@ -1375,7 +1375,7 @@ namespace SupportAgent.Core.AgentPrinterSetup
             {
                 var text = await AskTextAsync(
                     "Cỡ tem khác — " + printer,
-                    "Nhập rộng × cao của một con tem, tính bằng mm, ví dụ 40x30 hoặc 58x40. Rộng từ " + 15d + " đến " + 110d + " mm" +
+                    "Nhập rộng × cao của một con tem, tính bằng mm, ví dụ 40x30 hoặc 58x40. Rộng từ " + PrintSetup.MinLabelWidthMm + " đến " + PrintSetup.MaxLabelWidthMm + " mm" +
                         (extent.MaxWidthMm == null ? string.Empty : " (máy này tối đa " + extent.MaxWidthMm.Value.ToString("0") + " mm)") + ".",
                     "Cỡ tem (rộng x cao, mm):", "Dùng cỡ này").ConfigureAwait(false);
                 if (text == null) return null;
@@ -1418,7 +1418,7 @@ namespace SupportAgent.Core.AgentPrinterSetup
                     SetBusy(true, detail: "Đang đặt " + rolls[pick].Describe + " cho \"" + printer + "\"…");
                     // Receipt rolls use variable length with the 0.2 value; labels use gaps. The
                     // saved orientation is reapplied here as well.
-                    try { await _machine.SetPaperSizeAsync(printer, rolls[pick].Token, "variable", 0.2, _orientations.Get(printer)).ConfigureAwait(false); }
+                    try { await _machine.SetPaperSizeAsync(printer, rolls[pick].Token, PrintSetup.DualReceiptMedia, PrintSetup.ReceiptMarginInches, _orientations.Get(printer)).ConfigureAwait(false); }
                     finally { SetBusy(false); }
                     describe = rolls[pick].Describe;
                 }
