@@ -797,18 +797,18 @@ namespace SupportAgent.App
         /// <summary>Preview prompt: either one typed line or a choice of printers.</summary>
         static CustomerPrompt PreviewPrompt(bool freeText)
         {
-            var f = new JObject
+            var frame = new JObject
             {
                 ["type"] = "prompt", ["promptId"] = "xem-thu", ["text"] = freeText
                     ? "Máy in của anh/chị tên là gì (ghi trên tem dán ở mặt trước)?"
                     : "Anh/chị muốn xử lý máy in nào?", ["timeoutMs"] = 120000
             };
-            if (freeText) f["freeText"] = true;
-            else f["options"] = new JArray(
+            if (freeText) frame["freeText"] = true;
+            else frame["options"] = new JArray(
                 new JObject { ["id"] = "p1", ["label"] = "Máy in hoá đơn XP-80C (USB)" },
                 new JObject { ["id"] = "p2", ["label"] = "Máy in tem Xprinter XP-365B" },
                 new JObject { ["id"] = "p3", ["label"] = "Canon LBP2900 (văn phòng)" });
-            return CustomerPrompt.From(ServerFrame.TryParse(f.ToString()));
+            return CustomerPrompt.From(ServerFrame.TryParse(frame.ToString()));
         }
 
         void PreviewSession()

@@ -346,9 +346,9 @@ namespace SupportAgent.App
             {
                 // A 1×1 probe at the monitor centre selects the monitor holding most of that area.
                 RECT probe = new RECT { Left = monitor.X + monitor.Width / 2, Top = monitor.Y + monitor.Height / 2, Right = monitor.X + monitor.Width / 2 + 1, Bottom = monitor.Y + monitor.Height / 2 + 1 };
-                IntPtr hwnd = MonitorFromRect(ref probe, MONITOR_DEFAULTTONEAREST);
+                IntPtr hMonitor = MonitorFromRect(ref probe, MONITOR_DEFAULTTONEAREST);
                 MONITORINFO info = new MONITORINFO { cbSize = Marshal.SizeOf(typeof(MONITORINFO)) };
-                if (hwnd != IntPtr.Zero && GetMonitorInfo(hwnd, ref info))
+                if (hMonitor != IntPtr.Zero && GetMonitorInfo(hMonitor, ref info))
                 {
                     RECT wr = info.rcWork;
                     return GuideBarPlacement.WorkAreaOf(monitor, new GuideRect(wr.Left, wr.Top, wr.Right - wr.Left, wr.Bottom - wr.Top));
@@ -406,12 +406,12 @@ namespace SupportAgent.App
             // Brand stripe along the top edge, at least 2 px tall. The brush is one pixel taller
             // than the stripe so the gradient covers it fully.
             Rectangle stripe = new Rectangle(0, 0, Width, Math.Max(2, s(3)));
-            using (LinearGradientBrush sb2 = new LinearGradientBrush(new Rectangle(0, 0, Math.Max(1, Width), stripe.Height + 1), UiTheme.Brand, UiTheme.BrandDeep, 0f))
-                g.FillRectangle(sb2, stripe);
+            using (LinearGradientBrush stripeBrush = new LinearGradientBrush(new Rectangle(0, 0, Math.Max(1, Width), stripe.Height + 1), UiTheme.Brand, UiTheme.BrandDeep, 0f))
+                g.FillRectangle(stripeBrush, stripe);
             if (_icon.Width > 0)
             {
-                using (LinearGradientBrush ib = new LinearGradientBrush(_icon, UiTheme.Brand, UiTheme.BrandDeep, 45f))
-                    g.FillEllipse(ib, _icon);
+                using (LinearGradientBrush iconBrush = new LinearGradientBrush(_icon, UiTheme.Brand, UiTheme.BrandDeep, 45f))
+                    g.FillEllipse(iconBrush, _icon);
                 TextRenderer.DrawText(g, "AI", UiTheme.CardHeader, _icon, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }
             if (_expanded && _rowTop > 0)

@@ -28,15 +28,15 @@ namespace SupportAgent.App
             // Circle diameter is half the height, but at least 10 px, centred vertically with a 2
             // px left inset.
             int d = System.Math.Max(10, Height / 2);
-            float left = (Height - d) / 2f;
+            float top = (Height - d) / 2f;
             // Stroke is a sixth of the diameter, but at least 2 px, for both the track and the
             // arc.
             using (Pen track = new Pen(UiTheme.BrandSoft, System.Math.Max(2f, d / 6f)))
             using (Pen arc = new Pen(UiTheme.Brand, System.Math.Max(2f, d / 6f)) { StartCap = LineCap.Round, EndCap = LineCap.Round })
             {
-                g.DrawEllipse(track, 2, left, d, d);
+                g.DrawEllipse(track, 2, top, d, d);
                 // A 270° arc starting at the top, drawn over the full pale track.
-                g.DrawArc(arc, 2, left, d, d, -90, 270);
+                g.DrawArc(arc, 2, top, d, d, -90, 270);
             }
             // Text starts after the circle plus a 10 px gap and is trimmed to a single line.
             TextRenderer.DrawText(g, Text, Font, new Rectangle(d + 10, 0, System.Math.Max(0, Width - d - 10), Height), UiTheme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);

@@ -400,7 +400,7 @@ namespace SupportAgent.App
                     // Perceived brightness picks dark text on light fills and white text on dark
                     // ones. Rose gives about 92, so its text is white.
                     int luminance = (color.R * 299 + color.G * 587 + color.B * 114) / 1000;
-                    Color text_color = luminance > 160 ? Color.FromArgb(15, 23, 42) : Color.White;
+                    Color textColor = luminance > 160 ? Color.FromArgb(15, 23, 42) : Color.White;
 
                     using (var fill = new SolidBrush(color))
                     using (var border = new Pen(Color.White, 2))
@@ -436,7 +436,7 @@ namespace SupportAgent.App
 
                     TextRenderer.DrawText(g, text, font,
                         new Rectangle((int)box.X + 10, (int)box.Y + 10, measured.Width + 1, measured.Height + 1),
-                        text_color, color, TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
+                        textColor, color, TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
 
                     // Covers the card, the dot and its largest pulse ring (radius 18), plus
                     // margin, so Breathe repaints all of it.

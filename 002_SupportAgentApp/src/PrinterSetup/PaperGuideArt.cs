@@ -71,16 +71,16 @@ internal sealed class PaperGuideArt : AnimatedControl
         paperLeft = Label ? 48.0 : 36;
         paperRight = Label ? 152.0 : 164;
         using var shadow = new SolidBrush(Alpha(UiTheme.BrandSoft, 255));
-        var c0 = P(100, -6, 75);
-        Graphics.FillEllipse(shadow, c0.X - C(190), c0.Y - C(40), C(380), C(80));
+        var shadowCenter = P(100, -6, 75);
+        Graphics.FillEllipse(shadow, shadowCenter.X - C(190), shadowCenter.Y - C(40), C(380), C(80));
         using var line = new Pen(Color.FromArgb(148, 163, 184), Math.Max(1, C(1.4f))) { LineJoin = LineJoin.Round };
 
         angle = opening * (1 - closing) * 104 * Math.PI / 180;
-        var wedge = angle > 0.5;
+        var lidBehind = angle > 0.5;
         // Once the lid has swung past about 29 degrees it leans back behind the body, so it is
         // drawn before the box. Below that angle it is drawn last, at the end of OnPaint, on top
         // of everything.
-        if (wedge) Wedge(line);
+        if (lidBehind) Wedge(line);
 
         var box = new[] { P(200, 0, 0), P(200, 0, 150), P(200, 78, 150), P(200, 78, 0) };
         using (var brush = new SolidBrush(Color.FromArgb(214, 221, 232))) Graphics.FillPolygon(brush, box);
@@ -198,7 +198,7 @@ internal sealed class PaperGuideArt : AnimatedControl
             };
             Graphics.DrawString("FEED", font, ink, center.X, center.Y + C(11), sf);
         }
-        if (!wedge) Wedge(line);
+        if (!lidBehind) Wedge(line);
         if (shown > along[lipIndex]) PaperStrip(lipIndex, way.Count - 1, line);
         var sway = (float)Math.Sin(Phase * 4) * C(5);
         using var arrow = new Pen(UiTheme.Brand, Math.Max(2, C(3.2f)))
@@ -423,8 +423,8 @@ internal sealed class PaperGuideArt : AnimatedControl
                     r.X + (float)Math.Cos(a) * ry * 0.94f, r.Y + (float)Math.Sin(a) * rx * 0.94f);
             }
         }
-        using var core2 = new SolidBrush(core);
-        Graphics.FillEllipse(core2, r.X - ry * 0.32f, r.Y - rx * 0.32f, ry * 0.64f, rx * 0.64f);
+        using var coreBrush = new SolidBrush(core);
+        Graphics.FillEllipse(coreBrush, r.X - ry * 0.32f, r.Y - rx * 0.32f, ry * 0.64f, rx * 0.64f);
     }
 }
 

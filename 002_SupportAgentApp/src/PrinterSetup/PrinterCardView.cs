@@ -192,10 +192,10 @@ namespace SupportAgent.App.PrinterSetup
                     {
                         // Phase times 2.5, truncated and taken mod 4, gives 0 to 3 dots; at Phase
                         // 1.2 that is 3 dots, at 1.6 it wraps to 0.
-                        int n = (int)(Phase * 2.5) % 4;                    // a breath, not a spinner
+                        int dots = (int)(Phase * 2.5) % 4;                    // a breath, not a spinner
                         // Any trailing ellipsis or dots in the chip text are stripped first, so
                         // the animated dots replace them rather than add to them.
-                        label = pillText.TrimEnd('…', '.') + new string('.', n);
+                        label = pillText.TrimEnd('…', '.') + new string('.', dots);
                     }
                     g.DrawString(label, PrinterUi.Chip, ink, pillRect.X + Px(9), pillRect.Y + Px(3));
                 }

@@ -79,7 +79,7 @@ namespace SupportAgent.App.PrinterSetup
             var mode = args["mode"]?.Type == JTokenType.String ? args["mode"].ToString() : "setup";
             var modeValue = mode == "printer" ? AC.AgentSetupMode.Printer
                 : mode == "fix" ? AC.AgentSetupMode.Fix : AC.AgentSetupMode.Setup;
-            var onlyAsk = args["printer"]?.Type == JTokenType.String ? args["printer"].ToString() : null;
+            var onlyPrinter = args["printer"]?.Type == JTokenType.String ? args["printer"].ToString() : null;
             var flow = new AC.AgentPrinterSetupFlow(machine, printerView, null);
 
             // Per-machine progress goes out as a chat line too.
@@ -99,7 +99,7 @@ namespace SupportAgent.App.PrinterSetup
                 AC.AgentSetupSummary summary;
                 try
                 {
-                    summary = await flow.RunAsync(modeValue, onlyAsk, linked.Token).ConfigureAwait(false);
+                    summary = await flow.RunAsync(modeValue, onlyPrinter, linked.Token).ConfigureAwait(false);
                 }
                 finally
                 {

@@ -680,7 +680,7 @@ namespace SupportAgent.App.PrinterSetup
             {
                 string text = null;
                 var selected = -1;
-                if (job.Input is TextBox text_box) text = text_box.Text.Trim();
+                if (job.Input is TextBox textBox) text = textBox.Text.Trim();
                 else if (job.Input is ComboBox combo) selected = combo.SelectedIndex;
                 else if (job.Input is OrientationPicker) selected = job.Ask.Selected;
                 answer = new AgentAnswer(index, text, selected);
