@@ -183,7 +183,7 @@ namespace SupportAgent.App
             }
             // BeginInvoke throws if no window handle exists yet or any more. The action is then
             // dropped.
-            try { BeginInvoke((Action)action); }
+            try { BeginInvoke(action); }
             catch (InvalidOperationException) { }
         }
 
@@ -296,8 +296,7 @@ namespace SupportAgent.App
             }
 
             // With a text box, the first button stays disabled until something is typed.
-            Control primary = job.Input;
-            TextBox box = primary as TextBox;
+            TextBox box = job.Input as TextBox;
             if (box != null && job.Buttons.Count > 0)
             {
                 RoundButton send = job.Buttons[0];

@@ -109,7 +109,7 @@ namespace SupportAgent.App
             // BeginInvoke runs the action on the overlay thread, which owns every form. Calls made
             // before the frame exists or after it is disposed are silently dropped, and so is any
             // exception from a handle that is going away.
-            try { frame.BeginInvoke((Delegate)action); } catch (Exception) { }
+            try { frame.BeginInvoke(action); } catch (Exception) { }
         }
 
         public void Dispose()
@@ -473,8 +473,7 @@ namespace SupportAgent.App
                 float scale;
                 using (Graphics probe = CreateGraphics())
                     scale = probe.DpiX / 96f;
-                Func<int, int> s = px => (int)Math.Round(px * scale);
-                _s = s;
+                _s = px => (int)Math.Round(px * scale);
 
                 FormBorderStyle = FormBorderStyle.None;
                 ShowInTaskbar = false;

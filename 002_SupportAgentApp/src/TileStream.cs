@@ -61,12 +61,11 @@ namespace SupportAgent.App
 
         public static byte[] Jpeg(Bitmap bitmap, long quality)
         {
-            var codec = JpegCodec;
             using (var parameters = new EncoderParameters(1))
             using (var stream = new MemoryStream())
             {
                 parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quality);
-                bitmap.Save(stream, codec, parameters);
+                bitmap.Save(stream, JpegCodec, parameters);
                 return stream.ToArray();
             }
         }

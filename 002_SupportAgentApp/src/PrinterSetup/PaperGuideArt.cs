@@ -435,7 +435,7 @@ internal static class PaperGuideWords
     public static string Step(int step, int steps, string caption) =>
         "Bước " + step + "/" + steps + " · " + caption;
 
-    public static System.ValueTuple<string, string> Of(PaperLoadKind kind, string phase)
+    public static (string, string) Of(PaperLoadKind kind, string phase)
     {
         // ReceiptDropIn is the only kind that gets receipt wording. Every other kind gets label
         // wording.
