@@ -747,7 +747,7 @@ namespace SupportAgent.App
                     PreviewAnswer(consent);
                     if (!consent) return;
                 }
-                var machine = new AgentPrinterSetup.DemoPrinterMachine(scenario, Height0);
+                var machine = new AgentPrinterSetup.DemoPrinterMachine(scenario, 700);
                 var job = session.RunWithAsync(new JObject(), machine,
                     line => AppendLog("[máy in] " + line), ended.Token);
                 switch (kind)

@@ -237,8 +237,8 @@ namespace SupportAgent.App.PrinterSetup
             using (var trim = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
             using (var wrap = new StringFormat { Trimming = StringTrimming.EllipsisWord })
             {
-                string driver = string.IsNullOrWhiteSpace(_card.GuideTitle) ? "Lắp giấy vào máy in" : _card.GuideTitle;
-                g.DrawString(driver, PrinterUi.GuideTitle, focus, new RectangleF(x, y, boxW, Px(24)), trim);
+                string guideTitle = string.IsNullOrWhiteSpace(_card.GuideTitle) ? PaperGuideWords.Title : _card.GuideTitle;
+                g.DrawString(guideTitle, PrinterUi.GuideTitle, focus, new RectangleF(x, y, boxW, Px(24)), trim);
                 y += Px(26);
 
                 if (!string.IsNullOrWhiteSpace(_card.GuideText))      // one plain sentence naming the step — not a spinner
