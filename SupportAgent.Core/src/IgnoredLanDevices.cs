@@ -28,7 +28,10 @@ namespace SupportAgent.Core
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "SupportHubAI", "CaiMayIn", "thiet-bi-bo-qua.json");
 
-        public HashSet<string> All()
+        public HashSet<string> All() => Read() ?? new HashSet<string>();
+
+        // Null when the file is there but cannot be read just now (locked, no rights).
+        private HashSet<string> Read()
         {
             try
             {
@@ -39,7 +42,8 @@ namespace SupportAgent.Core
                     .Select(t =>NetworkAddress.Normalize(t.ToString()))
                     .Where(a=>a !=null));
             }
-            catch (Exception) { return new HashSet<string>(); }
+            catch (JsonException) { return new HashSet<string>(); }
+            catch (Exception) { return null; }
         }
 
         /// <summary>
@@ -49,10 +53,9 @@ namespace SupportAgent.Core
         public void Add(IEnumerable<string> addresses)
         {
             // A file that is there but cannot be read just now (locked, no rights) is not written
-            // over: All() reads it as empty, and the save would drop every device it holds.
-            try { if (File.Exists(_path)) File.ReadAllBytes(_path); }
-            catch (Exception) { return; }
-            var all =All();
+            // over: the save would drop every device it holds.
+            var all =Read();
+            if (all == null) return;
             foreach (var raw in addresses)
             {
                 var address =NetworkAddress.Normalize(raw);
